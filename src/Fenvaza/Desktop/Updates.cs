@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+
+namespace Fenvaza.Desktop;
+
+public sealed class UpdateManifest
+{
+    public UpdateManifest(System.Version version, string file, string sha256, long size, string notes)
+    {
+        Version = version;
+        File = file;
+        Sha256 = sha256;
+        Size = size;
+        Notes = notes;
+    }
+
+    public System.Version Version { get; }
+    public string File { get; }
+    public string Sha256 { get; }
+    public long Size { get; }
+    public string Notes { get; }
+}
+
+public sealed class UpdateResult
+{
+    public UpdateResult(UpdateStatus status, UpdateManifest? manifest = null, string? detail = null)
+    {
+        Status = status;
+        Manifest = manifest;
+        Detail = detail;
+    }
+
+    public UpdateStatus Status { get; }
+    public UpdateManifest? Manifest { get; }
+    public string? Detail { get; }
+}
+
+internal sealed class UpdateException : Exception
+{
+    public UpdateException(string message) : base(message) { }
+}
