@@ -270,7 +270,7 @@ namespace Fenvaza.Desktop
 
     /// <summary>"gravar": entry in the local history.</summary>
     public static object SaveReply(Dictionary<string, object> message) =>
-      new cw<string>(Save(message, DateTime.UtcNow, Environment.UserName));
+      new { id = Save(message, DateTime.UtcNow, Environment.UserName) };
 
     /// <summary>"listar": the day's summaries for the history list.</summary>
     public static object ListReply(Dictionary<string, object> message)
@@ -281,18 +281,20 @@ namespace Fenvaza.Desktop
       var ate = DateTime.TryParse(Json.GetString(message, "ate"), CultureInfo.InvariantCulture,
         DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var a)
         ? a : DateTime.UtcNow;
-      var items = List(de, ate, Json.GetString(message, "texto")).Select(s =>
-        new cy<string, string, string, string, string, string, int, int, string, string, bool, string>(
-          s.Id, s.AtUtc.ToString("o", CultureInfo.InvariantCulture), s.User, s.Document,
-          s.Path, s.Printer, s.Labels, s.Copies, s.Result, s.Message, s.CanReprint,
-          s.Batch)).ToList();
-      return new cx<List<cy<
-        string, string, string, string, string, string, int, int,
-        string, string, bool, string>>>(items);
+      var items = List(de, ate, Json.GetString(message, "texto")).Select(s => new
+        {
+          id = s.Id, quando = s.AtUtc.ToString("o", CultureInfo.InvariantCulture), utilizador = s.User, documento = s.Document,
+          caminho = s.Path, impressora = s.Printer, etiquetas = s.Labels, copias = s.Copies, resultado = s.Result,
+          mensagem = s.Message, reimprimir = s.CanReprint, lote = s.Batch,
+        }).ToList();
+      return new { entradas = items };
     }
 
     /// <summary>"obter": the entry (the whole job), for reprinting.</summary>
     public static object EntryReply(Dictionary<string, object> message) =>
-      new cz<string>(Read(Json.GetString(message, "id")) ?? throw new InvalidOperationException(Texts.HistoryMissing));
+      new { entrada = Read(Json.GetString(message, "id")) ?? throw new InvalidOperationException(Texts.HistoryMissing) };
   }
+
+    public sealed record HistorySummary(string Id, DateTime AtUtc, string User, string Document, string? Path,
+      string Printer, int Labels, int Copies, string Result, string? Message, bool CanReprint, string? Batch);
 }

@@ -77,4 +77,6 @@ namespace Fenvaza.Desktop
             return task.Result;
         }
     }
+
+    public enum RecentState { Ok, Missing, Unreachable }
 }

@@ -205,7 +205,7 @@ public static class DocumentFiles
                 {
                     if (!Directory.Exists(target2.DirectoryName))
                         throw new DirectoryNotFoundException(target2.DirectoryName);
-                    return new SaveResult(null, null, new FileConflict(Deleted: true, null, null));
+                    return new SaveResult(null, null, new FileConflict(deleted: true, null, null));
                 }
                 if (Stamp(target) != expectedStamp)
                     return new SaveResult(null, null,

@@ -264,3 +264,51 @@ public static partial class Policy
         }
     }
 }
+
+/// <summary>What a policy value must be: a switch, a text or a whole number.</summary>
+public enum PolicyKind { Bool, Text, Number }
+
+public sealed partial class PolicyValues
+{
+    /// <summary>The value as the key's kind, or null when it is not valid for it: a switch
+    /// takes a bool or a registry DWORD 0/1, a number must be whole and within {Min, Max},
+    /// a text at most {MaxText} characters.</summary>
+    public static object? Validate(PolicyKey key, object? value)
+    {
+        switch (key.Kind)
+        {
+            case PolicyKind.Bool:
+                return value switch
+                {
+                    bool flag => flag,
+                    int dword when dword is 0 or 1 => dword == 1,
+                    _ => null,
+                };
+            case PolicyKind.Number:
+                return value is int or long or decimal && decimal.Truncate(Convert.ToDecimal(value)) == Convert.ToDecimal(value)
+                    && Convert.ToDecimal(value) >= key.Min && Convert.ToDecimal(value) <= key.Max
+                    ? Convert.ToInt32(value)
+                    : null;
+            default:
+                return value is string text && text.Length <= MaxText ? text : null;
+        }
+    }
+}
+
+public static partial class Policy
+{
+    /// <summary>The values under {RegistryPath} in one hive; null when the key is absent or unreadable.</summary>
+    public static IReadOnlyDictionary<string, object?>? ReadRegistry(RegistryHive hive)
+    {
+        try
+        {
+            using RegistryKey root = RegistryKey.OpenBaseKey(hive, RegistryView.Default);
+            using RegistryKey? key = root.OpenSubKey(RegistryPath);
+            return key?.GetValueNames().ToDictionary(name => name, name => key.GetValue(name), StringComparer.OrdinalIgnoreCase);
+        }
+        catch (Exception ex) when (ex is System.Security.SecurityException or IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+}

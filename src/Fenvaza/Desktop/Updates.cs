@@ -40,3 +40,15 @@ internal sealed class UpdateException : Exception
 {
     public UpdateException(string message) : base(message) { }
 }
+
+public enum UpdateStatus { UpToDate, Ready, Invalid, Unavailable }
+
+/// <summary>Where an update is read from: a folder or an HTTPS address. Callers dispose it through
+/// <c>as IDisposable</c> when it holds something.</summary>
+public interface IUpdateSource
+{
+    /// <summary>A small file whole (the manifest, its signature); null when the source has none.</summary>
+    byte[]? Read(string name, int max);
+
+    Stream Open(string name);
+}

@@ -42,7 +42,7 @@ namespace Fenvaza.Desktop {
 		}
 		// ---- acesso numérico tolerante ----
 		// Um valor que falta, é nulo ou não se converte no tipo pedido devolve o fallback.
-		public static int GetInt( this Dictionary<string, object> d, string key, int fallback ) {
+		public static int GetInt( this Dictionary<string, object> d, string key, int fallback = 0 ) {
 			return Number( d, key, v => Convert.ToInt32( v, CultureInfo.InvariantCulture ), fallback );
 		}
 		public static double GetDouble( this Dictionary<string, object> d, string key, double fallback ) {

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Security;
 using System.Text;
-using Fenvaza.Utilities;
 
 namespace Fenvaza.Desktop;
 
