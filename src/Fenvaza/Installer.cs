@@ -53,7 +53,7 @@ public static class Installer
     public static string OldInstalledExe => Path.Combine(OldInstallFolder, "Fenvaza.exe");
 
     /// <summary>A versão do que está a correr (nunca null).</summary>
-    public static System.Version CurrentVersion => Assembly.GetEntryAssembly()?.GetName().Version ?? new System.Version(0, 0);
+    public static System.Version CurrentVersion => Assembly.GetEntryAssembly()?.GetName().Version ?? new System.Version(0, 0, 0);
 
     /// <summary>
     /// Se dois caminhos dizem respeito ao mesmo sítio. Um caminho vazio ou inválido
