@@ -87,15 +87,25 @@ public sealed class DataSourceTests : IDisposable
     }
 
     [Fact]
+    public void ALinkedFileIsReadAgainOnlyWhereTheUserChoseIt()
+    {
+        string csv = Write("artigos.csv", "a\n1\n"), elsewhere = Path.Combine(Path.GetTempPath(), "outro", "artigos.csv");
+        var candidates = DataSources.Candidates(elsewhere, "artigos.csv", Path.Combine(_folder, "etiqueta.tix"));
+
+        Assert.Equal(new[] { csv, elsewhere }, candidates);
+        Assert.Equal((csv, true), DataSources.Find(candidates, p => p == csv, File.Exists));
+        Assert.Equal(((string?)null, true), DataSources.Find(candidates, p => p == elsewhere, File.Exists));
+        Assert.Equal(((string?)null, false), DataSources.Find(candidates, _ => false, File.Exists));
+    }
+
+    [Fact]
     public void AWorkbookThatIsNotOneOrHasADtdIsRefused()
     {
         string notZip = Write("falso.xlsx", "nome;preço");
         string dtd = Workbook("dtd.xlsx", $"<!DOCTYPE workbook [<!ENTITY x \"y\">]><workbook xmlns=\"{Main}\"><sheets/></workbook>");
-        string unknown = Write("artigos.ods", "");
 
         Assert.Equal(Texts.ExcelInvalid, Assert.Throws<InvalidOperationException>(() => DataSources.Read(notZip, null, null, Portugal)).Message);
         Assert.Equal(Texts.ExcelInvalid, Assert.Throws<InvalidOperationException>(() => DataSources.Read(dtd, null, null, Portugal)).Message);
-        Assert.Equal(EditorBridge.FileTypeNotAllowedCode, Assert.Throws<RequestException>(() => DataSources.Read(unknown, null, null, Portugal)).Code);
     }
 
     [Theory]

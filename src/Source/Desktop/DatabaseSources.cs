@@ -259,14 +259,21 @@ namespace Fenvaza.Desktop
             try
             {
                 tables = connection.GetSchema("Tables");
-                views = connection.GetSchema("Views");
             }
             catch (Exception ex) when (ex is ArgumentException or NotSupportedException or InvalidOperationException)
             {
-                // A provider without one collection still gave the other.
+                // No catalogue: INFORMATION_SCHEMA below.
             }
             if (tables is not null)
             {
+                try
+                {
+                    views = connection.GetSchema("Views");
+                }
+                catch (Exception ex) when (ex is ArgumentException or NotSupportedException or InvalidOperationException or DbException)
+                {
+                    // Where the provider has no views collection, its tables collection holds them.
+                }
                 foreach (DataRow row in tables.Rows) { Add(result, Cell(row, "TABLE_SCHEMA", "TABLE_SCHEM"), Cell(row, "TABLE_NAME"), Cell(row, "TABLE_TYPE")); }
                 foreach (DataRow row in views?.Rows.Cast<DataRow>() ?? []) { Add(result, Cell(row, "TABLE_SCHEMA", "TABLE_SCHEM"), Cell(row, "TABLE_NAME"), "VIEW"); }
             }
