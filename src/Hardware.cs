@@ -38,7 +38,7 @@ namespace Fenvaza.Desktop
         public static HttpClient CreateClient(HttpMessageHandler handler)
         {
             var client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
-            client.DefaultRequestHeaders.UserAgent.ParseAdd("Fenvaza/" + Updates.Normalize(Installer.CurrentVersion).ToString(3));
+            client.DefaultRequestHeaders.UserAgent.ParseAdd("Fenvaza/" + Installer.CurrentVersion.ToString(3));
             return client;
         }
 
