@@ -43,7 +43,7 @@ namespace Fenvaza.Desktop
           !(summaryObj is IDictionary<string, object> summary))
         throw new InvalidOperationException(Texts.HistoryInvalid);
 
-      var id = string.Format(
+      var id = string.Format(CultureInfo.InvariantCulture,
         "{0:yyyyMMdd-HHmmss-fff}-{1:N}", nowUtc, Guid.NewGuid())
         .Substring(0, 28);
       var day = Path.Combine(Folder, nowUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
