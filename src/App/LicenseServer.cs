@@ -634,7 +634,7 @@ namespace Fenvaza.Desktop
         {
           _store.RecordServerTime(now);
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.SecurityException or InvalidOperationException)
         {
           // Recording the server's time is only the clock anti-rollback; the
           // sign-in is valid even if this write failed.

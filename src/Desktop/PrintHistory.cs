@@ -295,6 +295,6 @@ namespace Fenvaza.Desktop
       new { entrada = Read(Json.GetString(message, "id")) ?? throw new InvalidOperationException(Texts.HistoryMissing) };
   }
 
-    public sealed record HistorySummary(string Id, DateTime AtUtc, string User, string Document, string? Path,
-      string Printer, int Labels, int Copies, string Result, string? Message, bool CanReprint, string? Batch);
+  public sealed record HistorySummary(string Id, DateTime AtUtc, string User, string Document, string? Path,
+    string Printer, int Labels, int Copies, string Result, string? Message, bool CanReprint, string? Batch);
 }

@@ -59,6 +59,8 @@ public static class Log
             var now = DateTime.Now;
             var line = $"{now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)} {level} [{area}] {message.Replace("\r", " ").Replace("\n", " ")}";
             var folder = Folder;
+            // A política lê-se fora do cadeado: Policy.Current escreve no registo enquanto tem o seu.
+            var keepDays = Policy.LogKeepDays;
             lock (Gate)
             {
                 Directory.CreateDirectory(folder);
@@ -67,7 +69,7 @@ public static class Log
                 if (_cleaned != folder + now.Date.ToString("d", CultureInfo.InvariantCulture))
                 {
                     _cleaned = folder + now.Date.ToString("d", CultureInfo.InvariantCulture);
-                    RemoveOld(folder, now.Date.AddDays(-Policy.LogKeepDays));
+                    RemoveOld(folder, now.Date.AddDays(-keepDays));
                 }
             }
         }

@@ -244,7 +244,7 @@ public static class SqlQueries
     }
 
     /// <summary>A block comment; nested ones are counted where asked, or refused.</summary>
-    static bool BlockComment(string q, ref int i, bool nested, bool rejectOpener)
+    internal static bool BlockComment(string q, ref int i, bool nested, bool rejectOpener)
     {
         int n = q.Length, depth = 1, j = i + 2;
         while (j < n)

@@ -256,7 +256,7 @@ public static class WebSources
         return Sha256(Json.Serialize(new object[] { "web", template }));
     }
 
-    private static string Sha256(string text)
+    internal static string Sha256(string text)
     {
         using var sha = SHA256.Create();
         var bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(text));

@@ -233,5 +233,5 @@ public static class WindowsFonts
     static void WriteU32(byte[] b, int at, uint v) { b[at] = (byte)(v >> 24); b[at + 1] = (byte)(v >> 16); b[at + 2] = (byte)(v >> 8); b[at + 3] = (byte)v; }
 }
 
-/// <summary>One face of a font file: <c>Index</c> is its place in a collection (.ttc), 0 otherwise.</summary>
+/// <summary>وجه واحد من ملف خط: <c>Index</c> موضعه في المجموعة (ttc)، وإلا فهو 0.</summary>
 public sealed record WindowsFont(string Family, bool Bold, bool Italic, int FsType, string Path, int Index);

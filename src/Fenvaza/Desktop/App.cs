@@ -49,7 +49,8 @@ public partial class App : Application
         Dispatcher.CurrentDispatcher.UnhandledException += (_, e) =>
         {
             Crashed(e.Exception);
-            e.Handled = true;
+            // Um trabalho não fica à espera do fim do prazo: a falha acaba-o.
+            e.Handled = !job;
             if (!job) MessageBox.Show(Texts.UnexpectedError(e.Exception.Message), "Fenvaza", MessageBoxButton.OK, MessageBoxImage.Error);
         };
         try

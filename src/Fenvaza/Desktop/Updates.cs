@@ -43,11 +43,11 @@ internal sealed class UpdateException : Exception
 
 public enum UpdateStatus { UpToDate, Ready, Invalid, Unavailable }
 
-/// <summary>Where an update is read from: a folder or an HTTPS address. Callers dispose it through
-/// <c>as IDisposable</c> when it holds something.</summary>
+/// <summary>De onde se lê uma atualização: uma pasta ou um endereço HTTPS. Quem a usa liberta-a
+/// com <c>as IDisposable</c> quando ela tem o que libertar.</summary>
 public interface IUpdateSource
 {
-    /// <summary>A small file whole (the manifest, its signature); null when the source has none.</summary>
+    /// <summary>Um ficheiro pequeno inteiro (o manifesto, a assinatura); null quando a origem não o tem.</summary>
     byte[]? Read(string name, int max);
 
     Stream Open(string name);

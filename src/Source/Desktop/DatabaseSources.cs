@@ -34,9 +34,6 @@ namespace Fenvaza.Desktop
         /// <summary>Seconds a command may run.</summary>
         public const int CommandTimeout = 30;
 
-        /// <summary>The most characters of text one read keeps, as a sheet's cells.</summary>
-        public const long MaxTextChars = 20L * 1024 * 1024;
-
         /// <summary>A password, or a web source's header: the keyword or name that carries it, and the value.</summary>
         public sealed class Secret(string key, string value)
         {
@@ -136,17 +133,12 @@ namespace Fenvaza.Desktop
         }
 
         /// <summary>The key a connection's saved password is kept under.</summary>
-        public static string ConnectionKey(string provider, string text) => Sha256(Json.Serialize(new object[] { "ligacao", provider, text }));
+        public static string ConnectionKey(string provider, string text) => WebSources.Sha256(Json.Serialize(new object[] { "ligacao", provider, text }));
 
         /// <summary>The key a read is authorised under: the connection and the table or the query.</summary>
         public static string CommandKey(string provider, string text, TableName? table, string? query) =>
-            Sha256(Json.Serialize(new object?[] { "leitura", provider, text, table?.Schema, table?.Name, table is null ? query : null }));
+            WebSources.Sha256(Json.Serialize(new object?[] { "leitura", provider, text, table?.Schema, table?.Name, table is null ? query : null }));
 
-        private static string Sha256(string text)
-        {
-            using var sha = SHA256.Create();
-            return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2", CultureInfo.InvariantCulture)));
-        }
 
         /// <summary>A connection that names a user, without Windows authentication, logs in with a password.</summary>
         public static bool NeedsPassword(string provider, string text)
@@ -399,7 +391,7 @@ namespace Fenvaza.Desktop
                         chars += text.Length;
                         row.Add(text);
                     }
-                    if (chars > MaxTextChars) { throw new InvalidOperationException(Texts.DataSourceTooLarge); }
+                    if (chars > XlsxReader.MaxCellChars) { throw new InvalidOperationException(Texts.DataSourceTooLarge); }
                     rows.Add(row);
                 }
             }
@@ -456,8 +448,8 @@ namespace Fenvaza.Desktop
                 }
                 else if (c == '/' && i + 1 < n && query[i + 1] == '*')
                 {
-                    int end = query.IndexOf("*/", i + 2, StringComparison.Ordinal);
-                    i = end < 0 ? n : end + 2;
+                    // The comment ends where SqlQueries, which accepted the query, ends it.
+                    if (!SqlQueries.BlockComment(query, ref i, nested: dialect is SqlDialect.TSql or SqlDialect.Postgres, rejectOpener: false)) { i = n; }
                 }
                 else if (c == '$' && dialect == SqlDialect.Postgres && (i == 0 || !(char.IsLetterOrDigit(query[i - 1]) || query[i - 1] == '_'))
                     && query.IndexOf('$', i + 1) is int tagEnd and > 0

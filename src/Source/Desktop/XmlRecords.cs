@@ -17,9 +17,6 @@ namespace Fenvaza.Desktop
     {
         public sealed record File(List<Dictionary<string, string>> Records, string? Document, string? Printer);
 
-        /// <summary>The largest file read, as the JSON path reads it.</summary>
-        public const long MaxBytes = 64L * 1024 * 1024;
-
         /// <summary>The most records, header counted, as a data source holds (<see cref="DataSources.MaxRows"/>).</summary>
         public const int MaxRecords = DataSources.MaxRows;
 
@@ -40,7 +37,7 @@ namespace Fenvaza.Desktop
                     IgnoreComments = true,
                     IgnoreProcessingInstructions = true
                 };
-                using var reader = XmlReader.Create(new MemoryStream(BoundedFile.ReadAllBytes(path, MaxBytes, FileShare.Read)), settings);
+                using var reader = XmlReader.Create(new MemoryStream(BoundedFile.ReadAllBytes(path, DataFiles.MaxBytes, FileShare.Read)), settings);
                 root = XDocument.Load(reader).Root!;
             }
             catch (XmlException ex)
