@@ -79,6 +79,21 @@ public sealed class BatchTests : IDisposable
     }
 
     [Fact]
+    public void ABatchFromThePageIsCheckedLikeAFile()                                       // gravarLote
+    {
+        var batch = DocumentBatches.FromRequest(Page.Message("{'printOnOpen':true,'lines':[" + Line("/a/um.tix") + "]}"));
+        Assert.True(batch.PrintOnOpen);
+        Assert.Equal(2, batch.Lines.Single().Copies);
+
+        Assert.Equal(Texts.DocBatchInvalid, Page.Refusal(() => DocumentBatches.FromRequest(Page.Message("{'lines':'x'}"))));
+        Assert.Equal(Texts.DocBatchInvalidLine(2), Page.Refusal(() => DocumentBatches.FromRequest(
+            Page.Message("{'lines':[" + Line("/a/um.tix") + "," + Line("/a/um.pdf") + "]}"))));
+        var many = string.Join(",", Enumerable.Repeat(Line("/a/um.tix"), DocumentBatches.MaxLines + 1));
+        Assert.Equal(Texts.DocBatchTooManyLines(DocumentBatches.MaxLines),
+            Page.Refusal(() => DocumentBatches.FromRequest(Page.Message("{'lines':[" + many + "]}"))));
+    }
+
+    [Fact]
     public void StopIsKeptForTheSameContentOnly()
     {
         var path = Batch("a.tixbat", Line("/a/um.tix"), Line("/a/dois.tix"));

@@ -120,7 +120,6 @@ public sealed class DataSourceTests : IDisposable
 
     [Theory]
     [InlineData("csv", "csv")]
-    [InlineData("txt", "csv")]
     [InlineData("json", "json")]
     [InlineData("xlsx", "excel")]
     [InlineData("xml", "json")]

@@ -186,6 +186,9 @@ public sealed class DatabaseRulesTests : IDisposable
 
     [Theory]
     [InlineData("PostgreSQL", "SELECT $$ DROP $$ AS x", true)]
+    [InlineData("PostgreSQL", "WITH a AS (SELECT 1 AS x) SELECT x FROM a", true)]
+    [InlineData("PostgreSQL", "DELETE FROM artigos", false)]
+    [InlineData("PostgreSQL", "SELECT 1; DROP TABLE artigos", false)]
     [InlineData("Microsoft SQL Server", "SELECT * INTO copia FROM artigos", false)]
     [InlineData("Microsoft SQL Server", "SELECT 1 --x", false)]
     [InlineData("MySQL", "SELECT /*! 1; DROP TABLE t */ 1", false)]

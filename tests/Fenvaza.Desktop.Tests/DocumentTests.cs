@@ -95,14 +95,20 @@ public sealed class DocumentTests : IDisposable
         {
             ["/d/ok.tix"] = RecentState.Ok, ["/d/gone.tix"] = RecentState.Missing, ["/d/net.tix"] = RecentState.Unreachable,
         };
-        var list = await RecentFiles.ListAsync(
-            new[] { "/d/ok.tix", "/d/gone.tix", "/d/net.tix", "/d/slow.tix", "/d/notes.pdf" },
-            p =>
-            {
-                if (p == "/d/slow.tix") Thread.Sleep(1000);
-                return states.TryGetValue(p, out var s) ? s : RecentState.Ok;
-            },
-            TimeSpan.FromMilliseconds(200));
+        var release = new ManualResetEventSlim();   // the slow check outlasts the timeout, then is let go
+        List<RecentFile> list;
+        try
+        {
+            list = await RecentFiles.ListAsync(
+                new[] { "/d/ok.tix", "/d/gone.tix", "/d/net.tix", "/d/slow.tix", "/d/notes.pdf" },
+                p =>
+                {
+                    if (p == "/d/slow.tix") release.Wait(TimeSpan.FromSeconds(10));
+                    return states.TryGetValue(p, out var s) ? s : RecentState.Ok;
+                },
+                RecentFiles.CheckTimeout);
+        }
+        finally { release.Set(); }
         Assert.Equal(new[] { ("/d/ok.tix", false), ("/d/net.tix", true), ("/d/slow.tix", true) },
             list.Select(f => (f.Path, f.Unreachable)));
     }

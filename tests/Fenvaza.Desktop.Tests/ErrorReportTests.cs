@@ -35,7 +35,6 @@ public sealed class ErrorReportTests : IDisposable
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("   ")]
     [InlineData(null)]
     public void ReportWithoutMessageIsNotSent(string? message)

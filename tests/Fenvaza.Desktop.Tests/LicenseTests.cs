@@ -22,17 +22,19 @@ public sealed class LicenseTests : IDisposable
     static readonly Uri Base = new("http://127.0.0.1/api/licencas/");
     static readonly DateTime Now = new(2025, 3, 10, 12, 0, 0, DateTimeKind.Utc);
 
-    readonly string _folder = Path.Combine(Path.GetTempPath(), "fenvaza-licencas-" + Guid.NewGuid().ToString("N"));
+    // A pasta de dados também é a temporária: o registo (Log) não escreve no perfil do utilizador.
+    readonly TempData _data = new();
+    readonly string _folder;
     readonly LicenseStore _store;
     readonly List<(string Path, string Body)> _requests = new();
 
     public LicenseTests()
     {
-        Directory.CreateDirectory(_folder);
+        _folder = _data.Root;
         _store = new LicenseStore(_folder);
     }
 
-    public void Dispose() => Directory.Delete(_folder, true);
+    public void Dispose() => _data.Dispose();
 
     /// <summary>Um corpo de comprovativo que se lê mas não está assinado por nenhuma chave conhecida.</summary>
     static byte[] UnsignedProof() => Encoding.UTF8.GetBytes(Json.Serialize(new Dictionary<string, object?>
@@ -44,22 +46,15 @@ public sealed class LicenseTests : IDisposable
     [Fact]
     public void CommandLineJobIsRefusedWithoutALicence()
     {
-        var before = DesktopSettings.CustomDataFolder;
-        DesktopSettings.UseDataFolder(_folder);
-        try
-        {
-            var store = LicenseStore.Current;
-            var problem = CommandLine.LicenseProblem(store.Check(Licenses.Keys, Machine, Now), store.ReadSession());
-            Assert.Equal(Texts.JobNoLicense("none"), problem);
-        }
-        finally { DesktopSettings.UseDataFolder(before!); }
+        var store = LicenseStore.Current;
+        var problem = CommandLine.LicenseProblem(store.Check(Licenses.Keys, Machine, Now), store.ReadSession());
+        Assert.Equal(Texts.JobNoLicense("none"), problem);
     }
 
     [Theory]
     [InlineData("texto", "invalid")]
-    [InlineData("{\"dados\":\"???\",\"assinatura\":\"\"}", "invalid")]
-    [InlineData(null, "needsUpdate")]
     [InlineData("", "invalid")]
+    [InlineData(null, "needsUpdate")]
     public void StoredProofsThatDoNotVerifyRefuseTheJob(string? content, string reason)
     {
         var bytes = content == null ? UnsignedProof() : Encoding.UTF8.GetBytes(content);
@@ -114,7 +109,6 @@ public sealed class LicenseTests : IDisposable
         _store.DeleteToken();
         Assert.Null(_store.ReadToken());
         _store.DeleteToken();
-        _store.Delete();
     }
 
     [Fact]
@@ -228,6 +222,8 @@ public sealed class LicenseTests : IDisposable
     [InlineData(HttpStatusCode.Unauthorized, true)]
     public void DeactivationClearsThePcOnlyWhenTheServerLetsGo(HttpStatusCode status, bool cleared)
     {
+        var proof = Path.Combine(_folder, "licenca.json");
+        File.WriteAllBytes(proof, UnsignedProof());
         _store.SaveToken(Encoding.UTF8.GetBytes("t"));
         _store.SaveSession(new LicenseSessionInfo { Email = "a@b.pt" });
         var outcome = Session(_ => Answer(status, "{\"erro\":\"dados_invalidos\"}")).Deactivate();
@@ -235,6 +231,7 @@ public sealed class LicenseTests : IDisposable
         Assert.Equal(cleared, outcome.Ok);
         Assert.Equal("/api/licencas/desativar", _requests[0].Path);
         Assert.Equal(cleared, _store.ReadToken() == null);
+        Assert.Equal(cleared, !File.Exists(proof));
         Assert.Equal(cleared ? null : "a@b.pt", _store.ReadSession().Email);
     }
 

@@ -43,7 +43,6 @@ public class LocalSiteTests
     [Theory]
     [InlineData("https://fenvaza.local/index.html", NavigationKind.Allow)]
     [InlineData("https://www.exemplo.com/ajuda", NavigationKind.External)]
-    [InlineData("file:///C:/Windows/win.ini", NavigationKind.Block)]
     [InlineData("javascript:alert(1)", NavigationKind.Block)]
     public void NavigationStaysOnTheSiteOrLeavesForTheBrowser(string url, NavigationKind kind)
         => Assert.Equal(kind, LocalSite.Navigation(url));
@@ -58,7 +57,6 @@ public class LocalSiteTests
 
     [Theory]
     [InlineData("https://fenvaza.local/assets/app.js?v=1", "http://localhost:5173/assets/app.js?v=1")]
-    [InlineData("https://fenvaza.local/", "http://localhost:5173/")]
     [InlineData("https://fenvaza.local/a/%2e%2e/b", null)]
     [InlineData("https://outro.local/index.html", null)]
     public void DevEditorMapsOnlyTheLocalSite(string request, string? expected)

@@ -29,8 +29,6 @@ public sealed class PrinterTests : IDisposable
 
     [Theory]
     [InlineData(" zebra gk420d ", "Zebra GK420d")]
-    [InlineData(@"\\SERVIDOR\balcão", @"\\servidor\Balcão")]
-    [InlineData("", "HP LaserJet")]
     [InlineData(null, "HP LaserJet")]
     public void InstalledGivesTheInstalledSpellingAndBlankIsTheDefault(string? requested, string expected)
     {

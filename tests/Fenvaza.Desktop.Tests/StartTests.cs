@@ -7,13 +7,15 @@ using Xunit;
 
 namespace Fenvaza.Desktop.Tests;
 
+[Collection("Global")]
 public sealed class StartTests : IDisposable
 {
-    readonly string _folder = Path.Combine(Path.GetTempPath(), "fenvaza-arranque-" + Guid.NewGuid().ToString("N"));
+    readonly TempData _data = new();   // CommandLine.Report writes to the log of the data folder
+    readonly string _folder;
 
-    public StartTests() => Directory.CreateDirectory(_folder);
+    public StartTests() => _folder = _data.Root;
 
-    public void Dispose() => Directory.Delete(_folder, true);
+    public void Dispose() => _data.Dispose();
 
     string Touch(string name)
     {
@@ -88,11 +90,49 @@ public sealed class StartTests : IDisposable
     }
 
     [Fact]
-    public void RestartKeepsTheOptionsAndTellsThePreviousProcess()
+    public void AliasesMapToTheirCanonicalOption()
     {
-        var args = Updates.RestartArgs(new[] { "--data-dir", "/dados", "--tray", "/x/etiqueta.tix", "--update-blocked", "--after-update", "7" }, 42);
-        Assert.Equal(new[] { "--data-dir", "/dados", "--tray", "--after-update", "42" }, args);
-        Assert.Equal(42, UpdateLaunch.PreviousPid(args));
+        Assert.Equal(CliOptions.Print, CliOptions.Canonical("--imprimir"));
+        Assert.True(CliOptions.WantsHelp(new[] { "/?" }));
+        Assert.Null(CliOptions.Canonical("--nada"));
+    }
+
+    public static TheoryData<string[], string> Refusals => new()
+    {
+        { new[] { "--print", "/x/a.tix", "--nada" }, Texts.JobUnknownOption("--nada") },
+        { new[] { "--print", "/x/a.tix", "--copies", "--silent" }, Texts.JobMissingValue("--copies") },
+        { new[] { "--print", "/x/a.tix", "--resume" }, Texts.JobResumeNotBatch },
+        { new[] { "-p", "/x/a.tix", "-c", "1000" }, Texts.JobCount("--copies", CommandLine.MaxCopies) },
+    };
+
+    [Theory]
+    [MemberData(nameof(Refusals))]
+    public void PrintArgumentsThatCannotBeAJobAreRefused(string[] args, string error)
+    {
+        var parsed = CommandLine.Parse(args);
+        Assert.Null(parsed.Job);
+        Assert.Equal(error, parsed.Error);
+    }
+
+    [Fact]
+    public void TheResultGoesToTheResultFileAndALostOneOnlyToTheLog()
+    {
+        var result = Path.Combine(_folder, "resultado.txt");
+        CommandLine.Report(2, "Linha 3 sem código.", result, console: false);
+        Assert.Equal("Linha 3 sem código.", File.ReadAllText(result));
+
+        CommandLine.Report(0, "Impresso.", Path.Combine(_folder, "falta", "resultado.txt"), console: false);
+        var log = Log.Recent(Log.Folder, 3);
+        Assert.EndsWith("Linha 3 sem código. (código 2)", log[0]);
+        Assert.Contains("Não foi possível escrever o resultado", log[1]);
+    }
+
+    [Fact]
+    public void TheDataFolderMustBeAFullPath()
+    {
+        Assert.Throws<ArgumentException>(() => DesktopSettings.DataFolderFromArgs(new[] { "--data-dir", "dados" }));
+        var full = Path.Combine(_folder, "dados");
+        Assert.Equal(full, DesktopSettings.DataFolderFromArgs(new[] { "--dados", full + Path.DirectorySeparatorChar }));
     }
 
     [Theory]

@@ -252,9 +252,9 @@ public sealed class UpdateTests : IDisposable
     [Fact]
     public void RestartArgsHandOnOptionsAndThePid()
     {
-        var args = Updates.RestartArgs(new[] { "--updates-folder", "X", "etiqueta.fvz",
+        var args = Updates.RestartArgs(new[] { "--updates-folder", "X", "--tray", "etiqueta.fvz",
             "--after-update", "12", "--update-blocked" }, 99);
-        Assert.Equal(new[] { "--updates-folder", "X", "--after-update", "99" }, args);
+        Assert.Equal(new[] { "--updates-folder", "X", "--tray", "--after-update", "99" }, args);
         Assert.Equal(99, UpdateLaunch.PreviousPid(args));
         Assert.Equal(7, UpdateLaunch.PreviousPid(new[] { "--depois-de", "7" }));
         Assert.Null(UpdateLaunch.PreviousPid(new[] { "--after-update", "-1" }));

@@ -129,6 +129,20 @@ public sealed class WebSourceTests : IDisposable
         Assert.Empty(_main.Seen);
     }
 
+    [Fact]
+    public async Task InfoNamesOnlyTheHeadersSavedForTheOrigin()
+    {
+        string url = _main.Root + "/dados/{{codigo}}";
+        var message = Message(url, true, "abc", ("codigo", "1"));
+        message["guardar"] = true;
+        await WebRequests.ReadAsync(message, _store, _client);
+
+        message["headers"] = new object[] { "X-Chave", "X-Outro" };
+        Assert.Equal("{\"headers\":[\"X-Chave\"]}", Json.Serialize(WebRequests.Info(message, _store)));
+        message["url"] = "http://exemplo.pt/dados";   // an address that cannot be read has nothing saved
+        Assert.Equal("{\"headers\":[]}", Json.Serialize(WebRequests.Info(message, _store)));
+    }
+
     [Theory]
     [InlineData("http://exemplo.pt/dados", "notAllowed")]
     [InlineData("https://{{servidor}}.exemplo.pt/dados", "inHost")]
