@@ -10,15 +10,12 @@ namespace Fenvaza.Desktop.Tests;
 [Collection("Global")]
 public class SharedTests : IDisposable
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "fenvaza-" + Guid.NewGuid().ToString("N"));
-
-    public SharedTests() => DesktopSettings.UseDataFolder(_folder);
+    private readonly TempData _data = new();
 
     public void Dispose()
     {
-        DesktopSettings.UseDataFolder(null!);
         Policy.Use(null);
-        if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
+        _data.Dispose();
     }
 
     [Fact]
@@ -67,14 +64,14 @@ public class SharedTests : IDisposable
     [Fact]
     public void ExternalPathsNeverTakeNetworkOrRelativePaths()
     {
-        var inside = Path.Combine(_folder, "a", "b.csv");
-        Assert.True(ExternalPaths.IsInside(inside, _folder));
-        Assert.False(ExternalPaths.IsInside(_folder + "-outro" + Path.DirectorySeparatorChar + "b.csv", _folder));
+        var inside = Path.Combine(_data.Root, "a", "b.csv");
+        Assert.True(ExternalPaths.IsInside(inside, _data.Root));
+        Assert.False(ExternalPaths.IsInside(_data.Root + "-outro" + Path.DirectorySeparatorChar + "b.csv", _data.Root));
         Assert.True(ExternalPaths.IsNetworkOrDevice(@"\\servidor\partilha\b.csv"));
         Assert.False(ExternalPaths.IsNetworkOrDevice(inside));
         Assert.Null(ExternalPaths.Full("relativo.csv"));
         Assert.Null(ExternalPaths.LocalHint(@"\\servidor\partilha", _ => false));
         Assert.Equal(@"\\servidor\partilha", ExternalPaths.LocalHint(@"\\servidor\partilha", _ => true));
-        Assert.True(ExternalPaths.Same(inside, Path.Combine(_folder, "a", ".", "b.csv")));
+        Assert.True(ExternalPaths.Same(inside, Path.Combine(_data.Root, "a", ".", "b.csv")));
     }
 }
