@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 
 namespace Fenvaza.Desktop
 {
@@ -45,8 +44,6 @@ namespace Fenvaza.Desktop
                     DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var atUtc);
                 entries[key!] = new Entry(fingerprint!, new BatchStop(line, labelItem, items, records, atUtc));
             }
-            foreach (var stale in entries.OrderByDescending(e => e.Value.Stop.AtUtc).Skip(MaxStops)
-                                         .Select(e => e.Key).ToList()) entries.Remove(stale);
             return entries;
         }
     }

@@ -292,7 +292,7 @@ namespace Fenvaza.Desktop
 
     /// <summary>"obter": the entry (the whole job), for reprinting.</summary>
     public static object EntryReply(Dictionary<string, object> message) =>
-      new { entrada = Read(Json.GetString(message, "id")) ?? throw new InvalidOperationException(Texts.HistoryMissing) };
+      new { entrada = Read(Json.GetString(message, "entrada")) ?? throw new InvalidOperationException(Texts.HistoryMissing) };
   }
 
   public sealed record HistorySummary(string Id, DateTime AtUtc, string User, string Document, string? Path,

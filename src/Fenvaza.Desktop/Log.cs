@@ -73,7 +73,7 @@ public static class Log
                 }
             }
         }
-        catch (Exception) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException) { }
     }
 
     private static void RemoveOld(string folder, DateTime before)

@@ -123,7 +123,7 @@ public static class SqlQueries
     static bool Odd(char c) => c is '\v' or '\f' or '\x7f' or '\x85' or '\u2028' or '\u2029' || (c < ' ' && !IsLineEnd(c) && c != '\t');
 
     /// <summary>Letters, digits, _, @ and $, non-ASCII letters and digits, plus T-SQL's # temp tables.</summary>
-    static bool IsWordChar(char c, SqlDialect d = SqlDialect.TSql)
+    internal static bool IsWordChar(char c, SqlDialect d = SqlDialect.TSql)
         => c is (>= 'A' and <= 'Z') or (>= 'a' and <= 'z') or (>= '0' and <= '9') or '_' or '@' or '$'
            || (c == '#' && d == SqlDialect.TSql)
            || c > 127 && char.IsLetterOrDigit(c);

@@ -477,15 +477,7 @@ namespace Fenvaza.Desktop
         }
     }
 
-    public sealed record OperatorSettings(string Folder, bool Always, string Salt, string Hash, IReadOnlyList<string>? Printers)
-    {
-        // O sal e o hash da palavra-passe não vão para nenhum registo.
-        private bool PrintMembers(StringBuilder builder)
-        {
-            builder.Append($"Folder = {Folder}, Always = {Always}, Printers = {(Printers == null ? "todas" : string.Join(", ", Printers))}");
-            return true;
-        }
-    }
+    public sealed record OperatorSettings(string Folder, bool Always, string Salt, string Hash, IReadOnlyList<string>? Printers);
 
     public sealed record OperatorStart(bool Active, string? Problem);
 }

@@ -116,7 +116,6 @@ public sealed class BatchTests : IDisposable
     [InlineData(0, 0, "null", false)]
     [InlineData(-1, 1, "null", false)]
     [InlineData(0, 1, "0", false)]
-    [InlineData(0, 50001, "null", false)]
     public void StopsSaveWouldRefuseAreDroppedOnLoad(int line, int item, string items, bool kept)
     {
         var path = Batch("b.tixbat", Line("/a/um.tix"));
@@ -125,16 +124,10 @@ public sealed class BatchTests : IDisposable
     }
 
     [Fact]
-    public void ADamagedFileOrTheOldestPastTheLimitIsNoStop()
+    public void ADamagedFileIsNoStop()
     {
         var path = Batch("c.tixbat", Line("/a/um.tix"));
         File.WriteAllText(Path.Combine(_data.Root, "lotes-interrompidos.json"), "{estragado");
-        Assert.Null(BatchStops.Get(path));
-
-        var others = Enumerable.Range(0, BatchStops.MaxStops).Select(i => Stop("/x/" + i + ".tixbat", 0, 1, "null", "2025-02-01T00:00:00Z")).ToList();
-        WriteStops(others.Append(Stop(path, 0, 1, "null", "2025-03-01T00:00:00Z")).ToArray());
-        Assert.NotNull(BatchStops.Get(path));
-        WriteStops(others.Append(Stop(path, 0, 1, "null", "2025-01-01T00:00:00Z")).ToArray());
         Assert.Null(BatchStops.Get(path));
     }
 

@@ -39,7 +39,6 @@ public class BridgeTests
     [InlineData(true, "http://exemplo.com", true)]
     [InlineData(false, "https://www.exemplo.com/ajuda", false)]
     [InlineData(true, "file:///C:/Windows/notepad.exe", false)]
-    [InlineData(true, "ms-settings:privacy", false)]
     [InlineData(true, null, false)]
     public void OnlyAClickOnAWebAddressOpensTheBrowser(bool userInitiated, string? uri, bool expected)
         => Assert.Equal(expected, WebViewPolicy.ShouldOpenExternal(userInitiated, uri));

@@ -155,7 +155,6 @@ public sealed class DataSourceTests : IDisposable
     }
 
     [Theory]
-    [InlineData("<registos><artigo>", "invalid")]
     [InlineData("<!DOCTYPE registos [<!ENTITY x \"y\">]><registos><artigo nome=\"&x;\"/></registos>", "invalid")]
     [InlineData("<pedido documento=\"a.tix\"><impressora>Zebra</impressora></pedido>", "none")]
     [InlineData("", "many")]

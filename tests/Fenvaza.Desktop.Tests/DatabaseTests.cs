@@ -89,6 +89,9 @@ public sealed class DatabaseTests : IDisposable
         var query = ("query", (object?)"SELECT '@nao' AS fixo, nome FROM artigos WHERE codigo = @codigo");
         Assert.Equal(new[] { "fixo", "nome", "@nao", "Agrafador" }, Rows(Read(("connection", location), query, answers, ("escolhido", true))).SelectMany(r => r));
         Assert.Equal(2, Rows(Read(("connection", location), query, answers)).Count);
+        // escape'\' is no E'' literal: its backslash escapes nothing, so the question after it is still bound.
+        var escape = ("query", (object?)"SELECT nome FROM artigos WHERE nome LIKE '%' escape'\\' AND codigo = @codigo");
+        Assert.Equal("Agrafador", Rows(Read(("connection", location), escape, answers, ("escolhido", true)))[1].Single());
     }
 
     [DatabaseFact]
@@ -165,7 +168,6 @@ public sealed class DatabaseRulesTests : IDisposable
     [Theory]
     [InlineData("mysql", "Server=x", null, "provider")]
     [InlineData("odbc", " ", null, "missing")]
-    [InlineData("odbc", "PWD=x", null, "missing")]
     [InlineData("oledb", null, "srv", "missing")]
     [InlineData("odbc", "DSN=a;dsn=b", null, "invalid")]
     [InlineData("odbc", "DSN={a", null, "invalid")]

@@ -39,8 +39,8 @@ public sealed class HistoryTests : IDisposable
             (entry["documento"], entry["etiquetas"], entry["copias"], entry["resultado"], entry["mensagem"], entry["reimprimir"], entry["lote"], entry["utilizador"]));
         Assert.Empty((ArrayList)Page.Reply(PrintHistory.ListReply(Page.Message("{'texto':'nada disto'}")))["entradas"]);
 
-        Assert.Equal("{\"pages\":[1]}", Page.Reply(PrintHistory.EntryReply(Page.Message("{'id':'" + id + "'}")))["entrada"]);   // entradaHistorico
-        Assert.Equal(Texts.HistoryMissing, Page.Refusal(() => PrintHistory.EntryReply(Page.Message("{'id':'../../../etc/passwd'}"))));
+        Assert.Equal("{\"pages\":[1]}", Page.Reply(PrintHistory.EntryReply(Page.Message("{'entrada':'" + id + "'}")))["entrada"]);   // entradaHistorico
+        Assert.Equal(Texts.HistoryMissing, Page.Refusal(() => PrintHistory.EntryReply(Page.Message("{'entrada':'../../../etc/passwd'}"))));
         Assert.Equal(Texts.HistoryInvalid, Page.Refusal(() => PrintHistory.SaveReply(Page.Message("{'trabalho':{}}"))));
     }
 
@@ -52,7 +52,7 @@ public sealed class HistoryTests : IDisposable
         {
             CultureInfo.CurrentCulture = new CultureInfo("th-TH");
             var id = (string)Page.Reply(PrintHistory.SaveReply(Page.Message(Print)))["id"];
-            Assert.NotNull(Page.Reply(PrintHistory.EntryReply(Page.Message("{'id':'" + id + "'}")))["entrada"]);
+            Assert.NotNull(Page.Reply(PrintHistory.EntryReply(Page.Message("{'entrada':'" + id + "'}")))["entrada"]);
         }
         finally { CultureInfo.CurrentCulture = culture; }
     }

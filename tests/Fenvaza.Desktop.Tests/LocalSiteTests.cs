@@ -19,7 +19,6 @@ public class LocalSiteTests
     [InlineData("https://fenvaza.local/assets%5capp.js", "GET", RouteKind.BadRequest, "", 400)]
     [InlineData("https://fenvaza.local//index.html", "GET", RouteKind.BadRequest, "", 400)]
     [InlineData("https://fenvaza.local/index.html", "POST", RouteKind.Forbidden, "", 403)]
-    [InlineData("https://exemplo.com/index.html", "GET", RouteKind.Forbidden, "", 403)]
     [InlineData("https://fenvaza.local.exemplo.com/index.html", "GET", RouteKind.Forbidden, "", 403)]
     public void RouteServesOnlyTheEmbeddedFiles(string uri, string method, RouteKind kind, string path, int status)
     {

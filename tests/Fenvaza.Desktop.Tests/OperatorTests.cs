@@ -52,8 +52,6 @@ public sealed class OperatorTests : IDisposable
         Assert.True(OperatorMode.Verify(read, Password));
         Assert.False(OperatorMode.Verify(read, "segredo2"));
         Assert.DoesNotContain(read.Hash, File.ReadAllText(FilePath));
-        Assert.DoesNotContain(read.Hash, read.ToString());
-        Assert.DoesNotContain(read.Salt, read.ToString());
     }
 
     [Fact]

@@ -25,15 +25,13 @@ public partial class MainWindow
 
     /// <summary>
     /// As definições do histórico: grava os valores que a mensagem traz e responde com os que valem
-    /// (a política manda sobre eles). Um período mais curto apaga logo os dias que ficaram de fora.
+    /// (a política manda sobre eles).
     /// </summary>
     private object HistorySettingsRequest(Dictionary<string, object?> message)
     {
-        var before = DesktopSettings.HistoryDays;
         int? days = message.TryGetValue("diasHistorico", out var d) && d is int n ? n : null;
         bool? summaryOnly = message.TryGetValue("apenasResumoHistorico", out var s) && s is bool b ? b : null;
         if (days is not null || summaryOnly is not null) DesktopSettings.SaveHistory(days, summaryOnly);
-        if (DesktopSettings.HistoryDays < before) PrintHistory.Cleanup(DateTime.UtcNow);
         return new { diasHistorico = DesktopSettings.HistoryDays, apenasResumoHistorico = DesktopSettings.HistorySummaryOnly };
     }
 }

@@ -5,24 +5,24 @@ using System.Threading.Tasks;
 
 namespace Fenvaza.Desktop
 {
-    /// <summary>O código de saída de um trabalho e a mensagem final.</summary>
+    /// <summary>A job's exit code and its final message.</summary>
     public sealed record WatchResult(int Code, string Message);
 
-    /// <summary>O que se imprime de um ficheiro: o documento, os registos (se houver), a impressora,
-    /// e a pasta vigiada de onde veio um lote.</summary>
+    /// <summary>What a file prints: the document, the records (if any), the printer, and the
+    /// watched folder a batch came from.</summary>
     public sealed record WatchItem(string Document, string? Records, string? Printer, WatchedFolder? From);
 
-    /// <summary>O estado de uma pasta vigiada, como a página o mostra.</summary>
+    /// <summary>The state of a watched folder, as the page shows it.</summary>
     public sealed record WatchStatus(string Folder, string State, int Done, int Errors, string? LastFile,
         string? LastMessage, DateTime? LastAtUtc, string? Problem);
 
     public sealed partial class FolderWatcher
     {
         /// <summary>
-        /// Imprime um ficheiro da pasta e muda-o para a pasta dos feitos ou para a dos erros. Imprime-se
-        /// uma cópia tirada agora, para o ficheiro não mudar a meio do trabalho; um `.tixbat` corre de
-        /// onde está, porque os caminhos relativos dele partem dali. Qualquer falha é o resultado de
-        /// erro do ficheiro, nunca uma exceção para o temporizador.
+        /// Prints a file of the folder and moves it to the folder for printed files or to the one for
+        /// errors. A copy taken now is printed, so the file cannot change halfway through the job; a
+        /// `.tixbat` runs where it is, because its relative paths start there. Any failure is the file's
+        /// error result, never an exception for the timer.
         /// </summary>
         private async Task ProcessAsync(WatchedFolder folder, string file)
         {
@@ -38,7 +38,7 @@ namespace Fenvaza.Desktop
                 try
                 {
                     var source = DocumentBatches.IsBatch(file) ? file : Snapshot(file, stamp, out copyFolder);
-                    // Mudou ou voltou a ficar preso durante a cópia: é levado quando estiver parado outra vez.
+                    // It changed or got locked again during the copy: it is taken once it is still again.
                     if (source is null)
                         return;
                     item = Item(folder, source, out temporary);

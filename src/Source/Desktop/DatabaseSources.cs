@@ -9,7 +9,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace Fenvaza.Desktop
@@ -138,7 +137,6 @@ namespace Fenvaza.Desktop
         /// <summary>The key a read is authorised under: the connection and the table or the query.</summary>
         public static string CommandKey(string provider, string text, TableName? table, string? query) =>
             WebSources.Sha256(Json.Serialize(new object?[] { "leitura", provider, text, table?.Schema, table?.Name, table is null ? query : null }));
-
 
         /// <summary>A connection that names a user, without Windows authentication, logs in with a password.</summary>
         public static bool NeedsPassword(string provider, string text)
@@ -431,7 +429,7 @@ namespace Fenvaza.Desktop
                 char close = c switch { '\'' => '\'', '"' => '"', '`' => '`', '[' when dialect is SqlDialect.TSql or SqlDialect.Generic or SqlDialect.Access => ']', _ => '\0' };
                 if (close != '\0')
                 {
-                    bool backslash = dialect == SqlDialect.MySql || dialect == SqlDialect.Postgres && c == '\'' && i > 0 && query[i - 1] is 'E' or 'e';
+                    bool backslash = dialect == SqlDialect.MySql && c != '`' || dialect == SqlDialect.Postgres && c == '\'' && i > 0 && query[i - 1] is 'E' or 'e' && (i < 2 || !SqlQueries.IsWordChar(query[i - 2], dialect));
                     int j = i + 1;
                     while (j < n)
                     {
