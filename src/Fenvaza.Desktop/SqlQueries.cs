@@ -123,7 +123,7 @@ public static class SqlQueries
     static bool Odd(char c) => c is '\v' or '\f' or '\x7f' or '\x85' or '\u2028' or '\u2029' || (c < ' ' && !IsLineEnd(c) && c != '\t');
 
     /// <summary>Letters, digits, _, @ and $, non-ASCII letters and digits, plus T-SQL's # temp tables.</summary>
-    internal static bool IsWordChar(char c, SqlDialect d = SqlDialect.TSql)
+    static bool IsWordChar(char c, SqlDialect d = SqlDialect.TSql)
         => c is (>= 'A' and <= 'Z') or (>= 'a' and <= 'z') or (>= '0' and <= '9') or '_' or '@' or '$'
            || (c == '#' && d == SqlDialect.TSql)
            || c > 127 && char.IsLetterOrDigit(c);
@@ -178,9 +178,7 @@ public static class SqlQueries
             }
             else if (c == '\'' || c == '"' && mysql)
             {
-                // PostgreSQL's E'' literals treat \ as an escape, as MySQL does in any literal.
-                bool backslash = mysql || d == SqlDialect.Postgres && c == '\'' && i > 0 && q[i - 1] is 'E' or 'e' && (i < 2 || !IsWordChar(q[i - 2], d));
-                if (!Quoted(q, ref i, c, backslash, rejectBackslash: strict)) return false;
+                if (!Quoted(q, ref i, c, BackslashEscapes(q, i, d), rejectBackslash: strict)) return false;
                 tokens.Add(new(Kind.Text, ""));
             }
             else if (c == '"') // quoted identifier; the content is a name, never keywords
@@ -242,6 +240,14 @@ public static class SqlQueries
         i = j;
         return true;
     }
+
+    /// <summary>
+    /// Whether \ escapes inside the literal opening at i: PostgreSQL's E'' literals treat \ as an escape,
+    /// as MySQL does in any literal (its back-quoted names aside).
+    /// </summary>
+    internal static bool BackslashEscapes(string q, int i, SqlDialect d)
+        => d == SqlDialect.MySql && q[i] != '`'
+           || d == SqlDialect.Postgres && q[i] == '\'' && i > 0 && q[i - 1] is 'E' or 'e' && (i < 2 || !IsWordChar(q[i - 2], d));
 
     /// <summary>A block comment; nested ones are counted where asked, or refused.</summary>
     internal static bool BlockComment(string q, ref int i, bool nested, bool rejectOpener)

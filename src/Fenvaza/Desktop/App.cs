@@ -147,7 +147,7 @@ public partial class App : Application
         if (RestartForUpdate) update = ApplyStaged();
         if (update is not null) StartUpdated(update, args);
         // A versão nova não entrou (Apply já repôs a anterior e bloqueou-a): o reinício pedido acontece na mesma.
-        else if (RestartForUpdate) StartBlocked(args, Installer.CurrentVersion.ToString(3));
+        else if (RestartForUpdate) StartBlocked(args);
         return code;
     }
 
@@ -189,12 +189,13 @@ public partial class App : Application
                 MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
-        StartBlocked(args, current);
+        StartBlocked(args);
     }
 
     /// <summary>Arranca outra vez a versão atual, sem <c>--after-update</c>, a dizer que a nova ficou bloqueada.</summary>
-    static void StartBlocked(string[] args, string current)
+    static void StartBlocked(string[] args)
     {
+        var current = Installer.CurrentVersion.ToString(3);
         var restart = Updates.RestartArgs(args, Process.GetCurrentProcess().Id);
         try { Installer.Launch(Installer.CurrentExe, restart.Take(restart.Count - 2).Append(CliOptions.UpdateBlocked))?.Dispose(); }
         catch (Win32Exception ex) { Log.Error("atualizacao", $"A versão {current} não voltou a arrancar: {ex.Message}"); }

@@ -429,7 +429,7 @@ namespace Fenvaza.Desktop
                 char close = c switch { '\'' => '\'', '"' => '"', '`' => '`', '[' when dialect is SqlDialect.TSql or SqlDialect.Generic or SqlDialect.Access => ']', _ => '\0' };
                 if (close != '\0')
                 {
-                    bool backslash = dialect == SqlDialect.MySql && c != '`' || dialect == SqlDialect.Postgres && c == '\'' && i > 0 && query[i - 1] is 'E' or 'e' && (i < 2 || !SqlQueries.IsWordChar(query[i - 2], dialect));
+                    bool backslash = SqlQueries.BackslashEscapes(query, i, dialect);
                     int j = i + 1;
                     while (j < n)
                     {
