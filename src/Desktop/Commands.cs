@@ -161,12 +161,12 @@ public static class CommandLine
             };
         }
         var info = new FileInfo(path);
-        if (info.Length > MaxRecordsBytes)
-        {
-            throw new InvalidOperationException(Texts.FileTooLarge);
-        }
         try
         {
+            if (info.Length > MaxRecordsBytes)
+            {
+                throw new InvalidOperationException(Texts.FileTooLarge);
+            }
             return new Dictionary<string, object?>
             {
                 ["name"] = info.Name, ["kind"] = kind, ["data"] = Convert.ToBase64String(File.ReadAllBytes(path)),

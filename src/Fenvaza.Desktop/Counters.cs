@@ -23,6 +23,8 @@ public static class Counters
     public const long MaxStep = 1_000_000L;
     // The most units a single reservation may cover.
     public const long MaxUnits = 50_000;
+    // The most counters one document keeps; a file with more is read up to this many.
+    public const int MaxStored = 100;
 
     /// <summary>The bound on reading the side file: a legible counters file stays far
     /// below 1 MB. Reading goes through a bounded stream — see
@@ -64,7 +66,7 @@ public static class Counters
 
         foreach (var pair in counters)
         {
-            if (states.Count >= 100) continue;
+            if (states.Count >= MaxStored) continue;
             if (pair.Value is not IDictionary<string, object> fields) continue;
             var name = CleanName(pair.Key);
             if (name == null) continue;
@@ -88,13 +90,13 @@ public static class Counters
                 }),
         });
 
-    /// <summary>The states without taking the lock; a damaged file reads as empty and
-    /// is flagged.</summary>
+    /// <summary>The states without taking the lock; a damaged or unreadable file reads as
+    /// empty and is flagged.</summary>
     public static (Dictionary<string, CounterState> States, bool Damaged) Peek(string documentPath)
     {
         Dictionary<string, CounterState>? states;
         try { states = Parse(ReadShared(FileFor(documentPath))); }
-        catch (BoundedFile.TooLargeException) { states = null; }
+        catch (Exception e) when (e is BoundedFile.TooLargeException or IOException or UnauthorizedAccessException) { states = null; }
 
         if (states != null) return (states, false);
         return (new Dictionary<string, CounterState>(StringComparer.OrdinalIgnoreCase), true);
@@ -119,7 +121,7 @@ public static class Counters
                 var period = Period(c.Reset, now);
                 var first = states.TryGetValue(c.Name, out var state) && state.Period == period ? state.Next : c.Start;
                 var end = first + c.Step * units;
-                if (end - c.Step > MaxValue)
+                if (end > MaxValue) // the next number is stored too, and read back only up to MaxValue
                     throw new InvalidOperationException(Texts.CounterOverflow(c.Name));
                 states[c.Name] = new CounterState(end, period);
                 reserved.Add(new CounterReservation(c.Name, first, end));
@@ -181,6 +183,8 @@ public static class Counters
             var states = Parse(json)
                 ?? throw new InvalidOperationException(Texts.CountersDamaged(Path.GetFileName(file)));
             change(states);
+            // More would be dropped on the next read, and their numbers handed out again.
+            if (states.Count > MaxStored) throw new InvalidOperationException(Texts.CountersInvalid);
 
             try
             {
@@ -226,9 +230,9 @@ public static class Counters
                 ? BoundedFile.ReadAllText(file, MaxFileBytes, FileShare.Read | FileShare.Write | FileShare.Delete)
                 : null;
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException)
         {
-            return null;
+            return null; // gone between the check and the read
         }
     }
 

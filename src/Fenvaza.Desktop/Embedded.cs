@@ -19,18 +19,26 @@ internal static class Embedded
 {
     /// <summary>
     /// Resolve as DLL geridas em falta a partir dos recursos incorporados,
-    /// carregadas por <see cref="Assembly.Load(byte[])"/>.
+    /// carregadas por <see cref="Assembly.Load(byte[])"/> uma só vez cada: outra cópia
+    /// teria tipos com o mesmo nome mas outra identidade.
     /// </summary>
     public static void Install()
         => AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
         {
             var name = new AssemblyName(e.Name).Name;
-            using var stream = typeof(Embedded).Assembly.GetManifestResourceStream($"lib.{name}.dll");
-            if (stream == null) return null;
-            var bytes = new byte[stream.Length];
-            for (var read = 0; read < bytes.Length;) read += stream.Read(bytes, read, bytes.Length - read);
-            return Assembly.Load(bytes);
+            lock (Loaded)
+            {
+                if (Loaded.TryGetValue(name, out var loaded)) return loaded;
+                using var stream = typeof(Embedded).Assembly.GetManifestResourceStream($"lib.{name}.dll");
+                if (stream == null) return null;
+                var bytes = new byte[stream.Length];
+                for (var read = 0; read < bytes.Length;) read += stream.Read(bytes, read, bytes.Length - read);
+                return Loaded[name] = Assembly.Load(bytes);
+            }
         };
+
+    /// <summary>As DLL já carregadas dos recursos, pelo nome.</summary>
+    static readonly Dictionary<string, Assembly> Loaded = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Pasta da DLL nativa, uma por versão da aplicação.</summary>
     public static string LoaderFolderName => typeof(Embedded).Assembly.GetName().Version?.ToString() ?? "0";

@@ -99,7 +99,7 @@ public static class SqlQueries
     }
 
     /// <summary>
-    /// Refuses INTO, effect functions, a statement word right after an opening parenthesis
+    /// Refuses INTO, effect functions (quoted names too), a statement word right after an opening parenthesis
     /// or a semicolon, and in the Generic, T-SQL and MySQL dialects any of their statement
     /// words. A word after a dot is part of a qualified name and passes.
     /// </summary>
@@ -107,8 +107,9 @@ public static class SqlQueries
     {
         for (int at = 0; at < t.Count; at++)
         {
-            if (t[at].Kind != Kind.Word || (at > 0 && t[at - 1] is { Kind: Kind.Symbol, Value: "." })) continue;
+            if (t[at].Kind == Kind.Symbol || (at > 0 && t[at - 1] is { Kind: Kind.Symbol, Value: "." })) continue;
             string w = t[at].Value;
+            if (t[at].Kind == Kind.Text) { if (EffectFunctions.Contains(w)) return false; continue; } // a quoted name: the effect functions only
             if (w == "INTO" || EffectFunctions.Contains(w)) return false;
             // A statement word that opens a nested statement.
             if (StartsStatement.Contains(w) && at > 0 && t[at - 1] is { Kind: Kind.Symbol, Value: "(" } or { Kind: Kind.Symbol, Value: ";" }) return false;
@@ -183,13 +184,15 @@ public static class SqlQueries
             }
             else if (c == '"') // quoted identifier; the content is a name, never keywords
             {
+                int start = i;
                 if (!Quoted(q, ref i, '"', false, rejectBackslash: strict)) return false;
-                tokens.Add(new(Kind.Text, ""));
+                tokens.Add(new(Kind.Text, q.Substring(start + 1, i - start - 2))); // the name, for the effect functions
             }
             else if (c == '`') // MySQL quoted identifier; refused elsewhere
             {
+                int start = i;
                 if (!mysql || !Quoted(q, ref i, '`', false, false)) return false;
-                tokens.Add(new(Kind.Text, ""));
+                tokens.Add(new(Kind.Text, q.Substring(start + 1, i - start - 2)));
             }
             else if (c == '[' && (d is SqlDialect.Generic or SqlDialect.TSql))
             {

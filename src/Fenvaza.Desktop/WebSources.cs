@@ -114,7 +114,7 @@ public static class WebSources
     /// <summary>Whether a host refers to the local computer.</summary>
     public static bool IsLocalHost(string host)
     {
-        var normalized = host.Trim().Trim('[', ']').ToLowerInvariant();
+        var normalized = host.Trim().Trim('[', ']').ToLowerInvariant().TrimEnd('.');
         if (normalized.Length == 0 || IsLinkLocal(normalized))
         {
             return false;

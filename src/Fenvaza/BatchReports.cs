@@ -50,8 +50,10 @@ public static class BatchReports
             File.WriteAllText(path, text.Replace("\r\n", "\n").Replace("\n", Environment.NewLine) + Environment.NewLine, new UTF8Encoding(true));
 
             // O mais antigo vai-se embora: a pasta é do utilizador e não pode crescer sem limite.
+            // Um que não se deixa apagar fica para a próxima vez: o relatório novo já está gravado.
             foreach (var old in new DirectoryInfo(Folder).GetFiles("*.txt").OrderByDescending(f => f.LastWriteTimeUtc).ThenByDescending(f => f.Name).Skip(MaxReports))
-                old.Delete();
+                try { old.Delete(); }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
 
             return path;
         }

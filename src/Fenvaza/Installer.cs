@@ -32,9 +32,10 @@ public static class Installer
     // O registo do runtime WebView2.
     private const string WebViewClient = @"SOFTWARE\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";
 
-    /// <summary>O executável que está a correr.</summary>
-    public static string CurrentExe => Assembly.GetEntryAssembly()?.Location
-                                       ?? Process.GetCurrentProcess().MainModule.FileName;
+    /// <summary>O executável que está a correr: o do processo, pois o Location da assembly de entrada
+    /// pode vir vazio ou ser uma biblioteca.</summary>
+    public static string CurrentExe => Process.GetCurrentProcess().MainModule?.FileName
+                                       ?? Assembly.GetEntryAssembly()!.Location;
 
     /// <summary>A pasta da instalação, com o código.</summary>
     public static string InstallFolder => Path.Combine(

@@ -60,8 +60,8 @@ public static class JobWebViewFolders
         Path.Combine(userFolder, "WebView2-trabalhos-" + pid.ToString(CultureInfo.InvariantCulture));
 
     /// <summary>
-    /// Apaga as pastas próprias que instâncias anteriores deixaram; as que ainda estão em
-    /// uso não se deixam apagar e ficam.
+    /// Apaga as pastas próprias que instâncias anteriores deixaram; as de um processo que ainda
+    /// corre ficam, e também as que não se deixam apagar.
     /// </summary>
     public static void DeleteOld(string userFolder)
     {
@@ -76,11 +76,28 @@ public static class JobWebViewFolders
         }
         foreach (var folder in folders)
         {
+            if (int.TryParse(Path.GetFileName(folder).Substring(Shared.Length + 1), NumberStyles.None,
+                    CultureInfo.InvariantCulture, out var pid) && IsRunning(pid))
+            {
+                continue; // o perfil de outra instância viva: apagá-lo estragava-o
+            }
             try
             {
                 Directory.Delete(folder, true);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        }
+    }
+
+    private static bool IsRunning(int pid)
+    {
+        try
+        {
+            using (Process.GetProcessById(pid)) return true;
+        }
+        catch (ArgumentException) // já terminou
+        {
+            return false;
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Fenvaza.Desktop;
 using Xunit;
 
@@ -69,6 +70,16 @@ public sealed class CounterTests : IDisposable
             Page.Refusal(() => Counters.Reserve(_document, new[] { new CounterRequest("a", Counters.MaxValue, 1, "never") }, 2, DateTime.Now)));
         Assert.Equal("{estragado", File.ReadAllText(file));
         Assert.False(File.Exists(file + ".bloqueio"));
+    }
+
+    [Fact]
+    public void ADocumentKeepsAtMostItsStoredCountersAndRefusesMore()
+    {
+        for (int i = 0; i < Counters.MaxStored; i += Counters.MaxCounters)
+            Counters.Reserve(_document, Enumerable.Range(i, Counters.MaxCounters).Select(n => new CounterRequest("c" + n, 1, 1, "never")).ToList(), 1, DateTime.Now);
+
+        Assert.Equal(Texts.CountersInvalid, Page.Refusal(() => Counters.Reserve(_document, new[] { new CounterRequest("mais", 1, 1, "never") }, 1, DateTime.Now)));
+        Assert.Equal(Counters.MaxStored, Counters.Peek(_document).States.Count);
     }
 
     [Theory]

@@ -113,6 +113,7 @@ public sealed class DataSourceTests : IDisposable
     [InlineData(0.256, 10, null, "25,60%")]
     [InlineData(-3.0, 0, "0.0;(0.0)", "(3,0)")]
     [InlineData(-1.0, 14, null, "-1")]
+    [InlineData(-12.5, 0, "General\" kg\"", "-12,5 kg")]
     public void CellFormatsRenderLikeTheWorkbook(double value, int id, string? code, string expected)
     {
         Assert.Equal(expected, new CellFormat(Portugal, false).Format(value, id, code));
@@ -136,6 +137,7 @@ public sealed class DataSourceTests : IDisposable
         var records = CommandLine.ReadRecords(path);
 
         Assert.Equal(kind, records["kind"]);
+        Assert.Throws<InvalidOperationException>(() => CommandLine.ReadRecords(Path.Combine(_folder, "falta." + extension)));
         if (extension == "xlsx") { Assert.Equal("Nome", Rows(records["rows"])[0][0]); }
         else if (extension == "xml") { Assert.Equal("[{\"codigo\":\"1\",\"nome\":\"Caneta\"}]", Encoding.UTF8.GetString(Convert.FromBase64String((string)records["data"]!))); }
         else { Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(path)), records["data"]); }
@@ -160,7 +162,7 @@ public sealed class DataSourceTests : IDisposable
     [InlineData("", "many")]
     public void BadXmlRecordsSayWhy(string xml, string problem)
     {
-        string path = Write("pedido.xml", problem == "many" ? "<r>" + string.Concat(Enumerable.Repeat("<a/>", DataSources.MaxRows - 1)) + "</r>" : xml);
+        string path = Write("pedido.xml", problem == "many" ? "<r>" + string.Concat(Enumerable.Repeat("<a/>", DataSources.MaxRows)) + "</r>" : xml);
 
         string message = Assert.Throws<InvalidOperationException>(() => XmlRecords.Read(path)).Message;
 

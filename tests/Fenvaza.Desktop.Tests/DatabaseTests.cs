@@ -198,6 +198,8 @@ public sealed class DatabaseRulesTests : IDisposable
     [InlineData("", "SELECT 'a\\' ; DROP TABLE t; '", false)]
     [InlineData("PostgreSQL", "WITH a AS (DELETE FROM t RETURNING *) SELECT * FROM a", false)]
     [InlineData("ACCESS", "SELECT * FROM artigos WHERE desde > #2024-03-01#", true)]
+    [InlineData("PostgreSQL", "SELECT \"pg_sleep\"(5), \"nome\" FROM artigos", false)]
+    [InlineData("MySQL", "SELECT `sleep`(5), `nome` FROM artigos", false)]
     public void QueriesAreReadOnlyInTheProductsDialect(string product, string query, bool expected)
     {
         Assert.Equal(expected, SqlQueries.IsReadOnlySelect(query, SqlQueries.FromProduct(product)));

@@ -90,6 +90,19 @@ public sealed class StartTests : IDisposable
     }
 
     [Fact]
+    public void OnlyTheJobFoldersOfEndedInstancesAreDeleted()
+    {
+        string live = JobWebViewFolders.OwnFolder(_folder, Process.GetCurrentProcess().Id), ended = JobWebViewFolders.OwnFolder(_folder, int.MaxValue);
+        Directory.CreateDirectory(live);
+        Directory.CreateDirectory(ended);
+
+        JobWebViewFolders.DeleteOld(_folder);
+
+        Assert.True(Directory.Exists(live));
+        Assert.False(Directory.Exists(ended));
+    }
+
+    [Fact]
     public void AliasesMapToTheirCanonicalOption()
     {
         Assert.Equal(CliOptions.Print, CliOptions.Canonical("--imprimir"));

@@ -172,6 +172,7 @@ public sealed class WebSourceTests : IDisposable
         await WebRequests.ReadAsync(Message(_main.Root + "/salto", true, "abc"), _store, _client);
         Assert.Equal(new[] { ("/salto", "abc") }, _main.Seen);
         Assert.Equal(new[] { ("/dados/x", (string?)null) }, _other.Seen);
+        Assert.True(WebSources.IsLocalHost("localhost."));   // so a public source may not redirect there
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => WebRequests.ReadAsync(Message(_main.Root + "/nada", true, "abc"), _store, _client));
         Assert.Equal(Texts.WebStatus(404, "Not Found"), error.Message);

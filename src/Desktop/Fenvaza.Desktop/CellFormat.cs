@@ -39,6 +39,12 @@ internal sealed class CellFormat {
             return General(value);
         }
 
+        // General beside literal text (General" kg"): the number as General shows it, the text as written.
+        List<(bool Literal, string Text)> tokens = Tokens(section);
+        if (tokens.Any(t => !t.Literal && t.Text == "General")) {
+            return string.Concat(tokens.Select(t => !t.Literal && t.Text == "General" ? General(v) : t.Text)).Trim();
+        }
+
         return IsDate(section)
             ? IsDateSerial(v) ? FormatDate(v, section) : General(value)
             : FormatNumber(v, section);
@@ -159,6 +165,11 @@ internal sealed class CellFormat {
                 case '\\' when i + 1 < section.Length:
                     tokens.Add((true, section[i + 1].ToString()));
                     i += 1;
+                    break;
+
+                case 'G' or 'g' when string.Compare(section, i, "General", 0, 7, StringComparison.OrdinalIgnoreCase) == 0:
+                    tokens.Add((false, "General"));
+                    i += 6;
                     break;
 
                 case '*' or '_' when i + 1 < section.Length:

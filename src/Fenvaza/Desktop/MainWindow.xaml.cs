@@ -880,10 +880,14 @@ public partial class MainWindow : Window
     private async Task MigrateSessionAsync()
     {
         if (SessionMigration.IsDone(DesktopSettings.UserFolder)) return;
+        using var abandoned = new CancellationTokenSource();
+        // A migração usa o motor de impressão: as impressões esperam por ela, mesmo abandonada.
+        await _printLock.WaitAsync();
         try
         {
-            var work = MigrateFromLegacyAsync();
-            if (await Task.WhenAny(work, Task.Delay(TimeSpan.FromSeconds(15))) != work) return;
+            var work = MigrateFromLegacyAsync(abandoned.Token);
+            _ = work.ContinueWith(_ => _printLock.Release(), TaskScheduler.Default);
+            if (await Task.WhenAny(work, Task.Delay(TimeSpan.FromSeconds(15))) != work) { abandoned.Cancel(); return; }
             await work;
             SessionMigration.MarkDone(DesktopSettings.UserFolder);
         }
@@ -896,7 +900,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task MigrateFromLegacyAsync()
+    private async Task MigrateFromLegacyAsync(CancellationToken abandoned)
     {
         var view = PrintView.CoreWebView2;
         var origins = SessionMigration.LegacyOrigins(DesktopSettings.Candidates(Environment.GetCommandLineArgs()));
@@ -915,6 +919,7 @@ public partial class MainWindow : Window
         var current = SessionMigration.ParseRead(await view.ExecuteScriptAsync(SessionMigration.ReadScript))
             ?? throw new InvalidOperationException(Texts.MigrationSessionUnreadable);
         var chosen = SessionMigration.Choose(legacy, current);
+        abandoned.ThrowIfCancellationRequested(); // tarde demais: o editor já abriu com a sessão que havia
         if (chosen is not null) await view.ExecuteScriptAsync(SessionMigration.WriteScript(chosen));
     }
 

@@ -90,7 +90,7 @@ public static class UpdateGate
 
     /// <summary>A procura sem autorização não chega a ser feita.</summary>
     public static UpdateResult Search(bool manual, Func<bool, UpdateResult> search) =>
-        Locked ? new UpdateResult(UpdateStatus.Unavailable, detail: "modo operador") : search(manual);
+        Locked ? new UpdateResult(UpdateStatus.Unavailable, detail: Policy.UpdatesDisabled ? "política" : "modo operador") : search(manual);
 
     /// <summary>Falha se as atualizações estão desligadas ou bloqueadas.</summary>
     public static void Require()

@@ -186,7 +186,6 @@ namespace Fenvaza.Desktop
             string kind = Kind(path);
             var info = new FileInfo(path);
             string name = info.Name;
-            if (info.Length > maxBytes) { throw new InvalidOperationException(Texts.FileTooLarge); }
             var result = new Dictionary<string, object?>
             {
                 ["name"] = name,
@@ -196,6 +195,7 @@ namespace Fenvaza.Desktop
             };
             try
             {
+                if (info.Length > maxBytes) { throw new InvalidOperationException(Texts.FileTooLarge); }
                 using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
                     if (kind == "csv")

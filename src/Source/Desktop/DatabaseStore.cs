@@ -73,9 +73,10 @@ namespace Fenvaza.Desktop
                 if (save)
                 {
                     // Never more than 500: replacing the same connection is not a new one, and only a
-                    // password for a new connection displaces the oldest.
+                    // password for a new connection displaces the oldest. Copied, so the new one goes
+                    // last: a slot freed by a removal would take it first.
                     _passwords!.Remove(connectionKey);
-                    if (_passwords.Count >= MaxPasswords) { _passwords.Remove(_passwords.Keys.First()); }
+                    _passwords = _passwords.Skip(_passwords.Count >= MaxPasswords ? 1 : 0).ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal);
                     _passwords[connectionKey] = Protect(secret);
                 }
                 else if (!_passwords!.Remove(connectionKey))

@@ -57,7 +57,7 @@ namespace Fenvaza.Desktop
                 .OrderByDescending(g => g.Count())
                 .FirstOrDefault()?.ToList() ?? new List<XElement>();
             if (records.Count == 0) { throw new InvalidOperationException(Texts.WatchXmlNoRecords(name)); }
-            if (records.Count > MaxRecords - 2) { throw new InvalidOperationException(Texts.WatchXmlTooManyRecords(name, MaxRecords)); }
+            if (records.Count > MaxRecords - 1) { throw new InvalidOperationException(Texts.WatchXmlTooManyRecords(name, MaxRecords)); }
 
             var result = new List<Dictionary<string, string>>(records.Count);
             foreach (XElement record in records)

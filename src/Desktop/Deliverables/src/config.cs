@@ -42,8 +42,9 @@ public static class DesktopSettings {
     if (i < 0 || i + 1 >= args.Count) return null;
     string value = args[i + 1];
     if (value.Length == 0 || !Path.IsPathRooted(value)
-        || (value.StartsWith(@"\", StringComparison.Ordinal) && !value.StartsWith(@"\\", StringComparison.Ordinal)))
-      // Caminho relativo ou so com a barra inicial: caminho absoluto obrigatorio.
+        || (value.StartsWith(@"\", StringComparison.Ordinal) && !value.StartsWith(@"\\", StringComparison.Ordinal))
+        || (value.Length > 1 && value[1] == ':' && (value.Length == 2 || value[2] is not ('\\' or '/'))))
+      // Caminho relativo, so com a barra inicial ou so com a unidade (C:pasta): caminho absoluto obrigatorio.
       throw new ArgumentException(Texts.DataFolderNotFull(value));
     // GetFullPath normaliza barras/pontos; só a barra final de uma raiz (C:\) fica.
     string full = Path.GetFullPath(value);

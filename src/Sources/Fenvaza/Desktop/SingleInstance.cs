@@ -472,7 +472,7 @@ public sealed class SingleInstance : IDisposable
                                 WatchResult result;
                                 try { result = error ?? await run(job!).ConfigureAwait(false); }
                                 // Uma falha interna do trabalho não pode escapar do bloco de escuta.
-                                catch (Exception ex) when (ex is not OutOfMemoryException and not IOException)
+                                catch (Exception ex) when (ex is not OutOfMemoryException)
                                 {
                                     Log.Error("linha de comandos", ex.Message, ex);
                                     result = new WatchResult(1, ex.Message);
