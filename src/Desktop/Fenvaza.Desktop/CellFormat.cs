@@ -40,9 +40,12 @@ internal sealed class CellFormat {
         }
 
         // General beside literal text (General" kg"): the number as General shows it, the text as written.
-        List<(bool Literal, string Text)> tokens = Tokens(section);
-        if (tokens.Any(t => !t.Literal && t.Text == "General")) {
-            return string.Concat(tokens.Select(t => !t.Literal && t.Text == "General" ? General(v) : t.Text)).Trim();
+        // Only a section that names it is split here: every numeric cell comes through this method.
+        if (section.IndexOf("General", StringComparison.OrdinalIgnoreCase) >= 0) {
+            List<(bool Literal, string Text)> tokens = Tokens(section);
+            if (tokens.Any(t => !t.Literal && t.Text == "General")) {
+                return string.Concat(tokens.Select(t => !t.Literal && t.Text == "General" ? General(v) : t.Text)).Trim();
+            }
         }
 
         return IsDate(section)
