@@ -1,6 +1,6 @@
 // Stand-in do servidor das licenças da Norvale, que não se pode ter aqui.
 //
-// Um servidor HTTP local (só 127.0.0.1) que fala o protocolo de src/App/LicenseServer.cs:
+// Um servidor HTTP local (só 127.0.0.1) que fala o protocolo de src/Fenvaza.Desktop/LicenseServer.cs:
 // POST com JSON em /api/licencas/entrar/pedir, /api/licencas/entrar/confirmar,
 // /api/licencas/renovar, /api/licencas/desativar e /api/erros. Como servidor das licenças
 // recusa SEMPRE: não conhece e-mails, não manda chaves, não emite comprovativos nem tokens
