@@ -204,7 +204,7 @@ namespace Fenvaza.Desktop
     /// <summary>
     /// Checks the key and, when it is the first PC of that licence, makes the
     /// activation. 202 is not an error: the reply is the same shape and says
-    /// "estado": "ativa". The body has "conta" (the friend: e-mail and company
+    /// "estado": "ativa". The body has "conta" (the account: e-mail and company
     /// picked in the form) when the server sends one.
     /// </summary>
     public LicenseReply Confirm(
@@ -399,7 +399,7 @@ namespace Fenvaza.Desktop
     }
 
     /// <summary>
-    /// First stage: mails the friend the key. Server off or refused: the screen
+    /// First stage: mails the user the key. Server off or refused: the screen
     /// says so.
     /// </summary>
     public LicenseOutcome RequestCode(
@@ -415,7 +415,7 @@ namespace Fenvaza.Desktop
 
     /// <summary>
     /// Second stage: checks the key and, when it is the first PC, makes the
-    /// activation. Ok with the proof already saved: the friend is activated
+    /// activation. Ok with the proof already saved: the user is activated
     /// and the screen continues.
     /// </summary>
     public LicenseOutcome Confirm(string email, string code, string? company)
@@ -499,7 +499,7 @@ namespace Fenvaza.Desktop
     ///  Ok: the new proof is saved and the time is recorded.
     ///  TokenInvalid: the server no longer remembers this PC: the token is
     ///    forgotten, the licence keeps working on the offline window, and the
-    ///    friend signs in again.
+    ///    user signs in again.
     ///  Offline: tried at most once an hour.
     /// </summary>
     public LicenseOutcome Renew()
@@ -562,7 +562,7 @@ namespace Fenvaza.Desktop
     /// Frees the seat. The local state is cleared ONLY when the server
     /// confirms (200 ok) or says it never knew this PC (401 token_invalido,
     /// the identical end result) — if the channel is down, the card stays
-    /// here, so the friend tries again without losing the licence.
+    /// here, so the user tries again without losing the licence.
     /// </summary>
     public LicenseOutcome Deactivate()
     {

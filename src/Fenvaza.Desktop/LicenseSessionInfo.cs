@@ -29,7 +29,7 @@ namespace Fenvaza.Desktop
     public DateTime? AttemptUtc { get; init; }
 
     /// <summary>
-    /// The server no longer knows this computer: the friend signs in again.
+    /// The server no longer knows this computer: the user signs in again.
     /// </summary>
     public bool SignInAgain { get; init; }
   }
