@@ -145,7 +145,7 @@ public static class Authenticode
             using var certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
             subject = certificate.Subject;
         }
-        catch (Exception name) when (name is System.Security.Cryptography.CryptographicException or IOException)
+        catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException or IOException)
         {
             return new AuthenticodeInfo(AuthenticodeStatus.Invalid, null);
         }
