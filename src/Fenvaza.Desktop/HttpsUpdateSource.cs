@@ -23,8 +23,8 @@ public sealed class HttpsUpdateSource : IUpdateSource, IDisposable
     public sealed record DownloadLimits(BoundedHttp.Limits Small, BoundedHttp.Limits Exe);
 
     public static DownloadLimits Defaults => new(
-        new BoundedHttp.Limits(SmallTimeout, SmallIdle, 65536L),
-        new BoundedHttp.Limits(ExeTimeout, ExeIdle, 268435456L));
+        new BoundedHttp.Limits(SmallTimeout, SmallIdle, Updates.MaxManifestBytes),
+        new BoundedHttp.Limits(ExeTimeout, ExeIdle, Updates.MaxExeBytes));
 
     public const int MaxRedirects = 3;
 
