@@ -39,7 +39,7 @@ public static class UpdateLaunch
     {
         for (var i = 0; i + 1 < args.Count; i++)
         {
-            if (CliOptions.Is(args[i], "--after-update")
+            if (CliOptions.Is(args[i], CliOptions.AfterUpdate)
                 && int.TryParse(args[i + 1], System.Globalization.NumberStyles.None,
                     System.Globalization.CultureInfo.InvariantCulture, out var pid))
             {
