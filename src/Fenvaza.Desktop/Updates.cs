@@ -23,7 +23,6 @@ namespace Fenvaza.Desktop
         private const string StagedExeName = "Fenvaza.exe";
         private const string PartialName = "Fenvaza.exe.parcial";
         private const string OldExeName = "Fenvaza.antigo.exe";
-        public const string BlockedOption = "--update-blocked";
         public const string TestFolder = "teste";
 
         public static readonly TimeSpan BlockedFor = TimeSpan.FromDays(3);
@@ -175,7 +174,7 @@ namespace Fenvaza.Desktop
                 .Select(l => !l.StartsWith("https://", StringComparison.OrdinalIgnoreCase) &&
                              !l.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
                     ? Path.Combine(l, TestFolder)
-                    : (l.EndsWith("/", StringComparison.Ordinal) ? l : l + "/") + "teste/")
+                    : (l.EndsWith("/", StringComparison.Ordinal) ? l : l + "/") + TestFolder + "/")
                 .ToArray();
             return tests.Length != 0 ? string.Join("|", tests) : null;
         }
@@ -547,7 +546,7 @@ namespace Fenvaza.Desktop
                 if (arg.StartsWith("--", StringComparison.Ordinal))
                 {
                     bool takesValue = SingleInstance.TakesValue(arg);
-                    if (!CliOptions.Is(arg, "--after-update") && !CliOptions.Is(arg, BlockedOption))
+                    if (!CliOptions.Is(arg, CliOptions.AfterUpdate) && !CliOptions.Is(arg, CliOptions.UpdateBlocked))
                     {
                         result.Add(arg);
                         if (takesValue && i + 1 < args.Count) result.Add(args[i + 1]);
@@ -555,7 +554,7 @@ namespace Fenvaza.Desktop
                     if (takesValue) i++;
                 }
             }
-            result.Add("--after-update");
+            result.Add(CliOptions.AfterUpdate);
             result.Add(pid.ToString(System.Globalization.CultureInfo.InvariantCulture));
             return result;
         }
