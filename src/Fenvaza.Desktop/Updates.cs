@@ -119,8 +119,8 @@ namespace Fenvaza.Desktop
             long size;
             try
             {
-                size = data.TryGetValue("tamanho", out var size0) && size0 != null && !(size0 is string) && !(size0 is bool)
-                    ? Convert.ToInt64(size0, CultureInfo.InvariantCulture) : -1;
+                size = data.TryGetValue("tamanho", out var sizeValue) && sizeValue != null && !(sizeValue is string) && !(sizeValue is bool)
+                    ? Convert.ToInt64(sizeValue, CultureInfo.InvariantCulture) : -1;
             }
             catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException)
             {
@@ -233,11 +233,11 @@ namespace Fenvaza.Desktop
             try
             {
                 var bytes = source.Read(ManifestName, MaxManifestBytes);
-                var condition = bytes == null ? null : source.Read(SignatureName, MaxSignatureBytes);
-                if (bytes == null || condition == null)
+                var signatureBytes = bytes == null ? null : source.Read(SignatureName, MaxSignatureBytes);
+                if (bytes == null || signatureBytes == null)
                     return new UpdateResult(UpdateStatus.Unavailable, null, "sem manifesto");
                 manifest = bytes;
-                signature = Encoding.ASCII.GetString(condition);
+                signature = Encoding.ASCII.GetString(signatureBytes);
             }
             catch (Exception ex) when (UpdateSources.IsSourceProblem(ex))
             {
@@ -394,8 +394,8 @@ namespace Fenvaza.Desktop
                 {
                     if (stream.Length != manifest.Size || Hash(stream) != manifest.Sha256) return null;
                 }
-                var running = ExeVersion(exe);
-                return running != null && running == manifest.Version ? manifest : null;
+                var version = ExeVersion(exe);
+                return version != null && version == manifest.Version ? manifest : null;
             }
             catch (UpdateException) { return null; }
             catch (Exception ex) when (IsFileProblem(ex)) { return null; }
