@@ -347,7 +347,7 @@ namespace Fenvaza.Desktop
             if (failure == null || failure.Value.Version != version || failure.Value.Count < 1) return null;
             var hold = failure.Value.When + FailureWaits[Math.Min(failure.Value.Count,
                 FailureWaits.Length) - 1];
-            return nowUtc < hold && nowUtc >= failure.Value.When ? hold : (DateTime?)null;
+            return nowUtc < hold && nowUtc >= failure.Value.When ? hold : null;
         }
 
         /// <summary>Conta mais uma descarga falhada desta versão; outra versão
@@ -603,7 +603,7 @@ namespace Fenvaza.Desktop
             if (held.Length != manifest.Size) return "tamanho diferente do manifesto";
             held.Position = 0;
             if (Hash(held) != manifest.Sha256) return "SHA-256 diferente do manifesto";
-            if (!(ExeVersion(path) == manifest.Version)) return "versão do executável diferente da do manifesto";
+            if (ExeVersion(path) != manifest.Version) return "versão do executável diferente da do manifesto";
             return null;
         }
 
