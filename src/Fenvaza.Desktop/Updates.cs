@@ -23,7 +23,6 @@ namespace Fenvaza.Desktop
         private const string StagedExeName = "Fenvaza.exe";
         private const string PartialName = "Fenvaza.exe.parcial";
         private const string OldExeName = "Fenvaza.antigo.exe";
-        public const string BlockedOption = "--update-blocked";
         public const string TestFolder = "teste";
 
         public static readonly TimeSpan BlockedFor = TimeSpan.FromDays(3);
@@ -120,8 +119,8 @@ namespace Fenvaza.Desktop
             long size;
             try
             {
-                size = data.TryGetValue("tamanho", out var size0) && size0 != null && !(size0 is string) && !(size0 is bool)
-                    ? Convert.ToInt64(size0, CultureInfo.InvariantCulture) : -1;
+                size = data.TryGetValue("tamanho", out var sizeValue) && sizeValue != null && !(sizeValue is string) && !(sizeValue is bool)
+                    ? Convert.ToInt64(sizeValue, CultureInfo.InvariantCulture) : -1;
             }
             catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException)
             {
@@ -175,7 +174,7 @@ namespace Fenvaza.Desktop
                 .Select(l => !l.StartsWith("https://", StringComparison.OrdinalIgnoreCase) &&
                              !l.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
                     ? Path.Combine(l, TestFolder)
-                    : (l.EndsWith("/", StringComparison.Ordinal) ? l : l + "/") + "teste/")
+                    : (l.EndsWith("/", StringComparison.Ordinal) ? l : l + "/") + TestFolder + "/")
                 .ToArray();
             return tests.Length != 0 ? string.Join("|", tests) : null;
         }
@@ -234,11 +233,11 @@ namespace Fenvaza.Desktop
             try
             {
                 var bytes = source.Read(ManifestName, MaxManifestBytes);
-                var condition = bytes == null ? null : source.Read(SignatureName, MaxSignatureBytes);
-                if (bytes == null || condition == null)
+                var signatureBytes = bytes == null ? null : source.Read(SignatureName, MaxSignatureBytes);
+                if (bytes == null || signatureBytes == null)
                     return new UpdateResult(UpdateStatus.Unavailable, null, "sem manifesto");
                 manifest = bytes;
-                signature = Encoding.ASCII.GetString(condition);
+                signature = Encoding.ASCII.GetString(signatureBytes);
             }
             catch (Exception ex) when (UpdateSources.IsSourceProblem(ex))
             {
@@ -348,7 +347,7 @@ namespace Fenvaza.Desktop
             if (failure == null || failure.Value.Version != version || failure.Value.Count < 1) return null;
             var hold = failure.Value.When + FailureWaits[Math.Min(failure.Value.Count,
                 FailureWaits.Length) - 1];
-            return nowUtc < hold && nowUtc >= failure.Value.When ? hold : (DateTime?)null;
+            return nowUtc < hold && nowUtc >= failure.Value.When ? hold : null;
         }
 
         /// <summary>Conta mais uma descarga falhada desta versão; outra versão
@@ -395,8 +394,8 @@ namespace Fenvaza.Desktop
                 {
                     if (stream.Length != manifest.Size || Hash(stream) != manifest.Sha256) return null;
                 }
-                var running = ExeVersion(exe);
-                return running != null && running == manifest.Version ? manifest : null;
+                var version = ExeVersion(exe);
+                return version != null && version == manifest.Version ? manifest : null;
             }
             catch (UpdateException) { return null; }
             catch (Exception ex) when (IsFileProblem(ex)) { return null; }
@@ -547,7 +546,7 @@ namespace Fenvaza.Desktop
                 if (arg.StartsWith("--", StringComparison.Ordinal))
                 {
                     bool takesValue = SingleInstance.TakesValue(arg);
-                    if (!CliOptions.Is(arg, "--after-update") && !CliOptions.Is(arg, BlockedOption))
+                    if (!CliOptions.Is(arg, CliOptions.AfterUpdate) && !CliOptions.Is(arg, CliOptions.UpdateBlocked))
                     {
                         result.Add(arg);
                         if (takesValue && i + 1 < args.Count) result.Add(args[i + 1]);
@@ -555,7 +554,7 @@ namespace Fenvaza.Desktop
                     if (takesValue) i++;
                 }
             }
-            result.Add("--after-update");
+            result.Add(CliOptions.AfterUpdate);
             result.Add(pid.ToString(System.Globalization.CultureInfo.InvariantCulture));
             return result;
         }
@@ -604,7 +603,7 @@ namespace Fenvaza.Desktop
             if (held.Length != manifest.Size) return "tamanho diferente do manifesto";
             held.Position = 0;
             if (Hash(held) != manifest.Sha256) return "SHA-256 diferente do manifesto";
-            if (!(ExeVersion(path) == manifest.Version)) return "versão do executável diferente da do manifesto";
+            if (ExeVersion(path) != manifest.Version) return "versão do executável diferente da do manifesto";
             return null;
         }
 
