@@ -265,14 +265,14 @@ namespace Fenvaza.Desktop
 
         public static bool StartsActive(IEnumerable<string> args, OperatorSettings settings)
         {
-            return settings != null && (settings.Always || CliOptions.Has(args, "--operator"));
+            return settings != null && (settings.Always || CliOptions.Has(args, CliOptions.Operator));
         }
 
         // Várias tentativas, com 250 ms entre elas: a escrita costuma vir logo
         // a seguir à gravação, e uma cópia pode demorar a largar o ficheiro.
         public static OperatorStart Start(IEnumerable<string> args, int attempts = 3, Action<TimeSpan> wait = null)
         {
-            var forced = CliOptions.Has(args, "--operator");
+            var forced = CliOptions.Has(args, CliOptions.Operator);
             if (wait == null) wait = Thread.Sleep;
             ReadResult lastRead = ReadResult.Missing;
             for (var i = 0; i < Math.Max(1, attempts); i++)
