@@ -246,7 +246,7 @@ namespace Fenvaza.Desktop
         /// <summary>
         /// Turns a file into what the printing run takes as one document. A file with structured
         /// records is rewritten as the JSON array of those records, so the layout comes from the
-        /// document and the offsets come from the file and from the folder. A `.tixbat` file is its
+        /// document and the printer comes from the file or from the folder. A `.tixbat` file is its
         /// own job, so its full path is used as it is.
         /// </summary>
         public static WatchItem Item(WatchedFolder folder, string file, out string? temporary)
@@ -268,7 +268,7 @@ namespace Fenvaza.Desktop
             Dictionary<string, object?> root;
             try
             {
-                var text = BoundedFile.ReadAllText(file, 64L * 1024 * 1024, FileShare.Read);
+                var text = BoundedFile.ReadAllText(file, DataFiles.MaxBytes, FileShare.Read);
                 // A file that is not an object is read as a bare array of records, and is then given
                 // the document and the printer by the folder rather than by itself.
                 if (!text.TrimStart().StartsWith("{", StringComparison.Ordinal))
@@ -370,7 +370,7 @@ namespace Fenvaza.Desktop
         {
             folder = null;
             byte[] copy;
-            try { copy = BoundedFile.ReadAllBytes(file, 64L * 1024 * 1024, FileShare.Read); }
+            try { copy = BoundedFile.ReadAllBytes(file, DataFiles.MaxBytes, FileShare.Read); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
 
             if (FileStamp.Of(file) != stamp) return null;
