@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 /// <param name="Language">The language id — zpl, tspl, epl, dpl or sbpl.</param>
 public sealed record PrinterLanguageChoice(string Printer, string Language);
 
-/// <summary>Which label language each printer is driven in (v1.6.14; requested 29.05.2026).
+/// <summary>Which label language each printer is driven in.
 /// A marker names its own printer, and the printer may not be connected then — so, as with
 /// the mm of <see cref="PrinterOffsets"/>, what you choose against the printer is saved by its name.</summary>
 public static class PrinterLanguages {
@@ -75,24 +75,24 @@ public static class PrinterLanguages {
     /// <summary>The choices a file holds — bad entries dropped, one per printer name, at most
     /// <see cref="PrinterOffsets.MaxPrinters"/>. No file, or broken JSON, holds none.</summary>
     public static List<PrinterLanguageChoice> Parse(string? json) {
-        var outp = new List<PrinterLanguageChoice>();
-        if (string.IsNullOrWhiteSpace(json)) return outp;
+        var choices = new List<PrinterLanguageChoice>();
+        if (string.IsNullOrWhiteSpace(json)) return choices;
         Dictionary<string, object?> doc;
-        try { doc = Json.ParseObject(json); } catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { return outp; }
-        if (!doc.TryGetValue("linguagens", out var listValue) || listValue is not IEnumerable list || listValue is string) return outp;
+        try { doc = Json.ParseObject(json); } catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { return choices; }
+        if (!doc.TryGetValue("linguagens", out var listValue) || listValue is not IEnumerable list || listValue is string) return choices;
 
         foreach (var item in list) {
-            if (outp.Count >= PrinterOffsets.MaxPrinters) break;
+            if (choices.Count >= PrinterOffsets.MaxPrinters) break;
             if (item is not IDictionary<string, object?> entry) continue;
             entry.TryGetValue("impressora", out var nv);
             var name = PrinterOffsets.CleanName(nv as string);
             if (name == null) continue;
             entry.TryGetValue("linguagem", out var lv);
             var language = Valid(lv as string);
-            if (language == null || outp.Any(p => string.Equals(p.Printer, name, StringComparison.OrdinalIgnoreCase))) continue;
-            outp.Add(new PrinterLanguageChoice(name, language));
+            if (language == null || choices.Any(p => string.Equals(p.Printer, name, StringComparison.OrdinalIgnoreCase))) continue;
+            choices.Add(new PrinterLanguageChoice(name, language));
         }
-        return outp;
+        return choices;
     }
 
     /// <summary>The same file with one printer's language kept — its own entry moved first — or

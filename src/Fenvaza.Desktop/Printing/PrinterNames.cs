@@ -12,7 +12,7 @@ using System.Text;
 /// <param name="Printer">The printer that comes by it.</param>
 public sealed record PrinterName(string Name, string Printer);
 
-/// <summary>The short name each printer goes by (v1.6.14; requested 29.05.2026). A printer's
+/// <summary>The short name each printer goes by. A printer's
 /// own name is often long.</summary>
 public static class PrinterNames {
     /// <summary>At most this many.</summary>
@@ -55,20 +55,20 @@ public static class PrinterNames {
     /// <summary>What a JS-shaped list holds — bad entries dropped, one per name, at most
     /// <see cref="MaxNames"/>, in their order. The keys say which fields hold the name and the printer.</summary>
     public static List<PrinterName> Read(object? value, string nameKey = "name", string printerKey = "printer") {
-        var outp = new List<PrinterName>();
-        if (value is not IEnumerable list || value is string) return outp;
+        var names = new List<PrinterName>();
+        if (value is not IEnumerable list || value is string) return names;
         foreach (var item in list) {
-            if (outp.Count >= MaxNames) break;
+            if (names.Count >= MaxNames) break;
             if (item is not IDictionary<string, object?> entry) continue;
             entry.TryGetValue(nameKey, out var nv);
             var name = CleanShort(nv as string);
             if (name == null) continue;
             entry.TryGetValue(printerKey, out var pv);
             var printer = PrinterOffsets.CleanName(pv as string);
-            if (printer == null || outp.Any(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase))) continue;
-            outp.Add(new PrinterName(name, printer));
+            if (printer == null || names.Any(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase))) continue;
+            names.Add(new PrinterName(name, printer));
         }
-        return outp;
+        return names;
     }
 
     /// <summary>The same file with these names instead — every other value as it was, fields it

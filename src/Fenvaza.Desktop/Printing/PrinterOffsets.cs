@@ -8,14 +8,13 @@ using System.Linq;
 using System.Text;
 
 /// <summary>How far the labels drift
-/// on one machine's printer — mm and sign (v1.6.11, requested
-/// 29.05.2026). Saved by the printer's name.</summary>
+/// on one machine's printer — mm and sign. Saved by the printer's name.</summary>
 /// <param name="Printer">The name Windows and the spoolers know it by.</param>
 /// <param name="XMm">The correction across in mm — positive pushes to the right.</param>
 /// <param name="YMm">The correction down the page in mm — positive pushes it down.</param>
 public sealed record PrinterOffset(string Printer, double XMm, double YMm);
 
-/// <summary>One machine's printer corrections (v1.6.12; requested 29.05.2026).</summary>
+/// <summary>One machine's printer corrections.</summary>
 public static class PrinterOffsets {
     /// <summary>The cap, in mm each way.</summary>
     public const double MaxMm = 20d;
@@ -49,26 +48,26 @@ public static class PrinterOffsets {
     /// <summary>The corrections a file holds — bad entries dropped, one per printer name, at most
     /// <see cref="MaxPrinters"/>, zeros left out. No file, or broken JSON, holds none.</summary>
     public static List<PrinterOffset> Parse(string? json) {
-        var outp = new List<PrinterOffset>();
-        if (string.IsNullOrWhiteSpace(json)) return outp;
+        var offsets = new List<PrinterOffset>();
+        if (string.IsNullOrWhiteSpace(json)) return offsets;
         Dictionary<string, object?> doc;
-        try { doc = Json.ParseObject(json); } catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { return outp; }
-        if (!doc.TryGetValue("acertos", out var listValue) || listValue is not IEnumerable list || listValue is string) return outp;
+        try { doc = Json.ParseObject(json); } catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { return offsets; }
+        if (!doc.TryGetValue("acertos", out var listValue) || listValue is not IEnumerable list || listValue is string) return offsets;
 
         foreach (var item in list) {
-            if (outp.Count >= MaxPrinters) break;
+            if (offsets.Count >= MaxPrinters) break;
             if (item is not IDictionary<string, object?> entry) continue;
             entry.TryGetValue("impressora", out var nv);
             var name = CleanName(nv as string);
-            if (name == null || outp.Any(p => string.Equals(p.Printer, name, StringComparison.OrdinalIgnoreCase))) continue;
+            if (name == null || offsets.Any(p => string.Equals(p.Printer, name, StringComparison.OrdinalIgnoreCase))) continue;
             entry.TryGetValue("xMm", out var xv);
             var x = Clamp(PdfExport.Number(xv));
             entry.TryGetValue("yMm", out var yv);
             var y = Clamp(PdfExport.Number(yv));
             if (x == 0 && y == 0) continue;
-            outp.Add(new PrinterOffset(name, x, y));
+            offsets.Add(new PrinterOffset(name, x, y));
         }
-        return outp;
+        return offsets;
     }
 
     /// <summary>The same file with one printer's mm instead — its own entry moved first, zeros
