@@ -152,8 +152,7 @@ public static class WindowsFonts
         byte[] file;
         try
         {
-            var fi = new FileInfo(path);
-            if (fi.Length > MaxFileBytes) throw new InvalidOperationException(Texts.FontTooBig(10));
+            if (new FileInfo(path).Length > MaxFileBytes) throw new InvalidOperationException(Texts.FontTooBig(10));
             file = File.ReadAllBytes(path);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -183,7 +182,7 @@ public static class WindowsFonts
         {
             var rec = offset + 12 + i * 16;
             var len = (long)U32(file, rec + 12);
-            if ((long)U32(file, rec + 8) + len > file.Length) throw new InvalidOperationException(Texts.FontNotFound);
+            if (U32(file, rec + 8) + len > file.Length) throw new InvalidOperationException(Texts.FontNotFound);
             size += (len + 3) & ~3L;
         }
         if (size > MaxFileBytes) throw new InvalidOperationException(Texts.FontTooBig(10));
