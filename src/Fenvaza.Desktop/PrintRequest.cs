@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using System.Windows.Xps.Packaging;
-
 namespace Fenvaza.Desktop
 {
     // Um pedido de impressão: impressora, cópias, papel em milímetros e,

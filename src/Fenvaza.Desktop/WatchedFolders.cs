@@ -15,7 +15,7 @@ public sealed record WatchedFolder(string Folder, string Document, string Printe
 /// <summary>
 /// A lista de pastas vigiadas, num ficheiro do Fenvaza do utilizador.
 ///
-/// <c>{"pastas":[{"pasta":"\\servidor\\Fenvaza\\Inbox","documento":"C:\\…\\modelo.xlsx"}]}</c>
+/// <c>{"pastas":[{"pasta":"\\servidor\\Fenvaza\\Inbox","documento":"C:\\…\\modelo.tix"}]}</c>
 /// </summary>
 public static partial class WatchedFolders
 {
