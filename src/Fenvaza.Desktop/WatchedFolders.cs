@@ -45,7 +45,7 @@ public static partial class WatchedFolders
         });
 
     /// <summary>
-    /// Pôe uma pasta na lista — a mesma pasta, outra vez, é o mesmo sítio: fica o último.
+    /// Põe uma pasta na lista — a mesma pasta, outra vez, é o mesmo sítio: fica o último.
     /// Nunca mais do que <see cref="MaxFolders" />.
     /// </summary>
     public static List<WatchedFolder> Save(WatchedFolder folder)
