@@ -14,6 +14,8 @@ public static class ErrorReports
     public const int MaxMessage = 2000;
     public const int MaxLines = 200;
     public const int MaxLine = 500;
+    public const int MaxPrinterName = 200;
+    public const int MaxPrinters = 100;
     public const string PathMark = "<caminho>";
     public const string FileMark = "<ficheiro>";
 
@@ -68,10 +70,10 @@ public static class ErrorReports
 
     static List<string> PrinterNames(IEnumerable<string>? printers) => (printers ?? Array.Empty<string>())
         .Select(p => p.Trim())
-        .Where(p => p.Length is >= 3 and <= MaxLines)
+        .Where(p => p.Length is >= 3 and <= MaxPrinterName)
         .Distinct(StringComparer.OrdinalIgnoreCase)
         .OrderByDescending(p => p.Length)
-        .Take(MaxWindows)
+        .Take(MaxPrinters)
         .ToList();
 
     public static string Clean(string? text, IEnumerable<string>? printers = null)
