@@ -201,7 +201,7 @@ public static partial class Policy
 
     public static bool DevModeDisabled { get { return Current.Bool(DisableDevMode) == true; } }
 
-    public static int PrintHistoryKeepDays { get { return Current.Number(PrintHistoryDays) ?? 90; } }
+    public static int PrintHistoryKeepDays { get { return Current.Number(PrintHistoryDays) ?? DesktopSettings.DefaultHistoryDays; } }
 
     public static bool PrintHistoryOnlySummary { get { return Current.Bool(PrintHistorySummaryOnly) == true; } }
 
@@ -240,7 +240,7 @@ public static partial class Policy
     {
         if (DesktopSettings.TestMode)
         {
-            yield return (@"ficheiro de teste", ReadFile(Path.Combine(DesktopSettings.UserFolder, FileName)));
+            yield return ("ficheiro de teste", ReadFile(Path.Combine(DesktopSettings.UserFolder, FileName)));
             yield break;
         }
         yield return ("registo da máquina", ReadRegistry(RegistryHive.LocalMachine));
