@@ -49,14 +49,14 @@ namespace Fenvaza.Desktop {
 			return Number( d, key, v => Convert.ToDouble( v, CultureInfo.InvariantCulture ), fallback );
 		}
 		private static T Number<T>( Dictionary<string, object> d, string key,
-			System.Func<object, T> convert, T fallback ) {
+			Func<object, T> convert, T fallback ) {
 			if( !d.TryGetValue( key, out object? v ) || v == null ) {
 				return fallback;
 			}
 			try {
 				return convert( v );
-			} catch( System.Exception ex ) when( ex is System.FormatException
-				or System.InvalidCastException or System.OverflowException ) {
+			} catch( Exception ex ) when( ex is FormatException
+				or InvalidCastException or OverflowException ) {
 				return fallback;
 			}
 		}

@@ -967,7 +967,7 @@ namespace Fenvaza.Desktop
             $"Não foi possível salvar os contadores ao lado do documento: {detail}. Nada foi impresso.",
             $"Could not save the counters next to the document: {detail}. Nothing was printed.");
 
-        public static string CountersDamaged(string @file) => T(
+        public static string CountersDamaged(string file) => T(
             $"O ficheiro dos contadores ({file}) está estragado. Para não repetir números, nada foi impresso: corrija-o ou apague-o e recomece os contadores no painel Documento.",
             $"O arquivo dos contadores ({file}) está corrompido. Para não repetir números, nada foi impresso: corrija-o ou apague-o e reinicie os contadores no painel Documento.",
             $"The counters file ({file}) is damaged. To avoid repeating numbers, nothing was printed: fix or delete it and restart the counters in the Document panel.");
