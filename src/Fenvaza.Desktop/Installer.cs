@@ -25,9 +25,8 @@ namespace Fenvaza.Desktop;
 /// </summary>
 public static class Installer
 {
-    private
     // O registo que o Windows mostra em Aplicações e Funcionalidades (desinstalar).
-    const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Fenvaza";
+    private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Fenvaza";
 
     // O registo do runtime WebView2.
     private const string WebViewClient = @"SOFTWARE\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";
@@ -96,12 +95,10 @@ public static class Installer
         }
     }
 
-    private
     // O atalho no menu Iniciar.
-    static string StartMenuShortcut => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Programs), "Fenvaza.lnk");
-    private
+    private static string StartMenuShortcut => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Programs), "Fenvaza.lnk");
     // O atalho no Ambiente de trabalho.
-    static string DesktopShortcut => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory), "Fenvaza.lnk");
+    private static string DesktopShortcut => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory), "Fenvaza.lnk");
 
     /// <summary>A linha de desinstalação em silêncio, com o executável entre aspas.</summary>
     public static string QuietUninstallString(string exe) => "\"" + exe + "\" --uninstall --silent";
