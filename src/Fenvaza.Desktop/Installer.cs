@@ -38,7 +38,7 @@ public static class Installer
 
     /// <summary>A pasta da instalação, com o código.</summary>
     public static string InstallFolder => Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "Fenvaza");
 
     /// <summary>Onde fica o Fenvaza instalado.</summary>
@@ -46,14 +46,14 @@ public static class Installer
 
     /// <summary>Onde uma instalação anterior pôs o código.</summary>
     public static string OldInstallFolder => Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Programs", "Fenvaza");
 
     /// <summary>O executável dessa instalação anterior.</summary>
     public static string OldInstalledExe => Path.Combine(OldInstallFolder, "Fenvaza.exe");
 
     /// <summary>A versão do que está a correr (nunca null).</summary>
-    public static System.Version CurrentVersion => Assembly.GetEntryAssembly()?.GetName().Version ?? new System.Version(0, 0, 0);
+    public static Version CurrentVersion => Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0, 0);
 
     /// <summary>
     /// Se dois caminhos dizem respeito ao mesmo sítio. Um caminho vazio ou inválido
@@ -67,9 +67,9 @@ public static class Installer
         }
         try
         {
-            return string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), System.StringComparison.OrdinalIgnoreCase);
+            return string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
         }
-        catch (System.Exception e) when (e is System.ArgumentException or System.NotSupportedException or PathTooLongException)
+        catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException)
         {
             return false;
         }
@@ -82,7 +82,7 @@ public static class Installer
     public static bool IsInstalledCopy => SamePath(CurrentExe, InstalledExe);
 
     /// <summary>A versão da cópia instalada, se existir, ou null.</summary>
-    public static System.Version? InstalledVersion
+    public static Version? InstalledVersion
     {
         get
         {
@@ -90,15 +90,15 @@ public static class Installer
             {
                 return null;
             }
-            var version = System.Diagnostics.FileVersionInfo.GetVersionInfo(InstalledExe).FileVersion;
-            return System.Version.TryParse(version, out var v) ? v : null;
+            var version = FileVersionInfo.GetVersionInfo(InstalledExe).FileVersion;
+            return Version.TryParse(version, out var v) ? v : null;
         }
     }
 
     // O atalho no menu Iniciar.
-    private static string StartMenuShortcut => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Programs), "Fenvaza.lnk");
+    private static string StartMenuShortcut => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Fenvaza.lnk");
     // O atalho no Ambiente de trabalho.
-    private static string DesktopShortcut => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory), "Fenvaza.lnk");
+    private static string DesktopShortcut => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Fenvaza.lnk");
 
     /// <summary>A linha de desinstalação em silêncio, com o executável entre aspas.</summary>
     public static string QuietUninstallString(string exe) => "\"" + exe + "\" --uninstall --silent";
@@ -138,7 +138,7 @@ public static class Installer
     /// A instalação, com o código de saída (0 = feita) e a mensagem para quem a pediu.
     /// Testa, por esta ordem, a conta, o WebView2 e a versão antes de instalar.
     /// </summary>
-    public static int InstallCode(Func<bool> isSystem, Func<string?> webViewVersion, Action install, System.Version? installed, System.Version current, bool isInstalledCopy, out string? message)
+    public static int InstallCode(Func<bool> isSystem, Func<string?> webViewVersion, Action install, Version? installed, Version current, bool isInstalledCopy, out string? message)
     {
         message = null;
         if (isSystem())
@@ -239,7 +239,7 @@ public static class Installer
     }
 
     /// <summary>Recusa pôr uma versão por cima de outra mais nova.</summary>
-    public static void CheckNotOlder(System.Version? installed, System.Version current)
+    public static void CheckNotOlder(Version? installed, Version current)
     {
         if (installed is not null && current < installed)
         {
@@ -328,12 +328,12 @@ public static class Installer
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Fenvaza", throwOnMissingSubKey: false);
         }
 
-        var userFolderDone = TryDeleteContents(UserFolderToRemove) & TryDeleteContents(InstallFolder, keep: CurrentExe);
+        var foldersDone = TryDeleteContents(UserFolderToRemove) & TryDeleteContents(InstallFolder, keep: CurrentExe);
         CleanLeftovers(Path.GetTempPath(), UserFolderToRemove, keepLoaderVersion: null,
-            System.DateTime.UtcNow, System.TimeSpan.Zero);
+            DateTime.UtcNow, TimeSpan.Zero);
 
-        System.Diagnostics.Process.Start(DeleteFoldersCommand(System.Environment.SystemDirectory, InstallFolder, UserFolderToRemove));
-        return userFolderDone;
+        Process.Start(DeleteFoldersCommand(Environment.SystemDirectory, InstallFolder, UserFolderToRemove));
+        return foldersDone;
     }
 
     /// <summary>
@@ -393,15 +393,15 @@ public static class Installer
     /// pasta temporária com pelo menos <paramref name="olderThan"/> de idade, e as pastas em
     /// <c>bin</c> da pasta de utilizador, exceto a de <paramref name="keepLoaderVersion"/>.
     /// </summary>
-    internal static void CleanLeftovers(string tempFolder, string userFolder, string? keepLoaderVersion, System.DateTime nowUtc, System.TimeSpan olderThan)
+    internal static void CleanLeftovers(string tempFolder, string userFolder, string? keepLoaderVersion, DateTime nowUtc, TimeSpan olderThan)
     {
         try
         {
-            foreach (var caution in Directory.GetFiles(tempFolder, "fenvaza-registos-*.json"))
+            foreach (var file in Directory.GetFiles(tempFolder, "fenvaza-registos-*.json"))
             {
-                if (nowUtc - File.GetLastWriteTimeUtc(caution) >= olderThan)
+                if (nowUtc - File.GetLastWriteTimeUtc(file) >= olderThan)
                 {
-                    File.Delete(caution);
+                    File.Delete(file);
                 }
             }
         }
@@ -416,7 +416,7 @@ public static class Installer
             }
             foreach (var bin in Directory.GetDirectories(binFolder))
             {
-                if (keepLoaderVersion is null || !string.Equals(Path.GetFileName(bin), keepLoaderVersion, System.StringComparison.Ordinal))
+                if (keepLoaderVersion is null || !string.Equals(Path.GetFileName(bin), keepLoaderVersion, StringComparison.Ordinal))
                 {
                     Directory.Delete(bin, true);
                 }
@@ -521,8 +521,8 @@ public static class Installer
     private static void CreateShortcut(string path)
     {
         // O .lnk cria-se pelo objeto COM WScript.Shell, em late binding.
-        object shell = System.Activator.CreateInstance(System.Type.GetTypeFromProgID("WScript.Shell")
-                       ?? throw new System.InvalidOperationException(Texts.ShortcutsFailed));
+        object shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")
+                       ?? throw new InvalidOperationException(Texts.ShortcutsFailed));
         dynamic link = ((dynamic)shell).CreateShortcut(path);
         link.TargetPath = InstalledExe;
         link.WorkingDirectory = InstallFolder;
@@ -539,15 +539,15 @@ public static class Installer
         }
         try
         {
-            var type = System.Type.GetTypeFromProgID("WScript.Shell");
+            var type = Type.GetTypeFromProgID("WScript.Shell");
             if (type is null)
             {
                 return null;
             }
-            dynamic link = ((dynamic)System.Activator.CreateInstance(type)!).CreateShortcut(path);
+            dynamic link = ((dynamic)Activator.CreateInstance(type)!).CreateShortcut(path);
             return (string)link.TargetPath;
         }
-        catch (Exception e) when (e is COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or System.InvalidCastException)
+        catch (Exception e) when (e is COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or InvalidCastException)
         {
             return null;
         }
