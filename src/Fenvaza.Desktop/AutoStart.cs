@@ -11,7 +11,7 @@ public static class AutoStart
     public const string ValueName = "Fenvaza";
 
     /// <summary>A marca pela qual uma abertura feita pelo arranque se distingue de uma feita à mão.</summary>
-    public const string TrayArgument = "--tray";
+    public const string TrayArgument = CliOptions.Tray;
 
     /// <remarks>
     /// A chave usada nos testes. Fica fora do Run real porque os testes também escrevem nele: uma
@@ -32,7 +32,7 @@ public static class AutoStart
     public static string Exe => File.Exists(Installer.InstalledExe) ? Installer.InstalledExe : Installer.CurrentExe;
 
     /// <summary>Entre aspas, porque a pasta de instalação é a do utilizador e pode ter espaços: sem aspas o Windows corria uma pasta chamada "Users".</summary>
-    public static string Command(string exe) => $"\"{exe}\" --tray";
+    public static string Command(string exe) => $"\"{exe}\" {TrayArgument}";
 
     /// <summary>Um valor vazio conta como desligado.</summary>
     public static bool IsEnabled(string keyPath)

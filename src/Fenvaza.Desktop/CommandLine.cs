@@ -19,7 +19,7 @@ public static class CommandLine
     private const long MaxRecordsBytes = 64L * 1024 * 1024;
 
     /// <summary>Os argumentos pedem uma impressão (<c>--print</c>)?</summary>
-    public static bool IsJob(IEnumerable<string> args) => CliOptions.Has(args, "--print");
+    public static bool IsJob(IEnumerable<string> args) => CliOptions.Has(args, CliOptions.Print);
 
     /// <summary>Analisa os argumentos: documento, registos, cópias, PDF, impressora, resultado e as bandeiras.</summary>
     public static JobArguments Parse(IReadOnlyList<string> args)
@@ -38,46 +38,46 @@ public static class CommandLine
             if (values.ContainsKey(canonical)) { return Fail(Texts.JobRepeatedOption(arg)); }
             values[canonical] = args[++i];
         }
-        if (!values.TryGetValue("--print", out var print)) { return Fail(Texts.JobMissingValue("--print")); }
-        foreach (var key in new[] { "--print", "--records", "--pdf", "--result" })
+        if (!values.TryGetValue(CliOptions.Print, out var print)) { return Fail(Texts.JobMissingValue(CliOptions.Print)); }
+        foreach (var key in new[] { CliOptions.Print, CliOptions.Records, CliOptions.Pdf, CliOptions.Result })
         {
             if (values.TryGetValue(key, out var path) && !IsValidPath(path)) { return Fail(Texts.JobPathInvalid(key, path)); }
         }
         print = Full(print);
-        var silent = flags.Contains("--silent");
-        var resume = flags.Contains("--resume");
-        values.TryGetValue("--result", out var resultText);
+        var silent = flags.Contains(CliOptions.Silent);
+        var resume = flags.Contains(CliOptions.Resume);
+        values.TryGetValue(CliOptions.Result, out var resultText);
         if (DocumentBatches.IsBatch(print))
         {
-            foreach (var option in new[] { "--records", "--copies", "--quantity", "--pdf" })
+            foreach (var option in new[] { CliOptions.Records, CliOptions.Copies, CliOptions.Quantity, CliOptions.Pdf })
             {
                 if (values.ContainsKey(option)) { return Fail(Texts.JobBatchOption(option)); }
             }
-            values.TryGetValue("--printer", out var batchPrinter);
+            values.TryGetValue(CliOptions.Printer, out var batchPrinter);
             return new JobArguments(new PrintJob(print, null, string.IsNullOrWhiteSpace(batchPrinter)
                 ? null : batchPrinter.Trim(), 1, 1, null, resultText == null ? null : Full(resultText), silent, resume, null), null);
         }
         if (resume) { return Fail(Texts.JobResumeNotBatch); }
         if (!RecentFiles.IsDocument(print) || IsImport(print)) { return Fail(Texts.JobNotDocument(Path.GetFileName(print))); }
         string? records = null;
-        if (values.TryGetValue("--records", out var recordsText))
+        if (values.TryGetValue(CliOptions.Records, out var recordsText))
         {
             records = Full(recordsText);
             if (RecordsKind(records) == null) { return Fail(Texts.JobRecordsKind(Path.GetFileName(records))); }
         }
         var copies = 1;
-        if (values.TryGetValue("--copies", out var copiesText) && !TryCount(copiesText, out copies))
+        if (values.TryGetValue(CliOptions.Copies, out var copiesText) && !TryCount(copiesText, out copies))
         {
-            return Fail(Texts.JobCount("--copies", MaxCopies));
+            return Fail(Texts.JobCount(CliOptions.Copies, MaxCopies));
         }
         var quantity = 1;
-        if (values.TryGetValue("--quantity", out var quantityText) && !TryCount(quantityText, out quantity))
+        if (values.TryGetValue(CliOptions.Quantity, out var quantityText) && !TryCount(quantityText, out quantity))
         {
-            return Fail(Texts.JobCount("--quantity", MaxCopies));
+            return Fail(Texts.JobCount(CliOptions.Quantity, MaxCopies));
         }
         if (quantity > 1 && records != null) { return Fail(Texts.JobQuantityWithRecords); }
         string? pdf = null;
-        if (values.TryGetValue("--pdf", out var pdfText))
+        if (values.TryGetValue(CliOptions.Pdf, out var pdfText))
         {
             pdf = Full(pdfText);
             if (!pdf.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)
@@ -85,9 +85,9 @@ public static class CommandLine
             {
                 return Fail(Texts.JobPdfPath(pdfText));
             }
-            if (values.ContainsKey("--printer")) { return Fail(Texts.JobPdfAndPrinter); }
+            if (values.ContainsKey(CliOptions.Printer)) { return Fail(Texts.JobPdfAndPrinter); }
         }
-        values.TryGetValue("--printer", out var printer);
+        values.TryGetValue(CliOptions.Printer, out var printer);
         var result = resultText == null ? null : Full(resultText);
         return new JobArguments(new PrintJob(print, records, string.IsNullOrWhiteSpace(printer)
             ? null : printer.Trim(), copies, quantity, pdf, result, silent, false, null), null);

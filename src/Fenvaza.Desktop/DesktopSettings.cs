@@ -38,7 +38,7 @@ public static class DesktopSettings {
   /// relativo ao diretório de onde o programa foi chamado.</summary>
   public static string? DataFolderFromArgs(IList<string> args) {
     int i = -1;
-    for (int k = 0; k < args.Count; k++) if (CliOptions.Is(args[k], "--data-dir")) i = k;
+    for (int k = 0; k < args.Count; k++) if (CliOptions.Is(args[k], CliOptions.DataDir)) i = k;
     if (i < 0 || i + 1 >= args.Count) return null;
     string value = args[i + 1];
     if (value.Length == 0 || !Path.IsPathRooted(value)
@@ -58,7 +58,7 @@ public static class DesktopSettings {
   /// pasta de dados, o <c>fenvaza-desktop.json</c> ao lado do app e o embutido; repetidos e invalidos saem.</summary>
   public static List<Uri> Candidates(string[] args) {
     var servers = new List<string>();
-    int i = Array.FindIndex(args, a => CliOptions.Is(a, "--migration-server"));
+    int i = Array.FindIndex(args, a => CliOptions.Is(a, CliOptions.MigrationServer));
     if (i >= 0 && i + 1 < args.Length) servers.Add(args[i + 1]);
     servers.AddRange(ReadServers(ReadFile(UserFile)));
     servers.AddRange(ReadServers(ReadFile(Path.Combine(AppContext.BaseDirectory!, "fenvaza-desktop.json"))));
@@ -81,7 +81,7 @@ public static class DesktopSettings {
   /// null se nao informada.</summary>
   public static string? UpdateFolderFromArgs(IList<string> args) {
     int i = -1;
-    for (int k = 0; k < args.Count; k++) if (CliOptions.Is(args[k], "--updates-folder")) i = k;
+    for (int k = 0; k < args.Count; k++) if (CliOptions.Is(args[k], CliOptions.UpdatesFolder)) i = k;
     return i < 0 || i + 1 >= args.Count || string.IsNullOrWhiteSpace(args[i + 1]) ? null
         : StartupFolder.Resolve(args[i + 1]);
   }

@@ -18,7 +18,7 @@ public static class DevEditor {
   public static Uri? FromArgs(IList<string> args) {
     if (Policy.DevModeDisabled) return null;
     int i = -1;
-    for (int k = 0; k < args.Count; k++) if (CliOptions.Is(args[k], "--editor-url")) i = k;
+    for (int k = 0; k < args.Count; k++) if (CliOptions.Is(args[k], CliOptions.EditorUrl)) i = k;
     if (i < 0) return null;
     if (i + 1 >= args.Count) throw new ArgumentException(Texts.DevEditorMissing);
     string value = args[i + 1];
@@ -30,7 +30,7 @@ public static class DevEditor {
 
   /// <summary>Modo de desenvolvimento: <c>--dev</c> ou <c>--editor-url</c>, salvo se a politica o desligar.</summary>
   public static bool IsDevelopment(IEnumerable<string> args)
-      => !Policy.DevModeDisabled && (CliOptions.Has(args, "--dev") || CliOptions.Has(args, "--editor-url"));
+      => !Policy.DevModeDisabled && (CliOptions.Has(args, CliOptions.Dev) || CliOptions.Has(args, CliOptions.EditorUrl));
 
   /// <summary>Só o site local (<c>fenvaza.local</c>) e sem traversal; <c>null</c> fora dali.
   /// <c>https://fenvaza.local/index.html</c> → o mesmo caminho na base do editor. Fica separado do handler do

@@ -214,15 +214,15 @@ public sealed class SingleInstance : IDisposable
 
     /// <summary>Texto enviado ao processo inicial: opções de operador primeiro, documentos a seguir.</summary>
     public static string RequestText(IEnumerable<string> files, bool operatorMode) =>
-        string.Join("\n", (operatorMode ? new[] { "--operator" } : []).Concat(files));
+        string.Join("\n", (operatorMode ? new[] { CliOptions.Operator } : []).Concat(files));
 
     /// <summary>Recebe o pedido enviado por outro processo do utilizador, com o limite de ficheiros.</summary>
     public static (List<string> Files, bool Operator) ParseRequest(string text)
     {
         var lines = text.Split(['\n'], StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).ToList();
-        var operatorMode = lines.Any(l => CliOptions.Is(l, "--operator"));
+        var operatorMode = lines.Any(l => CliOptions.Is(l, CliOptions.Operator));
         return (FilesFromArgs(lines
-            .Where(l => !CliOptions.Is(l, "--operator"))
+            .Where(l => !CliOptions.Is(l, CliOptions.Operator))
             .Take(MaxFiles).ToList()), operatorMode);
     }
 
@@ -388,24 +388,24 @@ public sealed class SingleInstance : IDisposable
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
         { return (null, new WatchResult(2, Texts.DataMissing)); }
         var document = Json.GetString(fields, "documento") ?? "";
-        var args = new List<string> { "--print", document };
+        var args = new List<string> { CliOptions.Print, document };
         var records = Json.GetString(fields, "registos");
-        if (records != null) args.AddRange(["--records", records]);
+        if (records != null) args.AddRange([CliOptions.Records, records]);
         var printer = Json.GetString(fields, "impressora");
-        if (printer != null) args.AddRange(["--printer", printer]);
+        if (printer != null) args.AddRange([CliOptions.Printer, printer]);
         // Um lote manda cada ficha com as suas cópias: o envio não repete a que vem cruzada com o registo.
         if (!DocumentBatches.IsBatch(document))
         {
-            args.AddRange(["--copies", Raw(fields, "copias") ?? "1"]);
-            args.AddRange(["--quantity", Raw(fields, "quantidade") ?? "1"]);
+            args.AddRange([CliOptions.Copies, Raw(fields, "copias") ?? "1"]);
+            args.AddRange([CliOptions.Quantity, Raw(fields, "quantidade") ?? "1"]);
         }
-        if (Json.GetBool(fields, "silencioso")) args.Add("--silent");
-        if (Json.GetBool(fields, "continuar")) args.Add("--resume");
-        if (Json.GetString(fields, "pdf") is { } pdf) args.AddRange(["--pdf", pdf]);
+        if (Json.GetBool(fields, "silencioso")) args.Add(CliOptions.Silent);
+        if (Json.GetBool(fields, "continuar")) args.Add(CliOptions.Resume);
+        if (Json.GetString(fields, "pdf") is { } pdf) args.AddRange([CliOptions.Pdf, pdf]);
         // Só se aceitam caminhos válidos e absolutos: o outro processo pode ter outra pasta actual.
         for (var i = 1; i < args.Count; i++)
         {
-            if (args[i - 1] is "--print" or "--records" or "--pdf")
+            if (args[i - 1] is CliOptions.Print or CliOptions.Records or CliOptions.Pdf)
             {
                 if (!CommandLine.IsValidPath(args[i]))
                     return (null, new WatchResult(2, Texts.JobPathInvalid(args[i - 1], args[i])));

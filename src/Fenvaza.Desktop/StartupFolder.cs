@@ -18,7 +18,7 @@ public static class StartupFolder
     /// </summary>
     static readonly HashSet<string> PathOptions = new()
     {
-        "--print", "--records", "--pdf", "--result", "--updates-folder",
+        CliOptions.Print, CliOptions.Records, CliOptions.Pdf, CliOptions.Result, CliOptions.UpdatesFolder,
     };
 
     public static string[] Pin(string[] args)
