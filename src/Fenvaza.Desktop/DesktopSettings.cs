@@ -52,7 +52,7 @@ public static class DesktopSettings {
   }
 
   /// <summary>O <c>desktop.json</c> da pasta de dados.</summary>
-  static string UserFile => Path.Combine(DesktopSettings.UserFolder, "desktop.json");
+  static string UserFile => Path.Combine(UserFolder, "desktop.json");
 
   /// <summary>Candidatos a servidor, nesta ordem: o <c>--migration-server</c>, o <c>desktop.json</c> da
   /// pasta de dados, o <c>fenvaza-desktop.json</c> ao lado do app e o embutido; repetidos e invalidos saem.</summary>

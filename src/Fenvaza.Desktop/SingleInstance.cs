@@ -262,7 +262,7 @@ public sealed class SingleInstance : IDisposable
                     first = false;
                     await server.WaitForConnectionAsync(token).ConfigureAwait(false);
                     failures = 0;
-                    using var buffer = new System.IO.MemoryStream();
+                    using var buffer = new MemoryStream();
                     var chunk = new byte[4096];
                     int read;
                     while ((read = await server.ReadAsync(chunk, 0, chunk.Length, token).ConfigureAwait(false)) > 0)
@@ -493,7 +493,7 @@ public sealed class SingleInstance : IDisposable
     }
 
     /// <summary>Escreve a mensagem com o comprimento à frente; acima do limite falha com IOException.</summary>
-    static void WriteMessage(System.IO.Stream stream, string text)
+    static void WriteMessage(Stream stream, string text)
     {
         var bytes = System.Text.Encoding.UTF8.GetBytes(text);
         if (bytes.Length > MaxMessageBytes) throw new IOException();
@@ -503,7 +503,7 @@ public sealed class SingleInstance : IDisposable
     }
 
     /// <summary>Lê uma mensagem completa, até ao limite de bytes: um comprimento inválido ou uma ligação cortada devolve null.</summary>
-    static string? ReadMessage(System.IO.Stream stream)
+    static string? ReadMessage(Stream stream)
     {
         var header = ReadExactly(stream, 4);
         if (header == null) return null;
@@ -514,7 +514,7 @@ public sealed class SingleInstance : IDisposable
     }
 
     /// <summary>Lê exactamente o número pedido de bytes, ou null quando a ligação fecha antes.</summary>
-    static byte[]? ReadExactly(System.IO.Stream stream, int count)
+    static byte[]? ReadExactly(Stream stream, int count)
     {
         var data = new byte[count];
         var read = 0;
