@@ -21,7 +21,7 @@ public static class AutoStart
     public const string TestRunKey = @"Software\Fenvaza-teste\Run";
 
     /// <summary>
-    /// Nos testes escreve na chave de teste e nunca na chave de arranque do Windows: uma
+    /// Com <c>--data-dir</c> (como nos testes) escreve na chave de teste e nunca na chave de arranque do Windows: uma
     /// verificação que activava a opção ficava a arrancar um Fenvaza apagado no arranque seguinte, e nada
     /// limpava porque os testes nunca desligavam o que ligavam.
     /// </summary>

@@ -19,7 +19,7 @@ public static class DesktopSettings {
   /// <summary>Muda a pasta de dados efetiva (antes de qualquer leitura) — o <c>--data-dir</c>.</summary>
   public static void UseDataFolder(string folder) => _dataFolder = folder;
 
-  /// <summary>Pasta de dados efetiva (default: <c>%LOCALAPPDATA%\Etix</c>, ou a do --data-dir).</summary>
+  /// <summary>Pasta de dados efetiva (default: <c>%LOCALAPPDATA%\Fenvaza</c>, ou a do --data-dir).</summary>
   public static string UserFolder
       => _dataFolder
       ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Fenvaza");
@@ -27,7 +27,7 @@ public static class DesktopSettings {
   /// <summary>Pasta de dados informada por <c>--data-dir</c> na linha de comando (null: o default).</summary>
   public static string? CustomDataFolder => _dataFolder;
 
-  /// <summary>Pasta de dados do default (%LOCALAPPDATA%\Etix), para quem quer confrontar.</summary>
+  /// <summary>Pasta de dados do default (%LOCALAPPDATA%\Fenvaza), para quem quer confrontar.</summary>
   public static string DefaultUserFolder
       => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Fenvaza");
 
