@@ -74,8 +74,8 @@ public partial class MainWindow : Window
         ShowInTaskbar = false;
         ShowActivated = false;
         WindowStartupLocation = WindowStartupLocation.Manual;
-        Left = -32000;
-        Top = -32000;
+        Left = TrayWindow.ParkedAt;
+        Top = TrayWindow.ParkedAt;
         Width = 800;
         Height = 600;
         Counters.JobDocuments.Add(Path.GetFullPath(_job!.Document));
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
         var status = _watcher?.Status() ?? new List<WatchStatus>();
         return new
         {
-            inbox = UserFolders.Ensure("Inbox"),
+            inbox = UserFolders.Ensure(UserFolders.Inbox),
             folders = watched.Select(f => {
                 var s = status.FirstOrDefault(x => WatchedFolders.SamePath(x.Folder, f.Folder));
                 return new { f.Folder, f.Document, f.Printer, f.OnlyInside,
@@ -238,7 +238,7 @@ public partial class MainWindow : Window
         var document = Json.GetString(message, "documento") ?? "";
         var listed = WatchedFolders.List().Any(w => WatchedFolders.SamePath(w.Folder, folder) && WatchedFolders.SamePath(w.Document, document));
         // Uma pasta da entrada está sempre autorizada; as outras foi o operador que as escolheu.
-        var known = WatchedFolders.SamePath(folder, UserFolders.Of("Inbox"));
+        var known = WatchedFolders.SamePath(folder, UserFolders.Of(UserFolders.Inbox));
         if (!listed)
         {
             if (!known && !_chosenWatchPaths.Contains(Full(folder)) || !_chosenWatchPaths.Contains(Full(document)))
@@ -269,7 +269,7 @@ public partial class MainWindow : Window
             Description = Texts.WatchChooseFolder,
             ShowNewFolderButton = true,
         };
-        var inbox = UserFolders.Ensure("Inbox");
+        var inbox = UserFolders.Ensure(UserFolders.Inbox);
         if (inbox is not null) dialog.SelectedPath = inbox;
         var chosen = dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK ? dialog.SelectedPath : null;
         if (chosen is not null) _chosenWatchPaths.Add(Full(chosen));
@@ -686,12 +686,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            const string proxy = "--proxy-server=http://127.0.0.1:9 " +
-                "--proxy-bypass-list=<-loopback> " +
-                "--webrtc-ip-handling-policy=disable_non_proxied_udp " +
-                "--force-webrtc-ip-handling-policy " +
-                "--host-resolver-rules=\"MAP * ~NOTFOUND , EXCLUDE fenvaza.local\"";
-            var options = new CoreWebView2EnvironmentOptions(additionalBrowserArguments: proxy);
+            var options = new CoreWebView2EnvironmentOptions(additionalBrowserArguments: WebViewPolicy.Arguments);
             _environment = await CoreWebView2Environment.CreateAsync(null,
                 IsJob ? JobWebViewFolders.Choose(DesktopSettings.UserFolder)
                       : Path.Combine(DesktopSettings.UserFolder, "WebView2"),
@@ -768,7 +763,7 @@ public partial class MainWindow : Window
         }
         await MigrateSessionAsync();
         await Task.Run(CheckLicense);
-        core.Navigate("https://fenvaza.local/");
+        core.Navigate(LocalSite.Origin);
 
         StartUpdates();
         StartLicenseChecks();
@@ -786,8 +781,7 @@ public partial class MainWindow : Window
         var request = e.Request;
         if (migration && request.Method == "GET" && IsMigrationPage(request.Uri))
         {
-            e.Response = Respond(200, new MemoryStream(System.Text.Encoding.UTF8.GetBytes(
-                """<!doctype html><html lang="pt-PT"><head><meta charset="utf-8"><title>Fenvaza</title></head><body></body></html>""")),
+            e.Response = Respond(200, new MemoryStream(System.Text.Encoding.UTF8.GetBytes(SessionMigration.Page)),
                 SessionMigration.PageHeaders);
             return;
         }
@@ -1171,10 +1165,10 @@ public partial class MainWindow : Window
             var view = PrintView.CoreWebView2;
             _rasterPageReady = false;
             await DrawAsync(view, request.Document, request.Options, PdfExport.DrawTimeoutFor(request.Labels), Texts.PdfPrepareTimeout);
-            var pdf = view.CallDevToolsProtocolMethodAsync("Page.printToPDF", "{\"preferCSSPageSize\":true,\"printBackground\":true}");
+            var pdf = view.CallDevToolsProtocolMethodAsync("Page.printToPDF", PdfExport.PrintToPdfParameters);
             if (await Task.WhenAny(pdf, Task.Delay(PdfExport.PdfTimeoutFor(request.Labels))) != pdf)
                 throw new InvalidOperationException(Texts.PdfTimeout);
-            return new { pdf = PdfExport.ReadResult(await pdf, 67108864L) };
+            return new { pdf = PdfExport.ReadResult(await pdf, PdfExport.MaxPdfBytes) };
         }
         finally { _printLock.Release(); }
     }
@@ -1195,12 +1189,11 @@ public partial class MainWindow : Window
                 var reuse = _rasterPageReady && _rasterPageLanguage == language;
                 _rasterPageReady = false;
                 await DrawAsync(view, request.Document, request.Options, PdfExport.DrawTimeout, Texts.RasterPrepareTimeout, !reuse);
-                var script = "(() => { const e = document.querySelector(\"[data-sheet='0']\"); if (!e) return null; const r = e.getBoundingClientRect(); return { x: r.x + window.scrollX, y: r.y + window.scrollY, width: r.width, height: r.height }; })()";
-                var parameters = RasterExport.CaptureParameters(await view.ExecuteScriptAsync(script), request);
+                var parameters = RasterExport.CaptureParameters(await view.ExecuteScriptAsync(RasterExport.RectScript), request);
                 var shot = view.CallDevToolsProtocolMethodAsync("Page.captureScreenshot", parameters);
                 if (await Task.WhenAny(shot, Task.Delay(RasterExport.CaptureTimeout)) != shot)
                     throw new InvalidOperationException(Texts.RasterTimeout);
-                var result = RasterExport.ReadResult(await shot, 67108864L);
+                var result = RasterExport.ReadResult(await shot, RasterExport.MaxPngBytes);
                 _rasterPageReady = true;
                 _rasterPageLanguage = language;
                 return new { pdf = result };
@@ -1462,7 +1455,7 @@ public partial class MainWindow : Window
     {
         var kind = DataFiles.Kind(Json.GetString(message, "kind"));
         var path = DataFiles.Choose(this, kind);
-        return new { doc = path is null ? null : DataFiles.Read(path, 67108864L) };
+        return new { doc = path is null ? null : DataFiles.Read(path, DataFiles.MaxBytes) };
     }
 
     private async Task<object> ChooseDataSourceAsync(Dictionary<string, object?> message)
@@ -1472,7 +1465,7 @@ public partial class MainWindow : Window
         if (path is null) return new { cancelled = true };
         DataSources.Remember(path);
         var culture = System.Globalization.CultureInfo.CurrentCulture;
-        var data = await Task.Run(() => DataSources.Read(path, documentPath, null, culture, 67108864L));
+        var data = await Task.Run(() => DataSources.Read(path, documentPath, null, culture, DataSources.MaxBytes));
         return new { cancelled = false, data };
     }
 
@@ -1487,16 +1480,16 @@ public partial class MainWindow : Window
         var culture = System.Globalization.CultureInfo.CurrentCulture;
         if (found is not null)
         {
-            var data = await Task.Run(() => DataSources.Read(found, documentPath, sheet, culture, 67108864L));
+            var data = await Task.Run(() => DataSources.Read(found, documentPath, sheet, culture, DataSources.MaxBytes));
             return new { cancelled = false, data };
         }
         if (!Json.GetBool(message, "procurar"))
-            throw present ? new RequestException(Texts.DataSourceMissing(name), "origemNaoEncontrada")
-                : new RequestException(Texts.DataSourceNotAuthorized(name), "origemNaoAutorizada");
+            throw present ? new RequestException(Texts.DataSourceMissing(name), DataSources.MissingCode)
+                : new RequestException(Texts.DataSourceNotAuthorized(name), DataSources.NotAuthorizedCode);
         var chosen = DataSources.Choose(this, candidates.FirstOrDefault(DataSources.IsKnown) ?? candidates.FirstOrDefault());
         if (chosen is null) return new { cancelled = true };
         DataSources.Remember(chosen);
-        var loaded = await Task.Run(() => DataSources.Read(chosen, documentPath, sheet, culture, 67108864L));
+        var loaded = await Task.Run(() => DataSources.Read(chosen, documentPath, sheet, culture, DataSources.MaxBytes));
         return new { cancelled = false, data = loaded };
     }
 
