@@ -996,10 +996,10 @@ public partial class MainWindow : Window
                 "gravarPdfTrabalho" => SaveJobPdf(message),
                 "abrirLote" => await OpenBatchAsync(),
                 "gravarLote" => SaveBatch(message),
-                "pontoLote" => await Task.Run(() => (object)new { item = BatchStops.Reply(BatchStops.Get(DocumentBatches.KnownPath(Json.GetString(message, "path")))) }),
+                "pontoLote" => await Task.Run(() => new { item = BatchStops.Reply(BatchStops.Get(DocumentBatches.KnownPath(Json.GetString(message, "path")))) }),
                 "guardarPontoLote" => await Task.Run(() => SaveBatchStop(message)),
                 "esquecerPontoLote" => await Task.Run(() => ForgetBatchStop(message)),
-                "confiarLote" => await Task.Run(() => (object)new { records = DocumentBatches.Trust(Json.GetString(message, "path")) }),
+                "confiarLote" => await Task.Run(() => new { records = DocumentBatches.Trust(Json.GetString(message, "path")) }),
                 "contadores" => await Task.Run(() => Counters.PeekReply(message)),
                 "reservarContadores" => await Task.Run(() => Counters.ReserveReply(message, DateTime.Now)),
                 "devolverContadores" => await Task.Run(() => Counters.ReturnReply(message)),
@@ -1032,7 +1032,7 @@ public partial class MainWindow : Window
                 "enviarRelatorio" => await SendErrorReportAsync(message),
                 "falhaPendente" => Crashes.Reply(Crashes.Pending(DesktopSettings.UserFolder)),
                 "falhaVista" => new { ok = Crashes.MarkSeen(DesktopSettings.UserFolder, Json.GetString(message, "falha")) },
-                "setLanguage" => await (Task<object>)SetLanguageAsync(message),
+                "setLanguage" => await SetLanguageAsync(message),
                 "gravarLinguagemImpressora" => PrinterLanguagesReply(PrinterLanguages.Save(
                     Json.GetString(message, "printer"), Json.GetString(message, "language"))),
                 "acertosImpressoras" => PrinterOffsetsReply(PrinterOffsets.List()),
@@ -1046,7 +1046,7 @@ public partial class MainWindow : Window
                 "fontes" => await Task.Run(() => WindowsFonts.Reply(WindowsFonts.List())),
                 "version" => new { version = typeof(MainWindow).Assembly.GetName().Version?.ToString(3) },
                 "ready" => TakeStartupFile(),
-                "printers" => new { printers = OperatorMode.FilterPrinters(await Task.Run(() => (IReadOnlyList<PrinterInfo>)Printers.List()))
+                "printers" => new { printers = OperatorMode.FilterPrinters(await Task.Run(() => Printers.List()))
                         .Select(p => new { p.Name, p.IsDefault, p.IsZebra, p.Language, detected = p.Detected, p.Choice, p.Dpi, p.Driver, problems = p.Problems }).ToList() },
                 "posto" => Station.Reply(),
                 "openDialog" =>
@@ -1131,7 +1131,7 @@ public partial class MainWindow : Window
             var status = await view.PrintAsync(settings);
             return status switch
             {
-                CoreWebView2PrintStatus.Succeeded => (object)new { printer },
+                CoreWebView2PrintStatus.Succeeded => new { printer },
                 CoreWebView2PrintStatus.PrinterUnavailable => throw new InvalidOperationException(Texts.PrinterUnavailable(printer)),
                 _ => throw new InvalidOperationException(Texts.PrintFailed),
             };
@@ -1424,7 +1424,7 @@ public partial class MainWindow : Window
         versao = Installer.InstalledVersion?.ToString(3),
         ativa = Installer.IsInstalledCopy,
         actual = Installer.CurrentVersion.ToString(3),
-        antiga = Installer.HasOldInstallation ? Installer.OldInstallFolder : (string?)null,
+        antiga = Installer.HasOldInstallation ? Installer.OldInstallFolder : null,
     };
 
     private static object InstallHere()
