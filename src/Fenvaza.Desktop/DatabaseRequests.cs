@@ -19,7 +19,7 @@ namespace Fenvaza.Desktop
             var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (message.TryGetValue("parametros", out object? raw) && raw is Dictionary<string, object?> map)
             {
-                foreach (var entry in map.Take(20))
+                foreach (var entry in map.Take(DatabaseSources.MaxParameters))
                 {
                     if (entry.Value is string text && entry.Key.Length is > 0 and <= 64) { result[entry.Key] = text; }
                 }
@@ -111,12 +111,12 @@ namespace Fenvaza.Desktop
 
             bool chosen = Json.GetBool(message, "escolhido");
             string command = DatabaseSources.CommandKey(location.Provider, location.Text, table, query);
-            if (!chosen && !store.IsAuthorized(command)) { throw new RequestException(Texts.DatabaseNotAuthorized, "origemNaoAutorizada"); }
+            if (!chosen && !store.IsAuthorized(command)) { throw new RequestException(Texts.DatabaseNotAuthorized, DataSources.NotAuthorizedCode); }
             DatabaseSources.Secret? secret = store.Password(DatabaseSources.ConnectionKey(location.Provider, location.Text));
             if (secret is null && DatabaseSources.NeedsPassword(location.Provider, location.Text)) { throw new RequestException(Texts.DatabaseNeedsPassword, "origemSemPalavraPasse"); }
             var parameters = Answers(message);
             List<List<string>> rows = DatabaseSources.With(location.Provider, location.Text, secret, c =>
-                DatabaseSources.Read(c, table, query, culture, 10002, 201, parameters));
+                DatabaseSources.Read(c, table, query, culture, DataSources.MaxRows, DataSources.MaxColumns, parameters));
             // Authorised only after the read succeeded.
             if (chosen) { store.Authorize(command); }
             return new

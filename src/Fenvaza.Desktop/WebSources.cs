@@ -529,7 +529,7 @@ public static class WebRequests
         /* A source the user never confirmed goes no further. */
         if (!chosen && !store.IsAuthorized(key))
         {
-            throw new RequestException(Texts.WebNotAuthorized, "origemNaoAutorizada");
+            throw new RequestException(Texts.WebNotAuthorized, DataSources.NotAuthorizedCode);
         }
 
         var address = WebSources.Address(template, DatabaseRequests.Answers(message));
