@@ -17,14 +17,14 @@ internal sealed class CellFormat {
     }
 
     public string Format(double value, int id, string? code) {
-        string? dt = code ?? BuiltIn(id);
-        if (dt is null || dt is ShortDate or ShortDateTime) {
-            return dt is not null && IsDateSerial(value)
-                ? FromSerial(value).ToString(culture.DateTimeFormat.ShortDatePattern, culture) + (dt == ShortDateTime ? " " + FromSerial(value).ToString("H:mm", culture) : "")
+        string? formatCode = code ?? BuiltIn(id);
+        if (formatCode is null || formatCode is ShortDate or ShortDateTime) {
+            return formatCode is not null && IsDateSerial(value)
+                ? FromSerial(value).ToString(culture.DateTimeFormat.ShortDatePattern, culture) + (formatCode == ShortDateTime ? " " + FromSerial(value).ToString("H:mm", culture) : "")
                 : General(value);
         }
 
-        List<string> sections = Sections(dt);
+        List<string> sections = Sections(formatCode);
 
         string section = sections[0];
         double v = value;
@@ -87,9 +87,9 @@ internal sealed class CellFormat {
 
         // Rounded to the format's second resolution, at most milliseconds.
         double precision = Math.Pow(10, Math.Min(3, secondDecimals));
-        double truncated = Math.Round(serial * 86400 * precision) / precision;
+        double seconds = Math.Round(serial * 86400 * precision) / precision;
 
-        return epoch.AddTicks((long)Math.Round(truncated * TimeSpan.TicksPerSecond));
+        return epoch.AddTicks((long)Math.Round(seconds * TimeSpan.TicksPerSecond));
     }
 
     private static string? BuiltIn(int id) => id switch {

@@ -110,15 +110,15 @@ namespace Fenvaza.Desktop
             if (table is null && query is null) { throw new InvalidOperationException(Texts.DatabaseTableInvalid("")); }
 
             bool chosen = Json.GetBool(message, "escolhido");
-            string command = DatabaseSources.CommandKey(location.Provider, location.Text, table, query);
-            if (!chosen && !store.IsAuthorized(command)) { throw new RequestException(Texts.DatabaseNotAuthorized, DataSources.NotAuthorizedCode); }
+            string commandKey = DatabaseSources.CommandKey(location.Provider, location.Text, table, query);
+            if (!chosen && !store.IsAuthorized(commandKey)) { throw new RequestException(Texts.DatabaseNotAuthorized, DataSources.NotAuthorizedCode); }
             DatabaseSources.Secret? secret = store.Password(DatabaseSources.ConnectionKey(location.Provider, location.Text));
             if (secret is null && DatabaseSources.NeedsPassword(location.Provider, location.Text)) { throw new RequestException(Texts.DatabaseNeedsPassword, "origemSemPalavraPasse"); }
             var parameters = Answers(message);
             List<List<string>> rows = DatabaseSources.With(location.Provider, location.Text, secret, c =>
                 DatabaseSources.Read(c, table, query, culture, DataSources.MaxRows, DataSources.MaxColumns, parameters));
             // Authorised only after the read succeeded.
-            if (chosen) { store.Authorize(command); }
+            if (chosen) { store.Authorize(commandKey); }
             return new
             {
                 cancelled = false,

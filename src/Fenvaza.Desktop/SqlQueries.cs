@@ -113,7 +113,7 @@ public static class SqlQueries
             if (w == "INTO" || EffectFunctions.Contains(w)) return false;
             // A statement word that opens a nested statement.
             if (StartsStatement.Contains(w) && at > 0 && t[at - 1] is { Kind: Kind.Symbol, Value: "(" } or { Kind: Kind.Symbol, Value: ";" }) return false;
-            if (dialect is SqlDialect.Generic or SqlDialect.TSql or SqlDialect.MySql && NotInTSql.Contains(w)) return false;
+            if (dialect is SqlDialect.Generic or SqlDialect.TSql or SqlDialect.MySql && RefusedStatementWords.Contains(w)) return false;
         }
         return true;
     }
@@ -296,7 +296,7 @@ public static class SqlQueries
     }
 
     /// <summary>Statement words refused anywhere in the Generic, T-SQL and MySQL dialects.</summary>
-    static readonly HashSet<string> NotInTSql = new(StringComparer.OrdinalIgnoreCase)
+    static readonly HashSet<string> RefusedStatementWords = new(StringComparer.OrdinalIgnoreCase)
     {
         "EXEC", "EXECUTE", "INSERT", "UPDATE", "DELETE", "MERGE", "DROP", "CREATE", "ALTER",
         "TRUNCATE", "GRANT", "REVOKE", "DENY", "DECLARE", "BACKUP", "RESTORE", "SHUTDOWN",
