@@ -18,7 +18,7 @@ public enum SqlDialect { Generic, TSql, MySql, Access, Postgres }
 /// </remarks>
 public static class SqlQueries
 {
-    /// <summary>A deployment's ODBC product name maps to a dialect; unknown names have one.</summary>
+    /// <summary>A deployment's ODBC product name maps to a dialect; unknown names get the generic one.</summary>
     public static SqlDialect FromProduct(string name)
     {
         var n = (name ?? "").ToLowerInvariant();

@@ -168,7 +168,7 @@ public static class WebSources
         return uri.Scheme == Uri.UriSchemeHttps || (uri.Scheme == Uri.UriSchemeHttp && IsLocalHost(uri.Host));
     }
 
-    /// <summary>The text before the authority of an address.</summary>
+    /// <summary>Where the authority of an address ends: at the first /, ? or # after "://", else at the end.</summary>
     private static int AuthorityEnd(string url)
     {
         var scheme = url.IndexOf("://", StringComparison.Ordinal);
@@ -506,7 +506,7 @@ public static class WebRequests
 
     private static Dictionary<string, string> Placeholders(string? url)
     {
-        return System.Text.RegularExpressions.Regex.Matches(url ?? "", @"\{\{\s*([^{}\s]*)\s*\}\}")
+        return Regex.Matches(url ?? "", @"\{\{\s*([^{}\s]*)\s*\}\}")
             .Cast<Match>()
             .Select(m => m.Groups[1].Value)
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -547,8 +547,7 @@ public static class WebRequests
                 continue;
             }
 
-            var reference = WebSources.HeaderKey(address, header.Name);
-            var stored = store.Password(reference);
+            var stored = store.Password(WebSources.HeaderKey(address, header.Name));
             if (stored is not null)
             {
                 offered.Add((header.Name, stored.Value));
