@@ -63,10 +63,10 @@ public static class DocumentFiles
         }
     }
 
-    /// <summary>Conhecidos realmente abertos.</summary>
+    /// <summary>Todos os conhecidos, os escondidos incluídos.</summary>
     public static List<string> KnownPaths { get { Load(); return Lists.Known(); } }
 
-    /// <summary>Todos os conhecidos, os escondidos incluídos.</summary>
+    /// <summary>Conhecidos realmente abertos.</summary>
     public static List<string> RecentPaths
     {
         get
@@ -200,16 +200,16 @@ public static class DocumentFiles
         {
             if (expectedStamp != null && !overwrite)
             {
-                var target2 = new FileInfo(target);
-                if (!target2.Exists)
+                var existing = new FileInfo(target);
+                if (!existing.Exists)
                 {
-                    if (!Directory.Exists(target2.DirectoryName))
-                        throw new DirectoryNotFoundException(target2.DirectoryName);
+                    if (!Directory.Exists(existing.DirectoryName))
+                        throw new DirectoryNotFoundException(existing.DirectoryName);
                     return new SaveResult(null, null, new FileConflict(deleted: true, null, null));
                 }
                 if (Stamp(target) != expectedStamp)
                     return new SaveResult(null, null,
-                        new FileConflict(false, target2.LastWriteTimeUtc, target2.Length));
+                        new FileConflict(false, existing.LastWriteTimeUtc, existing.Length));
             }
             WriteAtomic(target, content);
             return new SaveResult(Path.GetFullPath(target), Stamp(target), null);
@@ -233,7 +233,7 @@ public static class DocumentFiles
         };
         if (!import)
         {
-            var start = StartFolder(near, "Labels");
+            var start = StartFolder(near, UserFolders.Labels);
             if (start != null) dialog.InitialDirectory = start;
         }
         return dialog.ShowDialog(owner) == true ? dialog.FileNames : [];
@@ -289,14 +289,14 @@ public static class DocumentFiles
             OverwritePrompt = true,
             FileName = Path.GetFileName(suggestedName)
         };
-        var userFolder = UserFolders.Ensure("Labels");
+        var userFolder = UserFolders.Ensure(UserFolders.Labels);
         if (userFolder != null) dialog.InitialDirectory = userFolder;
         if (!string.IsNullOrWhiteSpace(suggestedPath))
         {
             try
             {
-                var info = Path.GetDirectoryName(Path.GetFullPath(suggestedPath));
-                if (info != null && Directory.Exists(info)) dialog.InitialDirectory = info;
+                var folder = Path.GetDirectoryName(Path.GetFullPath(suggestedPath));
+                if (folder != null && Directory.Exists(folder)) dialog.InitialDirectory = folder;
                 dialog.FileName = Path.GetFileNameWithoutExtension(suggestedPath) + ".tix";
             }
             catch (Exception error) when (error is ArgumentException or NotSupportedException or PathTooLongException) { }
@@ -318,7 +318,7 @@ public static class DocumentFiles
             OverwritePrompt = true,
             FileName = file.FileName
         };
-        var userFolder = UserFolders.Ensure("Exports");
+        var userFolder = UserFolders.Ensure(UserFolders.Exports);
         if (userFolder != null) dialog.InitialDirectory = userFolder;
         if (dialog.ShowDialog(owner) != true) return null;
         var target = ExportFiles.WithExtension(dialog.FileName, file.Kind.Extension);
