@@ -10,7 +10,7 @@ namespace Fenvaza.Desktop {
 	/// hora da escrita e «.tix».</summary>
 	public static class RecoveryFiles {
 		public const int MaxNameLength = 80;
-		public const string FolderName = "Recovered";
+		public const string FolderName = UserFolders.Recovered;
 
 		/// <summary>A pasta de recuperados.</summary>
 		public static string Folder {
@@ -79,23 +79,23 @@ namespace Fenvaza.Desktop {
 		/// <summary>O nome do ficheiro a gravar: o que se deu, sem o que o sistema de ficheiros
 		/// recusa, com a data e a hora locais.</summary>
 		public static string FileName( string? name, DateTime local, Func<string, bool> exists ) {
-			string n = ( name ?? "" ).Trim();
-			if( n.EndsWith( ".tix", StringComparison.OrdinalIgnoreCase ) ) {
-				n = n.Substring( 0, n.Length - 4 );
+			string trimmed = ( name ?? "" ).Trim();
+			if( trimmed.EndsWith( ".tix", StringComparison.OrdinalIgnoreCase ) ) {
+				trimmed = trimmed.Substring( 0, trimmed.Length - 4 );
 			}
 			var invalid = new HashSet<char>( Path.GetInvalidFileNameChars() );
-			string name2 = new string( n.Select( c => invalid.Contains( c ) ? '_' : c ).ToArray() ).Trim().TrimEnd( '.' );
-			if( name2.Length > MaxNameLength ) {
-				name2 = name2.Substring( 0, MaxNameLength ).Trim();
+			string clean = new string( trimmed.Select( c => invalid.Contains( c ) ? '_' : c ).ToArray() ).Trim().TrimEnd( '.' );
+			if( clean.Length > MaxNameLength ) {
+				clean = clean.Substring( 0, MaxNameLength ).Trim();
 			}
-			if( name2.Length == 0 ) {
-				name2 = "Fenvaza";
+			if( clean.Length == 0 ) {
+				clean = "Fenvaza";
 			}
-			string stamp = name2 + " " + local.ToString( "yyyy-MM-dd HH'h'mm", CultureInfo.InvariantCulture );
+			string stamp = clean + " " + local.ToString( "yyyy-MM-dd HH'h'mm", CultureInfo.InvariantCulture );
 			string target = stamp + ".tix";
 			// Nunca substitui um ficheiro que já exista.
-			for( int n3 = 2; exists( target ); n3++ ) {
-				target = string.Format( CultureInfo.InvariantCulture, "{0} ({1}).tix", stamp, n3 );
+			for( int copy = 2; exists( target ); copy++ ) {
+				target = string.Format( CultureInfo.InvariantCulture, "{0} ({1}).tix", stamp, copy );
 			}
 			return target;
 		}
@@ -103,7 +103,7 @@ namespace Fenvaza.Desktop {
 		/// <summary>Grava o documento na pasta de recuperados e devolve o caminho, ou lança uma
 		/// exceção com o que o utilizador lê.</summary>
 		public static string Save( string folder, string? name, string content, DateTime local ) {
-			if( Encoding.UTF8.GetByteCount( content ) > 64 * 1024 * 1024 ) {
+			if( Encoding.UTF8.GetByteCount( content ) > DocumentFiles.MaxFileBytes ) {
 				throw new InvalidOperationException( Texts.DocumentTooBig );
 			}
 			Directory.CreateDirectory( folder );
