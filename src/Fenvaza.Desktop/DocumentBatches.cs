@@ -163,32 +163,31 @@ namespace Fenvaza.Desktop
         static string? CleanPrinter(string value)
         {
             // Control characters are stripped and the result is trimmed.
-            var removed = new string((value ?? "").Where(c => !char.IsControl(c)).ToArray());
-            var cleaned = removed.Trim();
+            var cleaned = new string((value ?? "").Where(c => !char.IsControl(c)).ToArray()).Trim();
             if (cleaned.Length == 0) return null;
             if (cleaned.Length > MaxPrinterLength) throw new InvalidOperationException(Texts.DocBatchInvalid);
             return cleaned;
         }
 
-        static BatchFileRef? ReadRef(object? value, Func<string, bool> extension)
+        static BatchFileRef? ReadRef(object? value, Func<string, bool> hasExtension)
         {
             if (value is not IDictionary<string, object?> entry
                 || !entry.TryGetValue("path", out var path) || path is not string s
-                || !ValidPath(s, extension) || !Path.IsPathRooted(s)) return null;
+                || !ValidPath(s, hasExtension) || !Path.IsPathRooted(s)) return null;
             string? relative = null;
             if (entry.TryGetValue("relativePath", out var rel) && rel is string r && r.Length > 0)
             {
-                if (!ValidPath(r, extension) || Path.IsPathRooted(r)) return null;
+                if (!ValidPath(r, hasExtension) || Path.IsPathRooted(r)) return null;
                 relative = r;
             }
             return new BatchFileRef(s, relative);
         }
 
-        static bool ValidPath(string path, Func<string, bool> extension)
+        static bool ValidPath(string path, Func<string, bool> hasExtension)
         {
             var length = path.Length;
             // Non-empty, at most 2000 characters, no invalid characters and the expected extension.
-            return length > 0 && length <= 2000 && path.IndexOfAny(Path.GetInvalidPathChars()) < 0 && extension(path);
+            return length > 0 && length <= DataSources.MaxPathLength && path.IndexOfAny(Path.GetInvalidPathChars()) < 0 && hasExtension(path);
         }
 
         public static string Serialize(DocumentBatch batch, string batchPath)
@@ -200,15 +199,15 @@ namespace Fenvaza.Desktop
                 ["printOnOpen"] = batch.PrintOnOpen,
                 ["documents"] = batch.Lines.Select(l => new Dictionary<string, object?>
                 {
-                    ["document"] = Any(l.Document),
-                    ["records"] = Any(l.Records),
+                    ["document"] = Ref(l.Document),
+                    ["records"] = Ref(l.Records),
                     ["printer"] = l.Printer,
                     ["copies"] = l.Copies,
                     ["quantity"] = l.Quantity,
                 }).ToList(),
             });
 
-            Dictionary<string, object?>? Any(BatchFileRef? f) => f == null ? null : new Dictionary<string, object?>
+            Dictionary<string, object?>? Ref(BatchFileRef? f) => f == null ? null : new Dictionary<string, object?>
             {
                 ["path"] = f.Path,
                 ["relativePath"] = (!ExternalPaths.IsNetworkOrDevice(f.Path) || IsAllowed(f.Path)) && File.Exists(f.Path)
@@ -457,7 +456,7 @@ namespace Fenvaza.Desktop
                 Multiselect = false,
                 CheckFileExists = true,
             };
-            Near(dialog, null, "Batches");
+            Near(dialog, null, UserFolders.Batches);
             var chosen = owner != null ? dialog.ShowDialog(owner) : dialog.ShowDialog();
             return chosen == true && IsBatch(dialog.FileName) ? dialog.FileName : null;
         }
@@ -473,7 +472,7 @@ namespace Fenvaza.Desktop
                 OverwritePrompt = true,
                 FileName = Texts.DocBatchDefaultName + Extension,
             };
-            Near(dialog, near, "Batches");
+            Near(dialog, near, UserFolders.Batches);
             if (!IsBatch(dialog.FileName)) dialog.FileName = Path.GetFileNameWithoutExtension(dialog.FileName) + Extension;
             var chosen = owner != null ? dialog.ShowDialog(owner) : dialog.ShowDialog();
             return chosen == true ? Full(IsBatch(dialog.FileName) ? dialog.FileName : dialog.FileName + Extension) : null;
@@ -488,7 +487,7 @@ namespace Fenvaza.Desktop
                 Multiselect = true,
                 CheckFileExists = true,
             };
-            Near(dialog, near, "Labels");
+            Near(dialog, near, UserFolders.Labels);
             var chosen = owner != null ? dialog.ShowDialog(owner) : dialog.ShowDialog();
             if (chosen != true) return new List<string>();
             var list = dialog.FileNames.Where(IsTix).Take(MaxLines).Select(Full).ToList();
@@ -532,7 +531,7 @@ namespace Fenvaza.Desktop
                 throw new RequestException(Texts.DocBatchFileMissing(name), MissingCode);
             try
             {
-                return isDocument ? (object)DocumentFiles.ReadInfo(full) : CommandLine.ReadRecords(full);
+                return isDocument ? DocumentFiles.ReadInfo(full) : CommandLine.ReadRecords(full);
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
