@@ -26,18 +26,18 @@ public static class BatchNotice
     /// <summary>Mostra o balão e espera que desapareça ou que lhe toquem.</summary>
     public static Task Show(string title, string summary, string? reportPath, bool ok)
     {
-        var whole = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         NotifyIcon icon;
         try
         {
             icon = new NotifyIcon { Icon = MainWindow.TrayIcon(), Text = "Fenvaza", Visible = true };
         }
-        catch (Exception refused) when (refused is InvalidOperationException or IOException or Win32Exception)
+        catch (Exception error) when (error is InvalidOperationException or IOException or Win32Exception)
         {
-            Log.Error("lotes", "Não foi possível mostrar a notificação do lote: " + refused.Message);
-            whole.TrySetResult(false);
-            return whole.Task;
+            Log.Error("lotes", "Não foi possível mostrar a notificação do lote: " + error.Message);
+            done.TrySetResult(false);
+            return done.Task;
         }
 
         var timer = new DispatcherTimer { Interval = Linger };
@@ -50,7 +50,7 @@ public static class BatchNotice
             timer.Stop();
             icon.Visible = false;
             icon.Dispose();
-            whole.TrySetResult(true);
+            done.TrySetResult(true);
         }
 
         void open()
@@ -58,9 +58,9 @@ public static class BatchNotice
             if (reportPath != null && File.Exists(reportPath))
             {
                 try { Process.Start(new ProcessStartInfo(reportPath) { UseShellExecute = true })?.Dispose(); }
-                catch (Exception halted) when (halted is Win32Exception or IOException or InvalidOperationException)
+                catch (Exception error) when (error is Win32Exception or IOException or InvalidOperationException)
                 {
-                    Log.Error("lotes", "Não foi possível abrir o relatório do lote: " + halted.Message);
+                    Log.Error("lotes", "Não foi possível abrir o relatório do lote: " + error.Message);
                 }
             }
             end();
@@ -75,7 +75,7 @@ public static class BatchNotice
 
         // O ícone sai sozinho ao fim do tempo, mesmo que ninguém toque no balão.
         timer.Start();
-        return whole.Task;
+        return done.Task;
     }
 
     public static TimeSpan Linger { get; set; } = TimeSpan.FromSeconds(12);

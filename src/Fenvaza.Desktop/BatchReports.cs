@@ -14,7 +14,7 @@ public static class BatchReports
     /// <summary>Quantos relatórios se guardam; os mais antigos são apagados quando o limite é atingido.</summary>
     public const int MaxReports = 50;
 
-    /// <summary>Só para os testes: sem isto um lote corrido num teste, que passa por <see cref="BatchProcessor.Run"/>, criava um relatório na pasta do utilizador a sério.</summary>
+    /// <summary>Só para os testes: sem isto um lote corrido num teste, que passa por <c>MainWindow.NotifyBatch</c>, criava um relatório na pasta do utilizador a sério.</summary>
     internal static string? FolderOverride { get; set; }
 
     public static string Folder => Path.Combine(FolderOverride ?? DesktopSettings.UserFolder, "relatorios-lotes");
@@ -23,7 +23,7 @@ public static class BatchReports
     public static string FileName(string batchPath, DateTime now)
     {
         var name = batchPath[(Math.Max(batchPath.LastIndexOf('\\'), batchPath.LastIndexOf('/')) + 1)..];
-        if (name.EndsWith(".tixbat", StringComparison.OrdinalIgnoreCase)) name = name[..^".tixbat".Length];
+        if (name.EndsWith(DocumentBatches.Extension, StringComparison.OrdinalIgnoreCase)) name = name[..^DocumentBatches.Extension.Length];
 
         // Letras, números, espaço, hífen e sublinhado: o resto no nome do lote (pontos, barras, dois pontos)
         // corta ou inventa pastas no caminho. Um nome sem nada aproveitável usa o predefinido.
@@ -57,9 +57,9 @@ public static class BatchReports
 
             return path;
         }
-        catch (Exception ignored) when (ignored is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
-            Log.Error("lotes", "Não foi possível gravar o relatório do lote: " + ignored.Message);
+            Log.Error("lotes", "Não foi possível gravar o relatório do lote: " + error.Message);
             return null;
         }
     }

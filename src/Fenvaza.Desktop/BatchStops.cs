@@ -41,7 +41,7 @@ namespace Fenvaza.Desktop
         {
             try
             {
-                if (!File.Exists(path) || new FileInfo(path).Length > 2L * 1024 * 1024) return null;
+                if (!File.Exists(path) || new FileInfo(path).Length > DocumentBatches.MaxFileBytes) return null;
                 return DocumentBatches.Parse(File.ReadAllText(path, Encoding.UTF8));
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidOperationException)
