@@ -315,8 +315,8 @@ public static class PdfExport
         foreach (object? pageValue in pages)
         {
             if (pageValue is not IDictionary<string, object?> page
-                || !page.TryGetValue("elements", out object? valuesValue)
-                || valuesValue is not IList elements)
+                || !page.TryGetValue("elements", out object? elementsValue)
+                || elementsValue is not IList elements)
             {
                 continue;
             }

@@ -43,8 +43,8 @@ namespace Fenvaza.Desktop
     public static RasterRequest Parse(Dictionary<string, object> message)
     {
       var parts = PdfExport.ReadDocument(message);
-      var document = parts.Item1;
-      var sheets = parts.Item2;
+      var document = parts.Document;
+      var sheets = parts.Pages;
       var dpi = PdfExport.Number(message.TryGetValue("dpi", out var dpiV) ? dpiV : null);
       if (dpi is not (203 or 300 or 600))
         throw new InvalidOperationException(Texts.DpiInvalid);
@@ -57,7 +57,7 @@ namespace Fenvaza.Desktop
       var pageIndex = (int)pageNumber.Value;
 
       var hide = HideIds(message);
-      var sheet = (System.Collections.Generic.IDictionary<string, object>)sheets[pageIndex];
+      var sheet = (IDictionary<string, object>)sheets[pageIndex];
       var turned = sheet.TryGetValue("turn", out var turn) && turn is "left" or "right";
       var widthMm = PdfExport.Number(sheet[turned ? "heightMm" : "widthMm"]);
       var heightMm = PdfExport.Number(sheet[turned ? "widthMm" : "heightMm"]);
@@ -86,7 +86,7 @@ namespace Fenvaza.Desktop
     {
       if (!message.TryGetValue("hideIds", out var raw) || raw == null)
         return new List<string>();
-      if (!(raw is System.Collections.IList list) || list.Count > 10000 ||
+      if (!(raw is System.Collections.IList list) || list.Count > PdfExport.MaxElements ||
           !list.Cast<object>().All(id => id is string s && s.Length > 0 && s.Length <= MaxIdLength))
         throw new InvalidOperationException(Texts.HideIdsInvalid);
       return list.Cast<string>().ToList();
@@ -120,10 +120,8 @@ namespace Fenvaza.Desktop
       if (left < 0 || top < 0 || pixelWidth <= 0 || pixelHeight <= 0 ||
           left + pixelWidth > request.ViewportWidth || top + pixelHeight > request.ViewportHeight)
         throw NotDrawn();
-      var width = pixelWidth;
-      var height = pixelHeight;
       return "{\"format\":\"png\"," +
-             $"\"clip\":{{\"x\":{left},\"y\":{top},\"width\":{width},\"height\":{height},\"scale\":1}}," +
+             $"\"clip\":{{\"x\":{left},\"y\":{top},\"width\":{pixelWidth},\"height\":{pixelHeight},\"scale\":1}}," +
              "\"captureBeyondViewport\":false}";
     }
 
