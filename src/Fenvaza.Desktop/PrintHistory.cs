@@ -8,9 +8,9 @@ namespace Fenvaza.Desktop
 {
   /// <summary>
   /// Print history (module "History"): the last N days of
-  /// print jobs (setting `history_days`).
+  /// print jobs (setting <c>historicoDias</c>).
   /// Each entry lands under
-  /// <c>%LOCALAPPDATA%\Etix\impressoes</c>; one folder per day
+  /// <c>%LOCALAPPDATA%\Fenvaza\impressoes</c>; one folder per day
   /// holding an index (<c>indice.jsonl</c>, one JSON summary per line) and,
   /// when the job is kept, one file per entry with the whole job, capped at
   /// <see cref="MaxEntryBytes"/>. No network.
@@ -35,8 +35,8 @@ namespace Fenvaza.Desktop
 
     static readonly object Sync = new object();
 
-    /// <summary>Saves an entry (message "gravar"): a new id (sortable). Throws
-    /// InvalidOperationException if <c>summary</c> is missing.</summary>
+    /// <summary>Saves an entry (message "gravarHistorico"): a new id (sortable). Throws
+    /// InvalidOperationException if <c>resumo</c> is missing.</summary>
     public static string Save(Dictionary<string, object> entry, DateTime nowUtc, string user)
     {
       if (!entry.TryGetValue("resumo", out var summaryObj) ||
@@ -51,7 +51,7 @@ namespace Fenvaza.Desktop
       // The job is serialized once: it feeds both the size check and the file.
       entry.TryGetValue("trabalho", out var jobObj);
       var job = jobObj == null || DesktopSettings.HistorySummaryOnly ? null : Json.Serialize(jobObj);
-      var reimprimir = job != null && System.Text.Encoding.UTF8.GetByteCount(job) <= MaxEntryBytes;
+      var canReprint = job != null && System.Text.Encoding.UTF8.GetByteCount(job) <= MaxEntryBytes;
 
       var doc = new Dictionary<string, object>
       {
@@ -65,8 +65,8 @@ namespace Fenvaza.Desktop
         ["copias"] = Count(summary, "copias"),
         ["resultado"] = Text(summary, "resultado", 20) is "ok" or "cancelada" or "falhou"
           ? Text(summary, "resultado", 20) : "ok",
-        ["mensagem"] = Text(summary, "mensagem", MaxList),
-        ["reimprimir"] = reimprimir,
+        ["mensagem"] = Text(summary, "mensagem", 1000),
+        ["reimprimir"] = canReprint,
         ["lote"] = Text(summary, "lote", 300),
       };
       lock (Sync)
@@ -74,7 +74,7 @@ namespace Fenvaza.Desktop
         try
         {
           Directory.CreateDirectory(day);
-          if (reimprimir)
+          if (canReprint)
             File.WriteAllText(Path.Combine(day, id + ".json"), job, new System.Text.UTF8Encoding(false));
           File.AppendAllText(Path.Combine(day, IndexName), Json.Serialize(doc) + "\n",
             new System.Text.UTF8Encoding(false));
@@ -268,20 +268,20 @@ namespace Fenvaza.Desktop
     static int Count(IDictionary<string, object> o, string key) =>
       o.TryGetValue(key, out var v) && v is int i && i >= 0 ? i : 0;
 
-    /// <summary>"gravar": entry in the local history.</summary>
+    /// <summary>"gravarHistorico": entry in the local history.</summary>
     public static object SaveReply(Dictionary<string, object> message) =>
       new { id = Save(message, DateTime.UtcNow, Environment.UserName) };
 
-    /// <summary>"listar": the day's summaries for the history list.</summary>
+    /// <summary>"historico": the day's summaries for the history list.</summary>
     public static object ListReply(Dictionary<string, object> message)
     {
-      var de = DateTime.TryParse(Json.GetString(message, "de"), CultureInfo.InvariantCulture,
+      var fromUtc = DateTime.TryParse(Json.GetString(message, "de"), CultureInfo.InvariantCulture,
         DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var d)
         ? d : DateTime.UtcNow - Keep;
-      var ate = DateTime.TryParse(Json.GetString(message, "ate"), CultureInfo.InvariantCulture,
+      var toUtc = DateTime.TryParse(Json.GetString(message, "ate"), CultureInfo.InvariantCulture,
         DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var a)
         ? a : DateTime.UtcNow;
-      var items = List(de, ate, Json.GetString(message, "texto")).Select(s => new
+      var items = List(fromUtc, toUtc, Json.GetString(message, "texto")).Select(s => new
         {
           id = s.Id, quando = s.AtUtc.ToString("o", CultureInfo.InvariantCulture), utilizador = s.User, documento = s.Document,
           caminho = s.Path, impressora = s.Printer, etiquetas = s.Labels, copias = s.Copies, resultado = s.Result,
@@ -290,7 +290,7 @@ namespace Fenvaza.Desktop
       return new { entradas = items };
     }
 
-    /// <summary>"obter": the entry (the whole job), for reprinting.</summary>
+    /// <summary>"entradaHistorico": the entry (the whole job), for reprinting.</summary>
     public static object EntryReply(Dictionary<string, object> message) =>
       new { entrada = Read(Json.GetString(message, "entrada")) ?? throw new InvalidOperationException(Texts.HistoryMissing) };
   }
