@@ -620,7 +620,7 @@ public partial class MainWindow : Window
 
     private void AnnounceBlockedUpdate()
     {
-        if (CliOptions.Has(Environment.GetCommandLineArgs(), "--update-blocked")
+        if (CliOptions.Has(Environment.GetCommandLineArgs(), CliOptions.UpdateBlocked)
             && Updates.Blocked(Updates.BlockedFile, DateTime.UtcNow) is { } version
             && Editor.CoreWebView2 is { } core)
             core.PostWebMessageAsJson(Json.Serialize(new { type = "updateBlocked",

@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Web.WebView2.Core;
 
 namespace Fenvaza.Desktop;
 
