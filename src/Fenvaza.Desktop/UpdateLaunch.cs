@@ -1,27 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Windows;
-using System.Windows.Input;
-using Microsoft.Web.WebView2.Core;
-using Application = System.Windows.Application;
-using Clipboard = System.Windows.Clipboard;
-using Cursors = System.Windows.Input.Cursors;
-using DataFormats = System.Windows.DataFormats;
-using DragDropEffects = System.Windows.DragDropEffects;
-using FontFamily = System.Windows.Media.FontFamily;
-using MessageBox = System.Windows.MessageBox;
-using MessageBoxButton = System.Windows.MessageBoxButton;
-using MessageBoxImage = System.Windows.MessageBoxImage;
-using MessageBoxResult = System.Windows.MessageBoxResult;
-using SelectionMode = System.Windows.Controls.SelectionMode;
 
 namespace Fenvaza.Desktop;
 
