@@ -113,9 +113,9 @@ namespace Fenvaza.Desktop
             "Fenvaza has been removed.");
 
         public static string UninstallIncomplete => T(
-            @"O Fenvaza foi removido, mas ficaram pastas por apagar (um Fenvaza aberto?). Feche o Fenvaza e apague %AppData%\Etix e %LocalAppData%\Etix, ou desinstale outra vez.",
-            @"O Fenvaza foi removido, mas ficaram pastas por apagar (um Fenvaza aberto?). Feche o Fenvaza e apague %AppData%\Etix e %LocalAppData%\Etix, ou desinstale novamente.",
-            @"Fenvaza was removed, but some folders were left behind (is Fenvaza open?). Close Fenvaza and delete %AppData%\Etix and %LocalAppData%\Etix, or uninstall again.");
+            @"O Fenvaza foi removido, mas ficaram pastas por apagar (um Fenvaza aberto?). Feche o Fenvaza e apague %AppData%\Fenvaza e %LocalAppData%\Fenvaza, ou desinstale outra vez.",
+            @"O Fenvaza foi removido, mas ficaram pastas por apagar (um Fenvaza aberto?). Feche o Fenvaza e apague %AppData%\Fenvaza e %LocalAppData%\Fenvaza, ou desinstale novamente.",
+            @"Fenvaza was removed, but some folders were left behind (is Fenvaza open?). Close Fenvaza and delete %AppData%\Fenvaza and %LocalAppData%\Fenvaza, or uninstall again.");
 
         public static string InstallAlreadyDone(string version) => T(
             $"A versão {version} já está instalada. Nada a fazer.",
