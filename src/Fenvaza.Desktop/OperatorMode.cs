@@ -107,8 +107,7 @@ namespace Fenvaza.Desktop
                     hash = plain;
                     migrate = true;
                 }
-                var bytes = Convert.FromBase64String(hash);
-                if (bytes.Length != HashBytes) return (null, false);
+                if (Convert.FromBase64String(hash).Length != HashBytes) return (null, false);
 
                 return (new OperatorSettings(folder, Json.GetBool(data, "sempre"), salt, hash, ReadPrinters(data)),
                     migrate);
