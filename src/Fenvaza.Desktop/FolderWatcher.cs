@@ -52,7 +52,8 @@ namespace Fenvaza.Desktop
         private readonly Dictionary<string, FileStamp> _seen = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// A file that failed, with the stamp it had then and the folder it went to, until it changes.
+        /// A file that could not be moved after its run, with the stamp it had then and the folder it
+        /// could not be moved to, until it changes.
         /// </summary>
         private sealed record Stuck(FileStamp Stamp, string? Subfolder);
         private readonly Dictionary<string, Stuck> _stuck = new(StringComparer.OrdinalIgnoreCase);
@@ -115,8 +116,8 @@ namespace Fenvaza.Desktop
         }
 
         /// <summary>
-        /// The reason files in the folder will not print: the first file that failed, the folder it
-        /// went to, and how many others failed too. Null when none did.
+        /// The reason files in the folder will not print: the first file that could not be moved, the
+        /// folder it could not be moved to, and how many others could not be moved too. Null when none did.
         /// </summary>
         private string? StuckProblem(string folder)
         {
