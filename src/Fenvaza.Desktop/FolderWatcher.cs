@@ -40,7 +40,7 @@ namespace Fenvaza.Desktop
         public static readonly TimeSpan Interval = TimeSpan.FromSeconds(2);
 
         /// <summary>Which files are candidates. Anything else in the folder is left alone.</summary>
-        private static readonly string[] Extensions = [".csv", ".txt", ".json", ".xml", ".tixbat"];
+        private static readonly string[] Extensions = [".csv", ".txt", ".json", ".xml", DocumentBatches.Extension];
 
         private readonly Func<WatchItem, CancellationToken, Task<WatchResult>> _run;
         private readonly Func<string?> _licenseProblem;
@@ -196,14 +196,13 @@ namespace Fenvaza.Desktop
             try { candidates = Directory.GetFiles(folder); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return files; }
 
-            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var present = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var file in candidates.Where(f => Extensions.Contains(Path.GetExtension(f).ToLowerInvariant())).OrderBy(File.GetLastWriteTimeUtc))
             {
-                var stamp = FileStamp.Of(file);
-                if (stamp is not { } now)
+                if (FileStamp.Of(file) is not { } now)
                     continue;
 
-                seen.Add(file);
+                present.Add(file);
                 lock (_sync)
                     if (_stuck.TryGetValue(file, out var stuck))
                     {
@@ -218,10 +217,10 @@ namespace Fenvaza.Desktop
                     files.Add(file);
             }
 
-            foreach (var gone in _seen.Keys.Where(k => !seen.Contains(k) && InFolder(k, folder)).ToList())
+            foreach (var gone in _seen.Keys.Where(k => !present.Contains(k) && InFolder(k, folder)).ToList())
                 _seen.Remove(gone);
             lock (_sync)
-                foreach (var gone in _stuck.Keys.Where(k => !seen.Contains(k) && InFolder(k, folder)).ToList())
+                foreach (var gone in _stuck.Keys.Where(k => !present.Contains(k) && InFolder(k, folder)).ToList())
                     _stuck.Remove(gone);
 
             return files;
