@@ -229,7 +229,6 @@ namespace Fenvaza.Desktop
             current = Normalize(current);
             byte[] manifest;
             string signature;
-            UpdateManifest staged;
             try
             {
                 var bytes = source.Read(ManifestName, MaxManifestBytes);
@@ -259,7 +258,7 @@ namespace Fenvaza.Desktop
                     "versão bloqueada neste computador");
             // Outro arranque pode já ter deixado a cópia pronta: volta a verificá-la e,
             // não restando dúvida, confia-se nela.
-            staged = Staged(staging, current, publicKeyXml);
+            var staged = Staged(staging, current, publicKeyXml);
             if (staged != null && staged.Version == manifestResult.Version)
                 return new UpdateResult(UpdateStatus.Ready, staged, null);
             var now = search?.NowUtc ?? DateTime.UtcNow;
@@ -459,7 +458,7 @@ namespace Fenvaza.Desktop
             string backup = OldExe(targetExe);
             if (!File.Exists(backup)) return false;
             string displaced = Path.Combine(Path.GetDirectoryName(targetExe),
-                string.Format(System.Globalization.CultureInfo.InvariantCulture, "Fenvaza.antigo-{0}.exe",
+                string.Format(CultureInfo.InvariantCulture, "Fenvaza.antigo-{0}.exe",
                     DateTime.UtcNow.Ticks));
             bool moved = false;
             try
@@ -487,8 +486,8 @@ namespace Fenvaza.Desktop
         {
             try
             {
-                File.WriteAllText(file, string.Format(System.Globalization.CultureInfo.InvariantCulture,
-                    "{0}\n{1}\n", Normalize(version), utcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture)), System.Text.Encoding.ASCII);
+                File.WriteAllText(file, string.Format(CultureInfo.InvariantCulture,
+                    "{0}\n{1}\n", Normalize(version), utcNow.ToString("o", CultureInfo.InvariantCulture)), Encoding.ASCII);
             }
             catch (Exception ex) when (IsFileProblem(ex)) { }
         }
@@ -505,8 +504,8 @@ namespace Fenvaza.Desktop
                 Version version;
                 DateTime when;
                 if (!Version.TryParse(lines[0].Trim(), out version) ||
-                    !DateTime.TryParse(lines[1].Trim(), System.Globalization.CultureInfo.InvariantCulture,
-                        System.Globalization.DateTimeStyles.RoundtripKind, out when))
+                    !DateTime.TryParse(lines[1].Trim(), CultureInfo.InvariantCulture,
+                        DateTimeStyles.RoundtripKind, out when))
                     return null;
                 var age = utcNow - when.ToUniversalTime();
                 return age >= TimeSpan.Zero && age < BlockedFor ? Normalize(version) : null;
@@ -555,7 +554,7 @@ namespace Fenvaza.Desktop
                 }
             }
             result.Add(CliOptions.AfterUpdate);
-            result.Add(pid.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            result.Add(pid.ToString(CultureInfo.InvariantCulture));
             return result;
         }
 
@@ -633,7 +632,7 @@ namespace Fenvaza.Desktop
                 var buffer = new byte[stream.Length];
                 int pos = 0, n;
                 while (pos < buffer.Length && (n = stream.Read(buffer, pos, buffer.Length - pos)) > 0) pos += n;
-                return pos == buffer.Length ? buffer : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(buffer, pos));
+                return pos == buffer.Length ? buffer : buffer.Take(pos).ToArray();
             }
         }
 
