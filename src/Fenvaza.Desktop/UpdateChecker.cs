@@ -1,11 +1,5 @@
 using System;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Windows;
-using System.Windows.Threading;
 
 namespace Fenvaza.Desktop;
 
@@ -18,7 +12,7 @@ public sealed class UpdateChecker : IDisposable
     private readonly Func<bool, UpdateResult> _check;
     private readonly Action<UpdateManifest> _ready;
     private readonly Action<UpdateResult>? _settled;
-    private readonly System.Threading.Timer _timer;
+    private readonly Timer _timer;
     private readonly object _gate = new();
 
     public UpdateChecker(Func<bool, UpdateResult> check, Action<UpdateManifest> ready, TimeSpan first, TimeSpan interval, Action<UpdateResult>? settled = null)
@@ -26,7 +20,7 @@ public sealed class UpdateChecker : IDisposable
         _settled = settled;
         _check = check;
         _ready = ready;
-        _timer = new System.Threading.Timer(_ => Run(), null, first, interval);
+        _timer = new Timer(_ => Run(), null, first, interval);
     }
 
     /// <summary>Uma de cada vez; se uma procura ainda corre, esta nem arranca.</summary>
