@@ -189,11 +189,11 @@ namespace Fenvaza.Desktop
             if (test == null) return Retire(main, staging);
             var baseline = main.Status == UpdateStatus.Ready && main.Manifest != null
                 ? main.Manifest.Version : current;
-            var trial = CheckLocations(test, baseline, publicKeyXml, staging, skip, search);
-            if (trial.Status == UpdateStatus.Ready) return trial;
+            var testResult = CheckLocations(test, baseline, publicKeyXml, staging, skip, search);
+            if (testResult.Status == UpdateStatus.Ready) return testResult;
             var result = main.Status == UpdateStatus.UpToDate || main.Status == UpdateStatus.Ready ||
-                         trial.Status != UpdateStatus.UpToDate ? main : trial;
-            return main.Status == UpdateStatus.UpToDate && trial.Status == UpdateStatus.UpToDate
+                         testResult.Status != UpdateStatus.UpToDate ? main : testResult;
+            return main.Status == UpdateStatus.UpToDate && testResult.Status == UpdateStatus.UpToDate
                 ? Retire(result, staging) : result;
         }
 

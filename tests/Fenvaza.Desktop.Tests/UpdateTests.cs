@@ -150,9 +150,9 @@ public sealed class UpdateTests : IDisposable
         Publish(Share, "0.9.0");
         Publish(Path.Combine(Share, Updates.TestFolder), "1.0.0");
 
-        var trial = Updates.CheckChannels(Share, true, Old, Key, Staging);
-        Assert.Equal(UpdateStatus.Ready, trial.Status);
-        Assert.Equal(One, trial.Manifest!.Version);
+        var testResult = Updates.CheckChannels(Share, true, Old, Key, Staging);
+        Assert.Equal(UpdateStatus.Ready, testResult.Status);
+        Assert.Equal(One, testResult.Manifest!.Version);
 
         var main = Updates.CheckChannels(Share, false, Old, Key, Staging);
         Assert.Equal(UpdateStatus.UpToDate, main.Status);
