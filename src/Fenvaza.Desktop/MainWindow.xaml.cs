@@ -694,7 +694,7 @@ public partial class MainWindow : Window
             await Editor.EnsureCoreWebView2Async(_environment);
             await PrintView.EnsureCoreWebView2Async(_environment);
         }
-        catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+        catch (WebView2RuntimeNotFoundException)
         {
             if (IsJob) { FinishJob(1, Texts.WebViewMissing); return; }
             ShowPanel(Texts.WebViewMissing);
@@ -1623,7 +1623,7 @@ public partial class MainWindow : Window
         await Task.Run(() => OperatorMode.RequirePrinter(requested, Printers.Queues));
         var printer = await Task.Run(() => Printers.Installed(requested, Printers.Names()));
         var name = Json.GetString(message, "documentName") ?? "Fenvaza";
-        var copies = Clamp(Json.GetInt(message, "copies", 1), 1, 999);
+        var copies = Clamp(Json.GetInt(message, "copies", 1), 1, PdfExport.MaxCopies);
         await Task.Run(() => { for (var i = 0; i < copies; i++) RawPrinter.Send(printer, name, data); });
         return new { printer };
     }
