@@ -238,10 +238,10 @@ public partial class MainWindow : Window
         var document = Json.GetString(message, "documento") ?? "";
         var listed = WatchedFolders.List().Any(w => WatchedFolders.SamePath(w.Folder, folder) && WatchedFolders.SamePath(w.Document, document));
         // Uma pasta da entrada está sempre autorizada; as outras foi o operador que as escolheu.
-        var known = WatchedFolders.SamePath(folder, UserFolders.Of(UserFolders.Inbox));
+        var isInbox = WatchedFolders.SamePath(folder, UserFolders.Of(UserFolders.Inbox));
         if (!listed)
         {
-            if (!known && !_chosenWatchPaths.Contains(Full(folder)) || !_chosenWatchPaths.Contains(Full(document)))
+            if (!isInbox && !_chosenWatchPaths.Contains(Full(folder)) || !_chosenWatchPaths.Contains(Full(document)))
                 throw new InvalidOperationException(Texts.WatchNotChosen);
         }
         var entry = new WatchedFolder(folder, document, Json.GetString(message, "impressora"),
@@ -1045,7 +1045,7 @@ public partial class MainWindow : Window
                     message.TryGetValue("names", out var names) ? names : null)),
                 "fontes" => await Task.Run(() => WindowsFonts.Reply(WindowsFonts.List())),
                 "version" => new { version = typeof(MainWindow).Assembly.GetName().Version?.ToString(3) },
-                "ready" => TakeStartupFile(),
+                "ready" => TakeStartupFiles(),
                 "printers" => new { printers = OperatorMode.FilterPrinters(await Task.Run(() => Printers.List()))
                         .Select(p => new { p.Name, p.IsDefault, p.IsZebra, p.Language, detected = p.Detected, p.Choice, p.Dpi, p.Driver, problems = p.Problems }).ToList() },
                 "posto" => Station.Reply(),
@@ -1537,7 +1537,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Entrega à página os ficheiros e lotes pedidos no arranque e marca o editor como pronto.
     /// </summary>
-    private object TakeStartupFile()
+    private object TakeStartupFiles()
     {
         var docs = ReadFiles(_pendingFiles.Where(f => !DocumentBatches.IsBatch(f)));
         var batches = OpenBatches(_pendingFiles);
