@@ -107,7 +107,7 @@ public sealed class SingleInstance : IDisposable
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
 
         var descriptor = security?.GetSecurityDescriptorBinaryForm();
-        var pointer = (nint)0;
+        nint pointer = 0;
         try
         {
             var attributes = new SecurityAttributes { Length = Marshal.SizeOf(typeof(SecurityAttributes)) };
@@ -119,7 +119,7 @@ public sealed class SingleInstance : IDisposable
             }
             var handle = CreateNamedPipe("\\\\.\\pipe\\" + name,
                 (direction == PipeDirection.In ? 1u : 3u) | 0x40000000 | 0x00080000,
-                8 /* rejeita clientes remotos */, (uint)(instances == -1 ? 255 : instances), 0, 0, 0, ref attributes);
+                8 /* rejeita clientes remotos */, (uint)(instances == NamedPipeServerStream.MaxAllowedServerInstances ? 255 : instances), 0, 0, 0, ref attributes);
             if (handle.IsInvalid)
             {
                 var error = Marshal.GetLastWin32Error();
@@ -330,7 +330,7 @@ public sealed class SingleInstance : IDisposable
 
     /// <summary>
     /// Sends a job to the already-open Fenvaza. Null when there is not one, or it does not answer —
-    /// the caller falls back to its local watcher.
+    /// the caller then runs the job itself, in a job window.
     /// </summary>
     public static WatchResult? SendJob(PrintJob job, int connectMs = 3000, TimeSpan? replyTimeout = null)
     {
