@@ -101,7 +101,7 @@ public static class Installer
     private static string DesktopShortcut => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Fenvaza.lnk");
 
     /// <summary>A linha de desinstalação em silêncio, com o executável entre aspas.</summary>
-    public static string QuietUninstallString(string exe) => "\"" + exe + "\" --uninstall --silent";
+    public static string QuietUninstallString(string exe) => "\"" + exe + "\" " + CliOptions.Uninstall + " " + CliOptions.Silent;
 
     /// <summary>Se corre na conta SYSTEM, onde a instalação ficaria sob uma conta que não é a do utilizador.</summary>
     public static bool IsSystemAccount()
@@ -228,7 +228,7 @@ public static class Installer
             key.SetValue("Publisher", "Contoso Software");
             key.SetValue("DisplayIcon", "\"" + InstalledExe + "\",0");
             key.SetValue("InstallLocation", InstallFolder);
-            key.SetValue("UninstallString", "\"" + InstalledExe + "\" --uninstall");
+            key.SetValue("UninstallString", "\"" + InstalledExe + "\" " + CliOptions.Uninstall);
             key.SetValue("QuietUninstallString", QuietUninstallString(InstalledExe));
             key.SetValue("NoModify", 1, RegistryValueKind.DWord);
             key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
@@ -521,9 +521,9 @@ public static class Installer
     private static void CreateShortcut(string path)
     {
         // O .lnk cria-se pelo objeto COM WScript.Shell, em late binding.
-        object shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")
-                       ?? throw new InvalidOperationException(Texts.ShortcutsFailed));
-        dynamic link = ((dynamic)shell).CreateShortcut(path);
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")
+                        ?? throw new InvalidOperationException(Texts.ShortcutsFailed));
+        dynamic link = shell.CreateShortcut(path);
         link.TargetPath = InstalledExe;
         link.WorkingDirectory = InstallFolder;
         link.IconLocation = InstalledExe + ",0";
