@@ -42,7 +42,7 @@ public static class AutoStart
             using var key = Registry.CurrentUser.OpenSubKey(keyPath);
             return key?.GetValue(ValueName) is string value && value.Trim().Length > 0;
         }
-        catch (Exception ignored) when (ignored is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+        catch (Exception failure) when (failure is System.Security.SecurityException or UnauthorizedAccessException or IOException)
         {
             return false;
         }
