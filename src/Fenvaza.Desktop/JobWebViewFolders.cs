@@ -57,7 +57,7 @@ public static class JobWebViewFolders
 
     /// <summary>A pasta própria de uma instância que não é a dona, com o número do processo.</summary>
     public static string OwnFolder(string userFolder, int pid) =>
-        Path.Combine(userFolder, "WebView2-trabalhos-" + pid.ToString(CultureInfo.InvariantCulture));
+        Path.Combine(userFolder, Shared + "-" + pid.ToString(CultureInfo.InvariantCulture));
 
     /// <summary>
     /// Apaga as pastas próprias que instâncias anteriores deixaram; as de um processo que ainda
@@ -68,7 +68,7 @@ public static class JobWebViewFolders
         string[] folders;
         try
         {
-            folders = Directory.GetDirectories(userFolder, "WebView2-trabalhos-*");
+            folders = Directory.GetDirectories(userFolder, Shared + "-*");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
