@@ -38,9 +38,9 @@ public static class DevEditor {
   public static Uri? Map(string requestUrl, Uri devBase) {
     if (!LocalSite.IsLocal(requestUrl)) return null;
     string path = requestUrl.Substring("https://fenvaza.local".Length); // validado no IsLocal: o site começa no host exato
-    int limite = path.IndexOfAny(['?', '#']);
-    string caminho = Uri.UnescapeDataString(limite < 0 ? path : path.Substring(0, limite));
-    if (caminho.Contains('\\') || caminho.Contains("//") || caminho.Split('/').Any(s => s == ".." || s == "."))
+    int end = path.IndexOfAny(['?', '#']);
+    string decoded = Uri.UnescapeDataString(end < 0 ? path : path.Substring(0, end));
+    if (decoded.Contains('\\') || decoded.Contains("//") || decoded.Split('/').Any(s => s == ".." || s == "."))
       return null;
     return new Uri(devBase, path);
   }
