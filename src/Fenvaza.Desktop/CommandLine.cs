@@ -210,8 +210,7 @@ public static class CommandLine
         try
         {
             if (!AttachConsole(AttachParentProcess)) { return; }
-            var writer = new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true };
-            using (writer)
+            using (var writer = new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true })
             {
                 writer.WriteLine();
                 writer.WriteLine(text);
