@@ -7,8 +7,8 @@ using System.Threading;
 namespace Fenvaza.Desktop
 {
     /// <summary>
-    /// The texts the desktop shows itself, one small dictionary per language
-    /// for the three languages it supports.
+    /// The texts the desktop shows itself, each written in the three languages
+    /// it supports.
     /// </summary>
     internal static class Texts
     {
@@ -36,7 +36,7 @@ namespace Fenvaza.Desktop
 
         /// <summary>
         /// Switches the language; a name that is not supported is mapped the same
-        /// way as <see cref="Map"/> does, so it ends up as English.
+        /// way as <see cref="Map"/> does, so one that is not Portuguese ends up as English.
         /// </summary>
         public static void Use(string language)
         {
@@ -531,9 +531,9 @@ namespace Fenvaza.Desktop
             "The document is too large (maximum 64 MB).");
 
         public static string SaveFolderUnavailable(string folder, string detail) => T(
-            @$"Não foi possível guardar em {folder}: a pasta não está acessível ({detail}). O documento continua aberto, com as alterações: tente outra vez ou use Guardar como.",
-            @$"Não foi possível salvar em {folder}: a pasta não está acessível ({detail}). O documento continua aberto, com as alterações: tente novamente ou use Salvar como.",
-            @$"Could not save to {folder}: the folder is not accessible ({detail}). The document is still open, with your changes: try again or use Save as.");
+            $"Não foi possível guardar em {folder}: a pasta não está acessível ({detail}). O documento continua aberto, com as alterações: tente outra vez ou use Guardar como.",
+            $"Não foi possível salvar em {folder}: a pasta não está acessível ({detail}). O documento continua aberto, com as alterações: tente novamente ou use Salvar como.",
+            $"Could not save to {folder}: the folder is not accessible ({detail}). The document is still open, with your changes: try again or use Save as.");
 
         public static string ReadOnlyFile => T(
             "O ficheiro é só de leitura. Use Guardar como.",
