@@ -98,7 +98,7 @@ public static class Crashes
                                       InvalidOperationException) { return null; }
     }
 
-    /// <summary>The reply the result page receives for a crash, or for none.</summary>
+    /// <summary>The reply the editor page receives for a crash, or for none.</summary>
     public static object Reply(Crash? crash) => new Dictionary<string, object?>
     {
         ["falha"] = crash == null ? null : new Dictionary<string, object?>
