@@ -21,7 +21,7 @@ public static class WebViewPolicy
         "--host-resolver-rules=\"" +
         "MAP * ~NOTFOUND , EXCLUDE fenvaza.local\"";
 
-    /// <summary>Only a ordinary click carrying a real web address may leave the profile; the page can neither open a file on this machine nor invent a user gesture.</summary>
+    /// <summary>Only an ordinary click carrying a real web address may leave the profile; the page can neither open a file on this machine nor invent a user gesture.</summary>
     public static bool ShouldOpenExternal(bool userInitiated, string? uri)
     {
         return userInitiated
