@@ -20,7 +20,7 @@ namespace Fenvaza.Desktop
         private static readonly object Sync = new();
         internal static string? FolderOverride { get; set; }
         private static string FilePath =>
-            System.IO.Path.Combine(FolderOverride ?? DesktopSettings.UserFolder, "lotes-interrompidos.json");
+            Path.Combine(FolderOverride ?? DesktopSettings.UserFolder, "lotes-interrompidos.json");
 
         // A stable fingerprint of what prints where, so a note still applies
         // after the file is moved or renamed but not once its content changes.
@@ -50,7 +50,7 @@ namespace Fenvaza.Desktop
 
         private static string Key(string path)
         {
-            try { return System.IO.Path.GetFullPath(path).ToUpperInvariant(); }
+            try { return Path.GetFullPath(path).ToUpperInvariant(); }
             catch (Exception e) when (e is ArgumentException || e is NotSupportedException || e is PathTooLongException) { return path.ToUpperInvariant(); }
         }
 
@@ -112,7 +112,7 @@ namespace Fenvaza.Desktop
             });
             try
             {
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
                 DocumentFiles.WriteAtomic(FilePath, new UTF8Encoding(false).GetBytes(json));
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)

@@ -34,11 +34,11 @@ namespace Fenvaza.Desktop
 
         private static bool HasExtension(string path, string[] extensions)
         {
-            if (string.IsNullOrEmpty(path) || path.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0) return false;
+            if (string.IsNullOrEmpty(path) || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0) return false;
             try
             {
-                if (!System.IO.Path.IsPathRooted(path) || path.StartsWith("\\", StringComparison.Ordinal) && !path.StartsWith("\\\\", StringComparison.Ordinal)) return false;
-                string ext = System.IO.Path.GetExtension(path);
+                if (!Path.IsPathRooted(path) || path.StartsWith("\\", StringComparison.Ordinal) && !path.StartsWith("\\\\", StringComparison.Ordinal)) return false;
+                string ext = Path.GetExtension(path);
                 return extensions.Any(e => string.Equals(e, ext, StringComparison.OrdinalIgnoreCase));
             }
             catch (ArgumentException) { return false; }
@@ -47,9 +47,9 @@ namespace Fenvaza.Desktop
         public static RecentState Check(string path)
         {
             if (File.Exists(path)) return RecentState.Ok;
-            string folder = System.IO.Path.GetDirectoryName(path);
+            string folder = Path.GetDirectoryName(path);
             if (folder != null && Directory.Exists(folder)) return RecentState.Missing;
-            string root = System.IO.Path.GetPathRoot(path);
+            string root = Path.GetPathRoot(path);
             return string.IsNullOrEmpty(root) || !Directory.Exists(root) ? RecentState.Unreachable : RecentState.Missing;
         }
 
