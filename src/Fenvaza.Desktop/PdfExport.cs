@@ -224,7 +224,7 @@ public static class PdfExport
             // its group actually makes — rounded up per group, because one
             // label does not carry over to the next.
             int onLabel = recordsPerLabel is { } per
-                ? Math.Max(1, ((groups![row].Count + per) - 1) / per)
+                ? Math.Max(1, (groups![row].Count + per - 1) / per)
                 : 1;
             pictures += asInt * onLabel;
         }
