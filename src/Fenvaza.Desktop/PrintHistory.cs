@@ -91,7 +91,7 @@ namespace Fenvaza.Desktop
 
     const string IndexName = "indice.jsonl";
 
-    /// <summary>The day's summaries matching the filters, recent first.</summary>
+    /// <summary>The summaries between the two dates that match the text, recent first.</summary>
     public static List<HistorySummary> List(DateTime fromUtc, DateTime toUtc, string text)
     {
       var result = new List<HistorySummary>();
@@ -272,7 +272,7 @@ namespace Fenvaza.Desktop
     public static object SaveReply(Dictionary<string, object> message) =>
       new { id = Save(message, DateTime.UtcNow, Environment.UserName) };
 
-    /// <summary>"historico": the day's summaries for the history list.</summary>
+    /// <summary>"historico": the summaries for the history list.</summary>
     public static object ListReply(Dictionary<string, object> message)
     {
       var fromUtc = DateTime.TryParse(Json.GetString(message, "de"), CultureInfo.InvariantCulture,

@@ -21,7 +21,7 @@ namespace Fenvaza.Desktop
   {
     /// <summary>PNG file cap: 64 MB.</summary>
     public const long MaxPngBytes = 67108864;
-    /// <summary>Pixel cap: absurd at any density (an A4 at 203 DPI is ~1.7M).</summary>
+    /// <summary>Pixel cap: absurd at any density (an A4 at 203 DPI is ~4M).</summary>
     public const long MaxPixels = 100000000;
     /// <summary>Maximum length of a hidden item id.</summary>
     public const int MaxIdLength = 200;
