@@ -67,7 +67,7 @@ namespace Fenvaza.Desktop
                     if (folder is not null && Directory.Exists(folder)) { dialog.InitialDirectory = folder; }
                     if (!Directory.Exists(full)) { dialog.FileName = Path.GetFileName(full); }
                 }
-                catch (Exception ex) when (ex is ArgumentException or NotSupportedException or System.IO.PathTooLongException or System.Security.SecurityException) { // the dialog opens at its default folder
+                catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException or System.Security.SecurityException) { // the dialog opens at its default folder
                 }
             }
             if (dialog.ShowDialog(owner) != true) { return null; }
@@ -98,7 +98,7 @@ namespace Fenvaza.Desktop
         public static bool IsKnown(string path, IEnumerable<string> known)
         {
             try { string full = Path.GetFullPath(path); return known.Any(p => string.Equals(p, full, StringComparison.OrdinalIgnoreCase)); }
-            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or System.IO.PathTooLongException or System.Security.SecurityException) { return false; }
+            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException or System.Security.SecurityException) { return false; }
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace Fenvaza.Desktop
                     string full = Path.GetFullPath(make());
                     if (full.Length <= MaxPathLength && !result.Any(p => string.Equals(p, full, StringComparison.OrdinalIgnoreCase))) { result.Add(full); }
                 }
-                catch (Exception ex) when (ex is ArgumentException or NotSupportedException or System.IO.PathTooLongException or System.Security.SecurityException) { // a suggestion that is not even a path is skipped
+                catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException or System.Security.SecurityException) { // a suggestion that is not even a path is skipped
                 }
             }
             if (!string.IsNullOrWhiteSpace(relativePath) && !string.IsNullOrWhiteSpace(documentPath) && Path.IsPathRooted(documentPath) && !Path.IsPathRooted(relativePath)) { add(() => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(documentPath))!, relativePath)); }
@@ -174,7 +174,7 @@ namespace Fenvaza.Desktop
                 string relative = string.Join("\\", Enumerable.Repeat("..", common.Length - n).Concat(target.Skip(n)));
                 return relative.Length == 0 || relative.Length > MaxPathLength ? null : relative;
             }
-            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or System.IO.PathTooLongException or System.Security.SecurityException) { return null; }
+            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException or System.Security.SecurityException) { return null; }
         }
 
         /// <summary>

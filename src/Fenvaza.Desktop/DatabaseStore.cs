@@ -107,7 +107,7 @@ namespace Fenvaza.Desktop
                 string? key = Json.GetString(message, "chave"), value = Json.GetString(message, "valor");
                 return key is { Length: > 0 } && value is not null ? new DatabaseSources.Secret(key, value) : null;
             }
-            catch (Exception ex) when (ex is FormatException or System.Security.Cryptography.CryptographicException or ArgumentException or InvalidOperationException)
+            catch (Exception ex) when (ex is FormatException or CryptographicException or ArgumentException or InvalidOperationException)
             {
                 return null;
             }
