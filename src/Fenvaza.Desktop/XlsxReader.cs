@@ -181,7 +181,7 @@ public static class XlsxReader
     }
 
     /// <summary>
-    /// One pass over a worksheet's cells. <c>cells</c> is the total characters kept across
+    /// One pass over a worksheet's cells. <c>chars</c> is the total characters kept across
     /// the whole sheet, not per row. Past it the sheet is refused; past the row cap the
     /// rest is not read. Rows without any filled cell are not kept, and the grid is cut or
     /// padded square once the sheet's real width is known.
@@ -191,7 +191,7 @@ public static class XlsxReader
     {
         var grid = new List<List<string>>();
         int width = 0;           // widest row actually kept, not the kept rows' ragged counts
-        long cells = 0;
+        long chars = 0;
         using var reader = Open(entry);
         List<string>? row = null;
         int at = 0;
@@ -223,8 +223,8 @@ public static class XlsxReader
                 at = column + 1;
                 var value = Cell(reader, strings, styles, format);
                 if (column >= maxColumns || value.Length == 0) continue;
-                cells += value.Length;
-                if (cells > MaxCellChars) throw new XlsxException(Texts.DataSourceTooLarge);
+                chars += value.Length;
+                if (chars > MaxCellChars) throw new XlsxException(Texts.DataSourceTooLarge);
                 while (row.Count <= column) row.Add("");
                 row[column] = value;
             }
