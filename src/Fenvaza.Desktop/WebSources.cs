@@ -285,7 +285,7 @@ public static class WebSources
     public static readonly TimeSpan IdleTimeout = TimeSpan.FromSeconds(30);
 
     /// <summary>Placeholder pattern; the name inside is validated separately.</summary>
-    private static readonly Regex Field = new(@"\{\{\s*([^{}\s]*)\s*\}\}");
+    internal static readonly Regex Field = new(@"\{\{\s*([^{}\s]*)\s*\}\}");
 
     /// <summary>A legal placeholder name, also accepted by the page.</summary>
     private static readonly Regex QuestionName = new(@"^[\p{L}_][\p{L}\p{N}_]*$");
@@ -311,8 +311,7 @@ public static class WebSources
 
     private static bool IsRedirect(HttpStatusCode code)
     {
-        var value = (int)code;
-        return value is 301 or 302 or 303 or 307 or 308;
+        return (int)code is 301 or 302 or 303 or 307 or 308;
     }
 
     /// <summary>
@@ -506,7 +505,7 @@ public static class WebRequests
 
     private static Dictionary<string, string> Placeholders(string? url)
     {
-        return Regex.Matches(url ?? "", @"\{\{\s*([^{}\s]*)\s*\}\}")
+        return WebSources.Field.Matches(url ?? "")
             .Cast<Match>()
             .Select(m => m.Groups[1].Value)
             .Distinct(StringComparer.OrdinalIgnoreCase)
