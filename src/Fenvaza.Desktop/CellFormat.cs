@@ -151,7 +151,7 @@ internal sealed class CellFormat {
 
     private static bool HasCondition(string section) => section.Contains("[<") || section.Contains("[>") || section.Contains("[=");
 
-    /// <summary>Splits a format section on its format tokens, dropping quoted literals/escapes.</summary>
+    /// <summary>Splits a format section into its format tokens; quoted literals and escapes become literal tokens.</summary>
     private static List<(bool Literal, string Text)> Tokens(string section) {
         List<(bool Literal, string Text)> tokens = [];
         for (int i = 0; i < section.Length; i++) {
